@@ -2,13 +2,6 @@ using System;
 
 namespace SoundFactory.Services;
 
-public enum ControllerFamily
-{
-    XboxLike,
-    PlayStation,
-    Generic,
-}
-
 public class ControllerProfile
 {
     public ControllerFamily Family { get; init; }

@@ -12,9 +12,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SoundFactory.Models;
 using SoundFactory.Services;
-using SoundFactory.Services.ModSystem;
-using SoundFactory.Services.Win32;
-using SoundFactory.Tour;
 using SoundFactory.Views;
 
 namespace SoundFactory.ViewModels;
@@ -37,30 +34,12 @@ public partial class MainViewModel : ObservableObject, IDisposable
     #region Global Wwise Converter State
 
     [ObservableProperty]
-    private string _fileIdInputName = string.Empty;
-
-    [ObservableProperty]
-    private string _fileIdResult = string.Empty;
-
-    [ObservableProperty]
-    private string _wwiseStatus = "Ready";
-
-    [ObservableProperty]
     private string _selectedWwisePath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
         "Audiokinetic", "Wwise 2023.1.7.8889");
 
     [ObservableProperty]
-    private string _ffmpegStatus = "FFmpeg not detected.";
-
-    [ObservableProperty]
     private string _ffmpegPath = "";
-
-    [ObservableProperty]
-    private string _detectedWwiseVersion = "Unknown";
-
-    [ObservableProperty]
-    private string _nameRecoveryStatus = "";
 
     [ObservableProperty]
     private bool _isRecoveringNames;
@@ -102,9 +81,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private double _progressPercent;
 
     [ObservableProperty]
-    private string _positionText = "0:00 / 0:00";
-
-    [ObservableProperty]
     private string _currentSoundInfo = "";
 
     [ObservableProperty]
@@ -113,19 +89,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private string _formatInfo = "";
 
-    /// <summary>
-    /// Only assigning a new collection raises HasMultipleCategories. Adding or removing items
-    /// inside it does not.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasMultipleCategories))]
-    private BulkObservableCollection<CategoryItem> _categories = new();
-
     [ObservableProperty]
     private string _selectedCategory = "";
-
-    [ObservableProperty]
-    private double _volume = 0.8;
 
     partial void OnIsDetailPanelOpenChanged(bool value)
     {

@@ -7,6 +7,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using SoundFactory.Models;
 using SoundFactory.Services;
 using SoundFactory.Views;
@@ -15,6 +16,12 @@ namespace SoundFactory.ViewModels
 {
     public partial class MainViewModel : ObservableObject, IDisposable
     {
+        [RelayCommand]
+        private async Task ReplaceSelectedAsync()
+        {
+            await ReplaceSound();
+        }
+
         /// <summary>
         /// Flow: pick a file, convert it to the slot's codec and byte order, preview, choose where
         /// to save, back up, write, then refresh. Every early return leaves the PCK untouched,

@@ -9,7 +9,6 @@ using Avalonia.Threading;
 using SoundFactory.ViewModels;
 using SoundFactory.Services;
 using System.Text.Json;
-using SoundFactory.Helpers;
 
 namespace SoundFactory.Views;
 

@@ -1,0 +1,6 @@
+namespace SoundFactory.Services;
+
+public class TranscribeService
+{
+}
+

@@ -1,0 +1,10 @@
+namespace SoundFactory.Services;
+
+public class MusicPackResult
+{
+}
+
+public class SoundBankInfo
+{
+}
+

@@ -1,0 +1,10 @@
+namespace SoundFactory.Views;
+
+public class AddSlotDialogResult
+{
+}
+
+public class AddSlotEntry
+{
+}
+

@@ -1,0 +1,10 @@
+namespace SoundFactory.Views.Controls;
+
+public class RadialMenuControl : Avalonia.Controls.Control
+{
+}
+
+public class RadialMenuItem
+{
+}
+

@@ -1,0 +1,6 @@
+namespace SoundFactory.Views.Controls;
+
+public class VirtualCursorControl : Avalonia.Controls.Control
+{
+}
+

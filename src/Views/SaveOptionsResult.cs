@@ -1,0 +1,6 @@
+namespace SoundFactory.Views;
+
+public class SaveOptionsResult
+{
+}
+

@@ -20,10 +20,12 @@ public partial class App : Application
         // its cost is paid at startup.
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
+            var vm = new ViewModels.MainViewModel();
             desktop.MainWindow = new Views.MainWindow
             {
-                DataContext = new ViewModels.MainViewModel(),
+                DataContext = vm,
             };
+            _ = vm.OpenFromArgsAsync(desktop.Args);
         }
 
         base.OnFrameworkInitializationCompleted();

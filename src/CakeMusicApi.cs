@@ -373,7 +373,7 @@ public class CakeMusicApi : ICakeMusicApi
                 if (result.Success && !string.IsNullOrEmpty(result.OutputPath))
                     return ApiResult<string>.Ok(result.OutputPath);
                 else
-                    return ApiResult<string>.Fail(result.Error ?? "WEM conversion failed");
+                    return ApiResult<string>.Fail(result.ErrorMessage ?? "WEM conversion failed");
             }
             
             // Fallback: direct copy if already WEM
@@ -549,11 +549,11 @@ public class CakeMusicApi : ICakeMusicApi
             // Prefers the running process's executable, then SoundFactory.exe beside this
             // assembly.
             var exePath = Process.GetCurrentProcess().MainModule?.FileName;
-            if (string.IsNullOrEmpty(exePath))
+            if (string.IsNullOrEmpty(exePath) || Path.GetFileNameWithoutExtension(exePath) != "SoundFactory")
             {
                 exePath = Path.Combine(
                     Path.GetDirectoryName(typeof(CakeMusicApi).Assembly.Location) ?? "",
-                    "SoundFactory.exe");
+                    OperatingSystem.IsWindows() ? "SoundFactory.exe" : "SoundFactory");
             }
             
             if (!File.Exists(exePath))
@@ -699,7 +699,7 @@ public class CakeMusicConfig
             
             foreach (var dir in pathDirs)
             {
-                var candidate = Path.Combine(dir, "ffmpeg.exe");
+                var candidate = Path.Combine(dir, OperatingSystem.IsWindows() ? "ffmpeg.exe" : "ffmpeg");
                 if (File.Exists(candidate))
                 {
                     config.FfmpegPath = candidate;

@@ -110,7 +110,7 @@ public class AudioConverterService
         // That is why both streams are combined and the exit code is not checked.
         var tool = _ffprobePath ?? _ffmpegPath!;
         var args = _ffprobePath != null
-            ? $"-v quiet -print_format json -show_format -show_streams {QuoteArg(filePath)}"
+            ? $"-hide_banner {QuoteArg(filePath)}"
             : $"-i {QuoteArg(filePath)} -hide_banner";
 
         try
@@ -293,6 +293,7 @@ public class AudioConverterService
             }
         }
 
+        if (_ffmpegPath == null) FindFfmpeg();
         if (_ffmpegPath == null)
         {
             return (false,

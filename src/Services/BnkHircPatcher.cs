@@ -63,6 +63,29 @@ namespace SoundFactory.Services
         }
 
         /// <summary>
+        /// Runs PatchSoundsInRegion over the HIRC of every BKHD bank embedded in a PCK and
+        /// writes the PCK back when anything changed. Returns the number of patched objects.
+        /// </summary>
+        public static int PatchPckForWem(string pckPath, uint wemFileId, uint pluginId)
+        {
+            var info = WwisePckService.ParsePck(pckPath);
+            byte[] pck = File.ReadAllBytes(pckPath);
+            int patched = 0;
+            foreach (var e in info.EmbeddedFiles)
+            {
+                if (e.Offset < 0 || e.Offset + 8 > pck.Length
+                    || System.Text.Encoding.ASCII.GetString(pck, (int)e.Offset, 4) != "BKHD")
+                    continue;
+                int len = (int)Math.Min(e.Size, pck.Length - e.Offset);
+                if (ParseChunks(pck, (int)e.Offset, len).TryGetValue("HIRC", out var hirc))
+                    patched += PatchSoundsInRegion(pck, hirc.Offset, hirc.Size, wemFileId, pluginId);
+            }
+            if (patched > 0)
+                File.WriteAllBytes(pckPath, pck);
+            return patched;
+        }
+
+        /// <summary>
         /// Same walk as PatchSoundCodec, but over a HIRC body that the caller locates.
         /// hircBodyOffset points past the 8-byte chunk header.
         /// </summary>

@@ -83,7 +83,10 @@ namespace SoundFactory.Services
         {
             Legacy,  // FileId = MAGIC_OFFSET + MusicId (or a custom legacy offset)
             Fnv,      // FileId = GetFileId("MUS_ID_{MusicId}")
-            Mixed     // PCK mixing Legacy and FNV ids
+            Mixed,    // PCK mixing Legacy and FNV ids
+            FnvHash = Fnv,
+            LegacySequential = Legacy,
+            LegacyOffset = Legacy
         }
 
         /// <summary>Compute FileID using the legacy formula (MAGIC_OFFSET + MusicId).</summary>

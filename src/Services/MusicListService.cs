@@ -1163,6 +1163,25 @@ public class MusicListService
     }
 
     /// <summary>
+    /// Writes the bake overlay back to the bake folder's MusicList.jsfb. An empty overlay is not
+    /// written, so no empty music list lands in the bake folder.
+    /// </summary>
+    public Task SaveCachedStateAsync() => Task.Run(() =>
+    {
+        EnsureBakeEntriesLoaded();
+        if (_bakeEntries.Count > 0) WriteBakeJsfb();
+    });
+
+    /// <summary>Entries in the bake overlay, entries in the catalog, and the bake JSFB they are stored in ("" when none).</summary>
+    public void GetLibraryStatusSummary(out int bakeCount, out int cacheCount, out string source)
+    {
+        EnsureBakeEntriesLoaded();
+        bakeCount = _bakeEntries.Count;
+        cacheCount = _entriesByIndex.Count;
+        source = _bakeJsfbPaths.FirstOrDefault() ?? "";
+    }
+
+    /// <summary>
     /// Adds or updates one entry in the bake overlay AND in the in-memory catalog
     /// so downstream UI (list, panel refresh) sees the change immediately.
     /// Returns true if the bake JSFB was successfully written.

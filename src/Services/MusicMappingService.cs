@@ -36,7 +36,7 @@ namespace SoundFactory.Services
         /// </summary>
         public void LoadFromPck(string musicPckPath)
         {
-            var mappings = _bankParser.Parse(musicPckPath, debugDump: false);
+            var mappings = _bankParser.Parse(musicPckPath);
 
             // Clearing first makes each load a full replacement, so tracks from an earlier PCK
             // never linger in either lookup.

@@ -40,6 +40,8 @@ public class TitantronService : IDisposable
             );
             // Warnings and above are logged, plus lower-level messages that mention video output
             // or http.
+            // LibVLCSharp's log callback crashes the process on Linux arm64, so no log there.
+            if (!(OperatingSystem.IsLinux() && System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture == System.Runtime.InteropServices.Architecture.Arm64))
             _libVlc.Log += (_, e) =>
             {
                 var msg = e.Message ?? "";

@@ -316,6 +316,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                     // files.
                     Directory.CreateDirectory(tempWavDir);
                     var vgmStream = new VgmStreamService();
+                    vgmStream.Detect();
                     foreach (var wem in wemPaths)
                     {
                         var wavDest = Path.Combine(tempWavDir, Path.GetFileNameWithoutExtension(wem) + ".wav");

@@ -352,7 +352,7 @@ namespace SoundFactory.ViewModels
 
             // The id is captured before the awaits. The background write uses it, and
             // SelectedSound can be swapped for a new object after a reload.
-            string selectedFileId = SelectedSound.FileId;
+            uint selectedFileId = SelectedSound.FileId;
             bool overwriteMode = saveOption.Option == SaveOption.Overwrite;
 
             try
@@ -375,7 +375,7 @@ namespace SoundFactory.ViewModels
 
                 // Step 6: Perform replacement (in-place or rebuild) in background
                 var result = await Task.Run(() =>
-                    WwisePckService.ReplaceWemByIdAndSave(replaceTargetPckPath, selectedFileId, newWemPath, saveOutputPath));
+                    WwisePckService.ReplaceWemByFileId(replaceTargetPckPath, selectedFileId, newWemPath, saveOutputPath));
 
                 if (result.Success)
                 {
@@ -424,9 +424,9 @@ namespace SoundFactory.ViewModels
                             // Refresh size info from the re-parsed entry
                             if (updated != null)
                             {
-                                // FileId is matched case-insensitively here.
+                                // The entry is matched by FileId here.
                                 var replacedEntry = updated.EmbeddedFiles
-                                    .FirstOrDefault(e => string.Equals(e.FileId, selectedFileId, StringComparison.OrdinalIgnoreCase));
+                                    .FirstOrDefault(e => e.FileId == selectedFileId);
                                 if (replacedEntry != null)
                                 {
                                     SelectedSound.FileSize = replacedEntry.Size;

@@ -924,7 +924,8 @@ namespace SoundFactory.ViewModels
                         if (string.IsNullOrWhiteSpace(req.FinalLabel))
                             continue;
 
-                        var sound = toTranscribe[i];
+                        // The requests came back in any order and only for some sounds.
+                        var sound = toTranscribe.First(s => s.IndexId == req.IndexId);
                         var oldName = sound.Name ?? "";
 
                         sound.Name = req.FinalLabel;
@@ -955,6 +956,11 @@ namespace SoundFactory.ViewModels
                         StatusText = $"🏁 All done! Transcribed {results.Count} and name-resolved {updated}/{requestArray.Length} sounds. You can now rename, hide, or export.";
                     });
                 }
+
+                // A stopped run keeps its labels by position, for the resume above.
+                if (ct.IsCancellationRequested)
+                    await TranscribeCheckpointService.SaveAsync(currentFilePath, results);
+                await Dispatcher.UIThread.InvokeAsync(() => { IsTranscribing = false; TranscribingStatusText = ""; });
             });
         }
 

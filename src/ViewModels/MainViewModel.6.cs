@@ -202,7 +202,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                             try
                             {
                                 var parser = new MusicBankParser();
-                                var parsed = parser.Parse(bankPck.FullPath, isFullParse: false);
+                                var parsed = parser.Parse(bankPck.FullPath);
 
                                 // Extract HIRC mappings (fast part)
                                 Dictionary<uint, int>? fileIdToIndex = parsed.Count > 0 ? parser.GetFileIdToIndexMap() : null;

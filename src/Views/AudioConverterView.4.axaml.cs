@@ -17,6 +17,12 @@ namespace SoundFactory.Views
     {
         #region File List Item
 
+        private static readonly IBrush GreenBrush = new SolidColorBrush(Color.Parse("#4CAF50"));
+        private static readonly IBrush RedBrush = new SolidColorBrush(Color.Parse("#F44336"));
+
+        private Avalonia.Controls.Templates.IDataTemplate CreateFileItemTemplate() =>
+            new Avalonia.Controls.Templates.FuncDataTemplate<string>((_, _) => BuildFileItem());
+
         private Control BuildFileItem()
         {
             // The star column lets the name take the spare width and trim with an ellipsis.

@@ -16,6 +16,9 @@ public partial class AudioConverterWindow : Window
 {
     private readonly Services.WwiseConverterService _converter;
     private readonly ObservableCollection<string> _files = new();
+    private static readonly Avalonia.Media.IBrush GreenBrush = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.Parse("#4CAF50"));
+    private static readonly Avalonia.Media.IBrush RedBrush = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.Parse("#F44336"));
+    private static readonly Avalonia.Media.IBrush YellowBrush = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.Parse("#FFC107"));
     private CancellationTokenSource? _cts;
     private bool _isConverting;
     private string? _outputFolder;

@@ -112,7 +112,7 @@ namespace SoundFactory.Views
                 await File.WriteAllBytesAsync(tempWem, wemData);
 
                 StatusText = "Decoding...";
-                var wavPath = await _vgmStream.DecodeToWavAsync(tempWem);
+                var wavPath = await _vgmStream.DecodeToWavAsync(tempWem, 1);
                 if (string.IsNullOrEmpty(wavPath))
                 {
                     StatusText = "Failed to decode audio";

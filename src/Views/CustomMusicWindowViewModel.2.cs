@@ -187,6 +187,26 @@ public partial class CustomMusicWindowViewModel : ObservableObject, IDisposable
 
         // The status is set once for the proposed ID, then again whenever the ID or the override
         // box changes. An empty box counts as 0.
+        void UpdateAddSlotStatus(int mid)
+        {
+            var fid = CustomMusicPckService.ComputeFileIdForScheme(mid, pckScheme, _currentPck.LegacyOffset);
+            var conflicts = new List<string>();
+            if (pckMusicIds.Contains(mid)) conflicts.Add($"Music ID {mid} is already in this PCK");
+            if (pckFileIds.Contains(fid)) conflicts.Add($"FileID 0x{fid:X8} is already in this PCK");
+            if (bnkMusicIds.Contains(mid)) conflicts.Add($"Music ID {mid} is a game song in music.pck");
+            if (bnkFileIds.Contains(fid)) conflicts.Add($"FileID 0x{fid:X8} is a game file in music.pck");
+            if (otherPckMusicIds.Contains(mid)) conflicts.Add($"Music ID {mid} is used by another PCK in this folder");
+            bool ok = conflicts.Count == 0;
+            var color = Brush.Parse(ok ? "#22c55e" : "#ef4444");
+            statusBorder.Background = Brush.Parse(ok ? "#052e16" : "#450a0a");
+            statusBorder.BorderBrush = color;
+            statusIcon.Text = ok ? "✓" : "⚠";
+            statusIcon.Foreground = statusText.Foreground = color;
+            statusText.Text = ok ? "Available — no conflicts" : $"{conflicts.Count} conflict(s)";
+            statusDetails.Text = string.Join("\n", conflicts);
+            statusDetails.IsVisible = !ok;
+            confirmBtn.IsEnabled = ok || forceOverride.IsChecked == true;
+        }
         UpdateAddSlotStatus(nextMusicId);
         musicIdBox.ValueChanged += (_, _) => { var mid = (int)(musicIdBox.Value ?? 0); UpdateAddSlotStatus(mid); };
         forceOverride.IsCheckedChanged += (_, _) => { var mid = (int)(musicIdBox.Value ?? 0); UpdateAddSlotStatus(mid); };
@@ -417,7 +437,7 @@ public partial class CustomMusicWindowViewModel : ObservableObject, IDisposable
 
         string? error = null;
         // The slot is written off the UI thread.
-        var added = await Task.Run(() => AddMusicSlot(finalMusicId, finalFileId, finalAudioBytes));
+        var added = await Task.Run(() => AddMusicSlot(finalMusicId, finalFileId, finalAudioBytes, out error));
         if (!added)
         {
             StatusText = $"Failed: {error}";
@@ -446,4 +466,7 @@ public partial class CustomMusicWindowViewModel : ObservableObject, IDisposable
         StatusText = $"✓ Added Music ID {finalMusicId} → Play_MUS_ID_{finalMusicId}  •  " +
                      (_musicPckPath != null ? "Sync to update music.pck." : "Link music.pck and Sync when ready.");
     }
+
+    private bool AddMusicSlot(int musicId, uint fileId, byte[] audio, out string? error)
+        => _pckService.AddSlotWithAudio(_currentPck!.FilePath, audio, musicId, fileId, out error);
 }

@@ -21,6 +21,7 @@ namespace SoundFactory.Views;
 
 public partial class CustomMusicWindowViewModel : ObservableObject, IDisposable
 {
+    [RelayCommand]
     private async Task LinkPckAsync()
     {
         // Assumes Window is a TopLevel; the cast throws if it is not, before any picker is shown.
@@ -99,6 +100,7 @@ public partial class CustomMusicWindowViewModel : ObservableObject, IDisposable
         }
     }
 
+    [RelayCommand]
     private async Task BulkReplaceAsync()
     {
         if (_currentPck == null || _currentPck.Entries.Count == 0)
@@ -285,4 +287,7 @@ public partial class CustomMusicWindowViewModel : ObservableObject, IDisposable
 
         StatusText = summary;
     }
+
+    private bool InjectWemFromBytes(int slotIndex, byte[] wem, out string? error)
+        => _pckService.ReplaceSlotAudio(_currentPck!.FilePath, slotIndex, wem, out error);
 }

@@ -88,6 +88,9 @@ namespace SoundFactory.Views
         // _currentPck reassignment conflicts within a single sync cycle.
         private readonly object _syncLock = new();
         [ObservableProperty] private string _backupStatus = string.Empty;
+        [ObservableProperty] private string _jsfbLibraryStatus = "";
+
+        public string JsfbStorageBadge => Directory.Exists(AppSettingsService.Current.BakeFolderPath) ? "Saved to bake folder" : "Not saved";
 
         public CustomMusicWindowViewModel(Window window, MusicListService? sharedMusicList = null, Dictionary<uint, int>? sharedFileIdToIndex = null, string? sharedMusicPckPath = null, string? sharedGameName = null)
         {
@@ -95,6 +98,7 @@ namespace SoundFactory.Views
             _pckService = new CustomMusicPckService();
             _bankExtender = new MusicBankExtenderService();
             _vgmStream = new VgmStreamService();
+            _vgmStream.Detect();
             // Use factory to select platform-appropriate audio player
             _audioPlayback = AudioPlaybackFactory.Create();
             _musicMapping = new MusicMappingService();

@@ -378,7 +378,7 @@ public partial class SettingsView : UserControl
 
     // -- Index cache info helpers --
 
-    private static (long bytes, int count) GetIndexCacheInfo()
+    private static (long size, int count) GetIndexCacheInfo()
     {
         long totalBytes = 0;
         int count = 0;
@@ -485,7 +485,8 @@ public partial class SettingsView : UserControl
 
         if (apiKeyPanel != null) apiKeyPanel.IsVisible = needsKey;
         if (modelPanel != null) modelPanel.IsVisible = !isNone;
-        if (endpointPanel != null) endpointPanel.IsVisible = isOllama;
+        // Every provider's address comes from the endpoint setting (none is built in).
+        if (endpointPanel != null) endpointPanel.IsVisible = !isNone;
         if (testBtn != null) testBtn.IsVisible = !isNone;
         if (hint != null) hint.Text = provider.Hint;
 

@@ -88,7 +88,7 @@ namespace SoundFactory.Views
                 // When no games are found the label is left as it is, with no "not found" message.
                 if (detectedGames.Count > 0)
                 {
-                    var totalPck = detectedGames.Sum(g => g.ModuleCount);
+                    var totalPck = detectedGames.Sum(g => g.PckFiles.Count);
                     // Example: two games with 12 and 30 modules read "Auto-detected 2 ... with 42
                     // PCK files".
                     gamesFound.Text = $"✓ Auto-detected {detectedGames.Count} WWE 2K game(s) with {totalPck} PCK files";
@@ -177,6 +177,17 @@ namespace SoundFactory.Views
             var statusText = this.FindControl<TextBlock>("FfmpegStatusText");
             var pathText = this.FindControl<TextBlock>("FfmpegPath");
 
+            // A path chosen with Browse and saved wins.
+            var saved = AppSettingsService.Current.FfmpegPath;
+            if (File.Exists(saved))
+            {
+                FfmpegExePath = saved;
+                statusDot.Fill = GreenBrush;
+                statusText.Text = "Selected";
+                pathText.Text = saved;
+                return;
+            }
+
             // Check app's externals folder first
             var appExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "externals", "ffmpeg.exe");
             // The bundled copy in externals wins over any ffmpeg.exe on PATH.
@@ -195,7 +206,7 @@ namespace SoundFactory.Views
             // unset PATH gives an empty list.
             foreach (var dir in pathDirs)
             {
-                var exePath = Path.Combine(dir, "ffmpeg.exe");
+                var exePath = Path.Combine(dir, OperatingSystem.IsWindows() ? "ffmpeg.exe" : "ffmpeg");
                 if (File.Exists(exePath))
                 {
                     FfmpegExePath = exePath;
@@ -221,15 +232,26 @@ namespace SoundFactory.Views
             var statusText = this.FindControl<TextBlock>("VgmstreamStatusText");
             var pathText = this.FindControl<TextBlock>("VgmstreamPath");
 
+            var saved = AppSettingsService.Current.VgmstreamPath;
+            if (File.Exists(saved))
+            {
+                VgmstreamExePath = saved;
+                statusDot.Fill = GreenBrush;
+                statusText.Text = "Selected";
+                pathText.Text = saved;
+                return;
+            }
+
             // Only accept app-local paths — never scan machine-wide for standalone vgmstream.
             var appExternalsDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "vgmstream");
             // The search order is the vgmstream subfolder, then the app base folder, then the
             // current working directory.
+            var exeName = OperatingSystem.IsWindows() ? "vgmstream-cli.exe" : "vgmstream-cli";
             var appSearchPaths = new[]
             {
-                Path.Combine(appExternalsDir, "vgmstream-cli.exe"),
-                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "vgmstream-cli.exe"),
-                @"vgmstream-cli.exe"   // relative to working dir
+                Path.Combine(appExternalsDir, exeName),
+                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exeName),
+                exeName   // relative to working dir
             };
 
             foreach (var path in appSearchPaths)
@@ -274,6 +296,8 @@ namespace SoundFactory.Views
             searchPaths.Add(@"D:\");
             searchPaths.Add(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
             searchPaths.Add(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86));
+            // Elsewhere than Windows an install (or a Wine one) sits under the home folder.
+            if (!OperatingSystem.IsWindows()) searchPaths.Add(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
 
             foreach (var searchPath in searchPaths)
             {

@@ -10,6 +10,7 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using SoundFactory.Services;
+using Path = System.IO.Path;
 
 namespace SoundFactory.Views;
 

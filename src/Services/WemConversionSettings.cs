@@ -1,0 +1,6 @@
+namespace SoundFactory.Services;
+
+public class WemConversionSettings
+{
+    public int SampleRate { get; set; }
+}

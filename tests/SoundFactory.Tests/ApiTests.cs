@@ -1,0 +1,156 @@
+using SoundFactory;
+using Xunit;
+
+namespace SoundFactory.Tests;
+
+public class ApiTests
+{
+    static ApiTests()
+    {
+        // Keep <AppData> (backups, settings) out of the real profile.
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")))
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "SoundFactory.Tests.config")).FullName);
+    }
+
+    private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "sf-api-" + Guid.NewGuid().ToString("N"))).FullName;
+
+    private CakeMusicApi NewApi() => new(new CakeMusicConfig { WorkingDirectory = Path.Combine(_dir, "work") });
+
+    /// <summary>A 48 kHz mono 16-bit PCM RIFF, which the program reads as a PCM WEM.</summary>
+    private string Wem(string name, int samples)
+    {
+        var ms = new MemoryStream();
+        var w = new BinaryWriter(ms);
+        w.Write("RIFF"u8); w.Write(36 + samples * 2); w.Write("WAVEfmt "u8); w.Write(16);
+        w.Write((short)1); w.Write((short)1); w.Write(48000); w.Write(96000); w.Write((short)2); w.Write((short)16);
+        w.Write("data"u8); w.Write(samples * 2);
+        for (int i = 0; i < samples; i++) w.Write((short)(Math.Sin(i * 0.05 * samples) * 8000));
+        var path = Path.Combine(_dir, name);
+        File.WriteAllBytes(path, ms.ToArray());
+        return path;
+    }
+
+    /// <summary>Two-slot music pack written by the API itself (IndexIds 3000, 3001).</summary>
+    private string MakePck(CakeMusicApi api, out List<string> wems)
+    {
+        wems = new List<string> { Wem("a.wem", 3000), Wem("b.wem", 4000) };
+        var pack = api.CreateMusicPack(new CreatePackOptions { WemFiles = wems, OutputDirectory = _dir, BaseIndexId = 3000 });
+        Assert.True(pack.Data!.Success, pack.Data.Message);
+        return pack.Data.AudioContainerPath;
+    }
+
+    [Fact]
+    public void LoadPck_MadePack_ListsItsSlots()
+    {
+        var api = NewApi();
+        var pck = MakePck(api, out var wems);
+
+        var info = api.LoadPck(pck);
+
+        Assert.True(info.Success, info.Error);
+        Assert.True(info.Data!.IsCustomMusic);
+        Assert.Equal(new uint[] { 1080000000, 1080000001 }, info.Data.Slots.Select(s => s.FileId));
+        Assert.Equal(new[] { 3000, 3001 }, info.Data.Slots.Select(s => s.IndexId));
+        Assert.Equal(wems.Select(w => (uint)new FileInfo(w).Length), info.Data.Slots.Select(s => s.Size));
+        Assert.All(info.Data.Slots, s => Assert.False(s.IsPlaceholder));
+    }
+
+    [Fact]
+    public void ReplaceSlot_ThenExtractWem_GivesTheNewWemAndKeepsTheOther()
+    {
+        var api = NewApi();
+        var pck = MakePck(api, out var wems);
+        var newWem = Wem("c.wem", 9000);
+
+        var replaced = api.ReplaceSlot(pck, 1, newWem);
+
+        Assert.True(replaced.Success, replaced.Error);
+        Assert.Equal(File.ReadAllBytes(newWem), File.ReadAllBytes(api.ExtractWem(pck, 1, Directory.CreateDirectory(Path.Combine(_dir, "x1")).FullName).Data!));
+        Assert.Equal(File.ReadAllBytes(wems[0]), File.ReadAllBytes(api.ExtractWem(pck, 0, Directory.CreateDirectory(Path.Combine(_dir, "x0")).FullName).Data!));
+    }
+
+    [Fact]
+    public void AddSlots_AppendsPlaceholderSlotsWithFollowingIds()
+    {
+        // AddNewSlots edits the v2 table layout of the game's packs (count at 52, entries at 56),
+        // so this pack is written by hand: two 256-byte blocks of data after the table.
+        var api = NewApi();
+        var wem = File.ReadAllBytes(Wem("a.wem", 100));
+        var w = new BinaryWriter(new MemoryStream());
+        w.Write("AKPK"u8); w.Write(88); w.Write(2); w.Write(0); w.Write(16); w.Write(0); w.Write(0L); w.Write(16); w.Write(0); w.Write(0L); w.Write(0); w.Write(2);
+        for (uint i = 0; i < 2; i++) { w.Write(1080000000 + i); w.Write(256); w.Write(wem.Length); w.Write(i + 1); w.Write(0); }
+        for (int i = 1; i <= 2; i++) { w.BaseStream.Position = 256 * i; w.Write(wem); }
+        w.BaseStream.SetLength(768);
+        var pck = Path.Combine(_dir, "game.pck");
+        File.WriteAllBytes(pck, ((MemoryStream)w.BaseStream).ToArray());
+        var output = Path.Combine(_dir, "more.pck");
+
+        var added = api.AddSlots(pck, 2, output);
+
+        Assert.True(added.Success, added.Error);
+        Assert.Equal(4, added.Data);
+        var slots = api.LoadPck(output).Data!.Slots;
+        Assert.Equal(new uint[] { 1080000002, 1080000003 }, slots.Skip(2).Select(s => s.FileId));
+        Assert.All(slots.Skip(2), s => Assert.True(s.IsPlaceholder));
+    }
+
+    [Fact]
+    public void IdHelpers_MapBetweenFileIdIndexIdAndSlot()
+    {
+        var api = NewApi();
+
+        Assert.Equal(1080000005u, api.GetFileId(3005));
+        Assert.Equal(3005, api.GetIndexId(1080000005));
+        Assert.Equal(-1, api.GetIndexId(5));
+        Assert.Equal(5, api.GetSlotIndex(3005));
+        Assert.Equal(3005, api.GetIndexIdFromSlot(5));
+        Assert.Equal(0x050C5D7Eu, api.ComputeWwiseHash("A")); // FNV-1 of the lowercased name
+    }
+
+    [Fact]
+    public void CallsOnAMissingPath_ReturnFailedResults()
+    {
+        var api = NewApi();
+        var missing = Path.Combine(_dir, "none.pck");
+
+        var results = new ApiResult[]
+        {
+            api.LoadPck(missing), api.ReplaceSlot(missing, 0, missing), api.ExtractWem(missing, 0),
+            api.AddSlots(missing, 1, missing + ".out"), api.ExportSlotMapping(missing, missing + ".tsv")
+        };
+
+        Assert.All(results, r => { Assert.False(r.Success); Assert.Contains("none.pck", r.Error); });
+        Assert.Equal(0, api.GetAvailableSlotSpace(missing));
+    }
+
+    [Fact]
+    public async Task ConvertToWem_WithoutWwiseCli_PassesWemThroughAndRefusesOtherAudio()
+    {
+        var api = NewApi();
+        var wem = Wem("a.wem", 100);
+        var wav = Wem("b.wav", 100);
+
+        Assert.Equal(wem, (await api.ConvertToWemAsync(wem)).Data);
+        var refused = await api.ConvertToWemAsync(wav);
+        Assert.False(refused.Success);
+        Assert.Contains("No WEM encoder", refused.Error);
+    }
+
+    [Fact]
+    public void CheckTools_ReportsTheConfiguredTools()
+    {
+        var vgm = Path.Combine(_dir, "vgmstream-cli");
+        File.WriteAllText(vgm, "#!/bin/sh\necho 'vgmstream test r1'\n");
+        File.SetUnixFileMode(vgm, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var ffmpeg = Wem("ffmpeg", 1);
+        var api = new CakeMusicApi(new CakeMusicConfig { VgmStreamPath = vgm, FfmpegPath = ffmpeg, WwiseCliPath = Path.Combine(_dir, "WwiseConsole") });
+
+        var tools = api.CheckTools();
+
+        Assert.True(tools.VgmStream);
+        Assert.Equal("vgmstream test r1", tools.VgmStreamVersion);
+        Assert.Equal(ffmpeg, tools.FfmpegPath);
+        Assert.False(tools.WwiseCli);
+        Assert.True(tools.HasFullPipeline);
+    }
+}

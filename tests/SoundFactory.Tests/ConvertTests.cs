@@ -1,0 +1,138 @@
+using NAudio.Wave;
+using NAudio.Wave.SampleProviders;
+using SoundFactory.Models;
+using SoundFactory.Services;
+using Xunit;
+
+namespace SoundFactory.Tests;
+
+// Needs ffmpeg/ffprobe (Debian ffmpeg) and libmp3lame0.
+public class ConvertTests : IDisposable
+{
+    readonly string _dir = Directory.CreateTempSubdirectory("sf_convert_").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    string MakeWav(string name, double seconds, int channels = 2, int rate = 48000)
+    {
+        var path = Path.Combine(_dir, name);
+        var tone = new SignalGenerator(rate, channels) { Frequency = 440, Gain = 0.5 };
+        WaveFileWriter.CreateWaveFile16(path, new OffsetSampleProvider(tone) { Take = TimeSpan.FromSeconds(seconds) });
+        return path;
+    }
+
+    static float Peak(string wav)
+    {
+        using var r = new AudioFileReader(wav);
+        var buf = new float[r.WaveFormat.SampleRate * r.WaveFormat.Channels];
+        float max = 0; int n;
+        while ((n = r.Read(buf, 0, buf.Length)) > 0)
+            for (int i = 0; i < n; i++) max = Math.Max(max, Math.Abs(buf[i]));
+        return max;
+    }
+
+    string ExportMp3(string wav)
+    {
+        // the same three lines as the MP3 branch of MainViewModel's export
+        var path = Path.ChangeExtension(wav, ".mp3");
+        using var reader = new WaveFileReader(wav);
+        using var writer = new NAudio.Lame.LameMP3FileWriter(path, reader.WaveFormat, NAudio.Lame.LAMEPreset.STANDARD);
+        reader.CopyTo(writer);
+        return path;
+    }
+
+    [Fact]
+    public async Task FfmpegConvert_TrimsAndLowersVolume()
+    {
+        var input = MakeWav("in.wav", 3);
+        var output = Path.Combine(_dir, "out.wav");
+        var svc = new AudioConverterService();
+        svc.Detect();
+        Assert.True(svc.IsAvailable);
+
+        var ok = await svc.ConvertAsync(input, output, new AudioConversionSettings
+        {
+            OutputFormat = AudioOutputFormat.Wav, VolumeDb = -6, TrimStartSeconds = 0.5, TrimDurationSeconds = 1.0
+        });
+
+        Assert.True(ok);
+        var info = await svc.GetFileInfoAsync(output);
+        Assert.Equal(1.0, info!.DurationSeconds, 0.02);
+        Assert.Equal(48000, info.SampleRate);
+        Assert.InRange(Peak(output), 0.2f, 0.3f); // 0.5 at -6 dB
+    }
+
+    [Fact]
+    public void EditorSave_TrimsFadesAndDropsMutedRegion()
+    {
+        var input = MakeWav("src.wav", 3);
+        var output = Path.Combine(_dir, "edited.wav");
+        var regions = new List<AudioRegion>
+        {
+            new() { Id = 1, SourceStart = 0.5, SourceEnd = 2.0, FadeIn = 0.5 },
+            new() { Id = 2, SourceStart = 2.0, SourceEnd = 3.0, TimelineStart = 2.0, IsMuted = true },
+        };
+
+        Assert.True(AudioEditorService.ProcessAndSave(input, regions, output));
+
+        Assert.Equal(1.5, AudioEditorService.GetDuration(output), 0.01);
+        using var r = new AudioFileReader(output);
+        var head = new float[480]; // first 5 ms of the fade-in
+        r.Read(head, 0, head.Length);
+        Assert.True(head.Max(Math.Abs) < 0.01f);
+    }
+
+    [Fact]
+    public void EditorSave_CrossfadeOverlapsRegions()
+    {
+        var input = MakeWav("src.wav", 3);
+        var output = Path.Combine(_dir, "xfade.wav");
+        var regions = new List<AudioRegion>
+        {
+            new() { Id = 1, SourceStart = 0, SourceEnd = 2 },
+            new() { Id = 2, SourceStart = 1, SourceEnd = 3, TimelineStart = 2, CrossfadeIn = 0.5 },
+        };
+
+        Assert.True(AudioEditorService.ProcessAndSave(input, regions, output));
+
+        Assert.Equal(1.5, regions[1].TimelineStart, 3);
+        Assert.Equal(3.5, AudioEditorService.GetDuration(output), 0.01);
+    }
+
+    [Fact]
+    public async Task Mp3Export_HasRightDuration()
+    {
+        var mp3 = ExportMp3(MakeWav("sound.wav", 2, channels: 2, rate: 44100));
+
+        Assert.True(new FileInfo(mp3).Length > 1000); // the export's own success rule
+        var svc = new AudioConverterService();
+        svc.Detect();
+        var info = await svc.GetFileInfoAsync(mp3);
+        Assert.Equal("mp3", info!.Codec);
+        Assert.Equal(2.0, info.DurationSeconds, 0.1);
+    }
+
+    [Fact]
+    public async Task ToWav_FreshServiceFallsBackToFfmpegForMp3()
+    {
+        // the editor and the drop-to-replace path make a new service and never call Detect
+        var mp3 = ExportMp3(MakeWav("mono.wav", 2, channels: 1, rate: 44100));
+        var wav = Path.Combine(_dir, "decoded.wav");
+
+        var (ok, error) = await new AudioConverterService().ConvertToWavWithErrorAsync(mp3, wav);
+
+        Assert.True(ok, error);
+        Assert.Equal(2.0, AudioEditorService.GetDuration(wav), 0.1);
+    }
+
+    [Fact]
+    public async Task ToWav_MissingInput_GivesOwnMessage()
+    {
+        var missing = Path.Combine(_dir, "nothing.mp3");
+
+        var (ok, error) = await new AudioConverterService().ConvertToWavWithErrorAsync(missing, Path.Combine(_dir, "x.wav"));
+
+        Assert.False(ok);
+        Assert.Equal($"Input file not found: {missing}", error);
+    }
+}

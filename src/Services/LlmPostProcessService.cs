@@ -93,8 +93,8 @@ public static class LlmPostProcessService
 
     /// <summary>
     /// After a batch: waits for queued requests, then snaps each label (the model's, else
-    /// Whisper's, without a trailing '?') to the closest of <paramref name="names"/> when at least
-    /// 80% alike.
+    /// Whisper's, without a trailing '?') that is not one of <paramref name="names"/> to the
+    /// closest of them when at least 80% alike.
     /// </summary>
     public static void ApplyFuzzyMatching(LlmPostProcessRequest[] requests, HashSet<string> names)
     {
@@ -102,14 +102,13 @@ public static class LlmPostProcessService
         foreach (var request in requests)
         {
             var label = (request.FinalLabel ?? request.WhisperText).Trim().TrimEnd('?').Trim();
-            if (label.Length == 0) continue;
+            if (label.Length == 0 || names.Contains(label)) continue;
             string? best = null;
             double bestScore = 0;
             foreach (var name in names)
             {
                 double score = Similarity(label.ToLowerInvariant(), name.ToLowerInvariant());
                 if (score > bestScore) { bestScore = score; best = name; }
-                if (score == 1) break;
             }
             if (best == null || bestScore < 0.8) continue;
             request.FinalLabel = best;
@@ -120,7 +119,6 @@ public static class LlmPostProcessService
     /// <summary>1 − Levenshtein distance / longer length; 0 when the lengths alone rule out 80%.</summary>
     private static double Similarity(string a, string b)
     {
-        if (a == b) return 1;
         int longer = Math.Max(a.Length, b.Length);
         if ( Math.Abs(a.Length - b.Length) > longer / 5) return 0;
         var row = Enumerable.Range(0, b.Length + 1).ToArray();

@@ -475,7 +475,7 @@ namespace SoundFactory.ViewModels
             
             foreach (var path in paths)
             {
-                var ffmpegExe = Path.Combine(path, "ffmpeg.exe");
+                var ffmpegExe = Path.Combine(path, OperatingSystem.IsWindows() ? "ffmpeg.exe" : "ffmpeg");
                 if (File.Exists(ffmpegExe))
                 {
                     FfmpegPath = ffmpegExe;

@@ -5,14 +5,6 @@ namespace SoundFactory.Tests;
 
 public class NamesTests
 {
-    static NamesTests()
-    {
-        // Keep <AppData> (labels, sound database) out of the real profile.
-        // GetFolderPath gives "" for a folder that does not exist, so it is created.
-        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")))
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "SoundFactory.Tests.config")).FullName);
-    }
-
     private static string NewTempDir()
     {
         var dir = Path.Combine(Path.GetTempPath(), "sf-names-" + Guid.NewGuid().ToString("N"));

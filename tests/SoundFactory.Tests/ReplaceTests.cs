@@ -9,13 +9,6 @@ public class ReplaceTests
 {
     private const int Block = 256;
 
-    static ReplaceTests()
-    {
-        // Keep <AppData> (backups, work folder, settings) out of the real profile.
-        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")))
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "SoundFactory.Tests.config")).FullName);
-    }
-
     private static string NewTempDir() =>
         Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "sf-replace-" + Guid.NewGuid().ToString("N"))).FullName;
 

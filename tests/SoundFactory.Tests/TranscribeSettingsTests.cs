@@ -19,12 +19,6 @@ public class TranscribeSettingsCollection { }
 [Collection("TranscribeSettings")]
 public class TranscribeSettingsTests
 {
-    static TranscribeSettingsTests()
-    {
-        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")))
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "SoundFactory.Tests.config")).FullName);
-    }
-
     private static string RepoFile(string relative, [CallerFilePath] string here = "") =>
         Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", relative));
 
@@ -63,10 +57,15 @@ public class TranscribeSettingsTests
             Endpoint = "http://127.0.0.1:" + _process.StandardOutput.ReadLine();
         }
 
+        public void Stop()
+        {
+            if (!_process.HasExited) _process.Kill();
+            _process.WaitForExit();
+        }
+
         public void Dispose()
         {
-            _process.Kill();
-            _process.WaitForExit();
+            Stop();
             _process.Dispose();
         }
     }
@@ -99,14 +98,14 @@ public class TranscribeSettingsTests
     public async Task TestConnection_SucceedsThenFailsOnceTheServerStops()
     {
         using var _ = new SettingsSnapshot();
-        var server = new LlmStandIn();
+        using var server = new LlmStandIn();
         AppSettingsService.Update(s => { s.LlmProvider = "ollama"; s.LlmEndpoint = server.Endpoint; });
 
         var (ok, message) = await LlmPostProcessService.TestConnectionAsync(CancellationToken.None);
         Assert.True(ok, message);
         Assert.Contains("Connection Test", message);
 
-        server.Dispose();
+        server.Stop();
         (ok, message) = await LlmPostProcessService.TestConnectionAsync(CancellationToken.None);
         Assert.False(ok);
         Assert.StartsWith("Ollama:", message);

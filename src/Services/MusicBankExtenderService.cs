@@ -103,8 +103,9 @@ public class MusicBankExtenderService
 
     /// <summary>
     /// Routes every slot of the given PCKs through music.pck's bank. A slot's MusicId comes from
-    /// the PCK, else from fileIdToIndex; the first PCK to use a MusicId keeps it. A slot whose
-    /// Play event already exists and is not ours is the game's own and is skipped.
+    /// the PCK, else from fileIdToIndex, else (a legacy-band FileId, as the page shows it) from
+    /// the legacy formula; the first PCK to use a MusicId keeps it. A slot whose Play event
+    /// already exists and is not ours is the game's own and is skipped.
     /// </summary>
     public SyncResult SyncToCustomPcks(string musicPck, List<string> pcks, Dictionary<uint, int> fileIdToIndex)
     {
@@ -122,7 +123,8 @@ public class MusicBankExtenderService
                 int count = 0;
                 foreach (var e in pck.Entries)
                 {
-                    int id = e.MusicId >= 0 ? e.MusicId : fileIdToIndex.TryGetValue(e.FileId, out var m) ? m : -1;
+                    int id = e.MusicId >= 0 ? e.MusicId : fileIdToIndex.TryGetValue(e.FileId, out var m) ? m
+                        : CustomMusicPckService.IsLegacyFileId(e.FileId) ? CustomMusicPckService.FileIdToMusicId(e.FileId, pck.LegacyOffset) : -1;
                     if (id >= 0 && seen.Add(id)) { slots.Add((id, e.FileId)); count++; }
                 }
                 result.PcksSynced++;

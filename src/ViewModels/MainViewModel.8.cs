@@ -28,6 +28,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // Clearing this makes the next predictive decode start with a fresh source.
         _predictiveDecodeCts = null;
         ClearWavCache();
+        if (_extractedPckDir != null) try { Directory.Delete(_extractedPckDir, true); } catch { }
         _extractedWemFiles = null;
         _extractedPckDir = null;
     }

@@ -253,6 +253,7 @@ namespace SoundFactory.ViewModels
                 var json = await File.ReadAllTextAsync(files[0].Path.LocalPath);
                 // The status afterwards reports both the imported count and the resulting total.
                 var count = _labelOverrides.ImportFromJson(json, merge: false);
+                _labelOverrides.Save();
 
                 // Raised by hand because LabelOverrideCount is not an observable field.
                 OnPropertyChanged(nameof(LabelOverrideCount));
@@ -387,6 +388,7 @@ namespace SoundFactory.ViewModels
                 if (!string.IsNullOrEmpty(labelOverride))
                 {
                     sound.Name = labelOverride;
+                    sound.RefreshName();
                     applied++;
                 }
             }
@@ -616,6 +618,7 @@ namespace SoundFactory.ViewModels
                         if (sound.Name.StartsWith("Sound "))
                         {
                             sound.Name = name;
+                            sound.RefreshName();
                             applied++;
                         }
                     }

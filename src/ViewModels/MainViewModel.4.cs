@@ -340,6 +340,7 @@ namespace SoundFactory.ViewModels
                         if (sound.Name.StartsWith("Sound "))
                         {
                             sound.Name = name;
+                            sound.RefreshName();
                             applied++;
                         }
                     }
@@ -423,6 +424,7 @@ namespace SoundFactory.ViewModels
                         if (sound.Name.StartsWith("Sound "))
                         {
                             sound.Name = name;
+                            sound.RefreshName();
                             applied++;
                         }
                     }

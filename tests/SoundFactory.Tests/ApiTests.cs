@@ -1,4 +1,6 @@
+using System.Text;
 using SoundFactory;
+using SoundFactory.Services;
 using Xunit;
 
 namespace SoundFactory.Tests;
@@ -37,6 +39,40 @@ public class ApiTests
         var pack = api.CreateMusicPack(new CreatePackOptions { WemFiles = wems, OutputDirectory = _dir, BaseIndexId = 3000 });
         Assert.True(pack.Data!.Success, pack.Data.Message);
         return pack.Data.AudioContainerPath;
+    }
+
+    /// <summary>The game's music.pck as CustomMusicTests makes it: an AKPK whose bank holds Sound 111 (file 555), its Play action and Play_MUS_ID_7.</summary>
+    private string MusicPck()
+    {
+        var sound = new byte[21];
+        BitConverter.TryWriteBytes(sound.AsSpan(0), 111u);
+        BitConverter.TryWriteBytes(sound.AsSpan(9), 555u);
+        var action = new byte[18];
+        BitConverter.TryWriteBytes(action.AsSpan(0), 222u);
+        action[4] = 3; action[5] = 4;
+        BitConverter.TryWriteBytes(action.AsSpan(6), 111u);
+        BitConverter.TryWriteBytes(action.AsSpan(14), 99u);
+        var ev = new byte[9];
+        BitConverter.TryWriteBytes(ev.AsSpan(0), MusicBankParser.Fnv1Hash("Play_MUS_ID_7"));
+        ev[4] = 1;
+        BitConverter.TryWriteBytes(ev.AsSpan(5), 222u);
+        var b = new BinaryWriter(new MemoryStream());
+        b.Write("BKHD"u8); b.Write(8); b.Write(134u); b.Write(99u);
+        b.Write("HIRC"u8); b.Write(4 + 3 * 5 + sound.Length + action.Length + ev.Length); b.Write(3);
+        foreach (var (type, body) in new[] { ((byte)2, sound), ((byte)3, action), ((byte)4, ev) }) { b.Write(type); b.Write(body.Length); b.Write(body); }
+        var bank = ((MemoryStream)b.BaseStream).ToArray();
+
+        var w = new BinaryWriter(new MemoryStream());
+        w.Write("AKPK"u8);
+        foreach (var v in new uint[] { 92, 1, 20, 24, 24, 4, 1, 12, 0 }) w.Write(v);
+        w.Write(Encoding.Unicode.GetBytes("sfx\0"));
+        foreach (var v in new uint[] { 1, 99, 16, (uint)bank.Length, 4096 / 16, 0 }) w.Write(v);
+        foreach (var v in new uint[] { 1, 555, 4096, 300, 2, 0, 0 }) w.Write(v);
+        w.BaseStream.Position = 4096; w.Write(bank);
+        w.BaseStream.Position = 8192; w.Write("RIFF"u8); w.Write(new byte[296]);
+        var path = Path.Combine(_dir, "music.pck");
+        File.WriteAllBytes(path, ((MemoryStream)w.BaseStream).ToArray());
+        return path;
     }
 
     [Fact]
@@ -152,5 +188,91 @@ public class ApiTests
         Assert.Equal(ffmpeg, tools.FfmpegPath);
         Assert.False(tools.WwiseCli);
         Assert.True(tools.HasFullPipeline);
+    }
+
+    [Fact]
+    public void ExtendSoundBank_AddsRoutingThatParseSoundBankCounts()
+    {
+        var api = NewApi();
+        var music = MusicPck();
+
+        var extended = api.ExtendSoundBank(music, 2);
+        var info = api.ParseSoundBank(music);
+
+        Assert.True(extended.Success, extended.Error);
+        Assert.True(info.Success, info.Error);
+        Assert.Equal((99u, 134u, 15), (info.Data!.BankId, info.Data.BankVersion, info.Data.HircObjectCount));
+        Assert.Equal(info.Data.HircObjectCount, info.Data.SoundCount + info.Data.ActionCount + info.Data.EventCount);
+        Assert.Equal(CustomMusicPckService.MusicIdToFileId(3001), new MusicBankParser().Parse(music)[3001].PlayFileId);
+        Assert.False(api.ParseSoundBank(MakePck(api, out _)).Success);   // an audio container has no bank
+    }
+
+    [Fact]
+    public async Task DecodeWem_WithVgmstream_WritesTheWavBesideIt()
+    {
+        var api = new CakeMusicApi(new CakeMusicConfig { VgmStreamPath = "/usr/local/bin/vgmstream-cli" });
+        var wem = Wem("a.wem", 3000);
+
+        var decoded = await api.DecodeWemAsync(wem);
+
+        Assert.True(decoded.Success, decoded.Error);
+        Assert.Equal(Path.ChangeExtension(wem, ".wav"), decoded.Data);
+        using var reader = new NAudio.Wave.WaveFileReader(decoded.Data);
+        Assert.Equal((48000, 1, 3000L), (reader.WaveFormat.SampleRate, reader.WaveFormat.Channels, reader.SampleCount));
+    }
+
+    [Fact]
+    public async Task InjectAudio_ConvertsAWavWithTheWwiseCliAndPutsItInTheSlot()
+    {
+        var cli = CakeMusicConfig.AutoDetect().WwiseCliPath;   // the WwiseConsole stand-in under ~/Audiokinetic
+        Assert.NotNull(cli);
+        var api = new CakeMusicApi(new CakeMusicConfig { WorkingDirectory = Path.Combine(_dir, "work"), WwiseCliPath = cli });
+        var pck = MakePck(api, out var wems);
+
+        var injected = await api.InjectAudioAsync(pck, 0, Wem("song.wav", 5000));
+
+        Assert.True(injected.Success, injected.Error);
+        var slots = api.LoadPck(pck).Data!.Slots;
+        Assert.NotEqual((uint)new FileInfo(wems[0]).Length, slots[0].Size);
+        Assert.Equal((uint)new FileInfo(wems[1]).Length, slots[1].Size);
+        var wem = File.ReadAllBytes(api.ExtractWem(pck, 0).Data!);
+        Assert.Equal("RIFF", Encoding.ASCII.GetString(wem, 0, 4));
+    }
+
+    [Fact]
+    public async Task LoadDatabase_FromANameFolder_NamesSoundsByFileId()
+    {
+        var api = NewApi();
+        var db = Directory.CreateDirectory(Path.Combine(_dir, "db")).FullName;
+        File.WriteAllText(Path.Combine(db, "names.xml"), "<SoundDatabase><Sound FileId=\"1234567\" Name=\"Play_Crowd_Pop\" /></SoundDatabase>");
+        File.WriteAllText(Path.Combine(db, "mapping.json"), "[{\"IndexId\":3042,\"EventName\":\"Play_Music_3042\",\"PlayFileId\":1080000042,\"LoopFileId\":0}]");
+
+        var loaded = await api.LoadDatabaseAsync(db);
+
+        Assert.True(loaded.Success, loaded.Error);
+        Assert.Equal(2, loaded.Data);
+        Assert.Equal("Play_Crowd_Pop", api.GetSoundName(1234567));
+        Assert.Equal("Play_Music_3042", api.GetSoundName(1080000042));
+        Assert.False((await NewApi().LoadDatabaseAsync()).Success);   // no path given or configured
+    }
+
+    [Fact]
+    public void ExportSlotMapping_WritesATabSeparatedRowPerSlot()
+    {
+        var api = NewApi();
+        var pck = MakePck(api, out var wems);
+        var tsv = Path.Combine(_dir, "map.tsv");
+
+        var exported = api.ExportSlotMapping(pck, tsv);
+
+        Assert.True(exported.Success, exported.Error);
+        var lines = File.ReadAllLines(tsv);
+        Assert.Contains("# Total Slots: 2", lines);
+        Assert.Equal(new[]
+        {
+            "Slot\tFileID\tIndexID\tSize\tPlaceholder",
+            $"0\t1080000000\t3000\t{new FileInfo(wems[0]).Length}\tFalse\t",
+            $"1\t1080000001\t3001\t{new FileInfo(wems[1]).Length}\tFalse\t",
+        }, lines.SkipWhile(l => !l.StartsWith("Slot")));
     }
 }

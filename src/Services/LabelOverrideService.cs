@@ -89,13 +89,14 @@ public class LabelOverrideService
         return JsonSerializer.Serialize(data, new JsonSerializerOptions { WriteIndented = true });
     }
 
-    /// <summary>Reads exported labels; without merge they replace the current ones. Returns how many were read.</summary>
+    /// <summary>Reads exported labels and saves them; without merge they replace the current ones. Returns how many were read.</summary>
     public int ImportFromJson(string json, bool merge)
     {
         var imported = JsonSerializer.Deserialize<LabelOverrideData>(json) ?? new();
         if (!merge) _data = new();
         foreach (var (k, v) in imported.Labels) _data.Labels[k] = v;
         foreach (var (k, v) in imported.FileIds) _data.FileIds[k] = v;
+        Save();
         return imported.Labels.Count;
     }
 }

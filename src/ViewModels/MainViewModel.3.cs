@@ -253,7 +253,6 @@ namespace SoundFactory.ViewModels
                 var json = await File.ReadAllTextAsync(files[0].Path.LocalPath);
                 // The status afterwards reports both the imported count and the resulting total.
                 var count = _labelOverrides.ImportFromJson(json, merge: false);
-                _labelOverrides.Save();
 
                 // Raised by hand because LabelOverrideCount is not an observable field.
                 OnPropertyChanged(nameof(LabelOverrideCount));

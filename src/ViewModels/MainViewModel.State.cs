@@ -119,6 +119,7 @@ public partial class MainViewModel
             {
                 entry.IndexId = (int)entry.FileId - 1080000000 + 3000;
                 entry.IsIndexResolved = true;
+                Dispatcher.UIThread.Post(entry.RefreshIndexId);
             }
             if (!entry.Name.StartsWith("Sound "))
                 continue;

@@ -1,4 +1,5 @@
 using SoundFactory.Services;
+using SoundFactory.ViewModels;
 using Xunit;
 
 namespace SoundFactory.Tests;
@@ -10,6 +11,79 @@ public class NamesTests
         var dir = Path.Combine(Path.GetTempPath(), "sf-names-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         return dir;
+    }
+
+    /// <summary>An AKPK with one small RIFF WEM per FileId (as StartTests writes it).</summary>
+    private static string WritePck(params uint[] fileIds)
+    {
+        var wem = new byte[200];
+        "RIFF"u8.CopyTo(wem);
+        "WAVEfmt "u8.CopyTo(wem.AsSpan(8));
+        var w = new BinaryWriter(new MemoryStream());
+        w.Write("AKPK"u8); w.Write(48 + fileIds.Length * 20); w.Write(2); w.Write(0); w.Write(16); w.Write(0); w.Write(0L); w.Write(16); w.Write(0); w.Write(0L); w.Write(0); w.Write(fileIds.Length);
+        for (int i = 0; i < fileIds.Length; i++) { w.Write(fileIds[i]); w.Write(256); w.Write(wem.Length); w.Write(i + 1); w.Write(0); }
+        for (int i = 1; i <= fileIds.Length; i++) { w.BaseStream.Position = 256 * i; w.Write(wem); }
+        w.BaseStream.SetLength(256 * (fileIds.Length + 1));
+        var pck = Path.Combine(NewTempDir(), "sfx.pck");
+        File.WriteAllBytes(pck, ((MemoryStream)w.BaseStream).ToArray());
+        return pck;
+    }
+
+    [Fact]
+    public async Task SavedLabels_KeepTheNamesWhenThePackageOpensAgain()
+    {
+        var pck = WritePck(1080000777, 1080000778);
+        using (var vm = new MainViewModel())
+        {
+            await vm.OpenFromArgsAsync(["--open", pck]);
+            foreach (var (i, name) in new[] { (0, "Entrance Theme"), (1, "Crowd Cheer") })
+            {
+                vm.SelectedSound = vm.Sounds[i];
+                vm.LabelNewName = name;
+                vm.SaveLabelCommand.Execute(null);
+            }
+        }
+
+        using var reopened = new MainViewModel();
+        await reopened.OpenFromArgsAsync(["--open", pck]);
+        Assert.Equal(["Entrance Theme", "Crowd Cheer"], reopened.Sounds.Select(s => s.Name));
+    }
+
+    [Fact]
+    public async Task AddToProfile_TakesResolvedSoundsOnce()
+    {
+        using var vm = new MainViewModel();
+        await vm.OpenFromArgsAsync(["--open", WritePck(1080000888, 1080000889)]);
+        foreach (var i in new[] { 0, 0, 1 })
+        {
+            vm.SelectedSound = vm.Sounds[i];
+            vm.AddToProfileCommand.Execute(null);
+        }
+        Assert.Equal([3888, 3889], vm.ProfileEntries.Select(e => e.IndexId));
+    }
+
+    [Fact]
+    public async Task RecoverNames_NamesPlaceholderSoundsByTheirFnvHashAndShowsThem()
+    {
+        using var vm = new MainViewModel();
+        await vm.OpenFromArgsAsync(["--open", WritePck(WwiseUtilities.GetFileId("john_cena"), WwiseUtilities.GetFileId("entrance_undertaker"))]);
+        var changed = new List<string?>();
+        vm.Sounds[0].PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+
+        await vm.RecoverNamesCommand.ExecuteAsync(null);
+
+        Assert.Equal(["john_cena", "entrance_undertaker"], vm.Sounds.Select(s => s.Name));
+        Assert.Contains("Name", changed);
+    }
+
+    [Fact]
+    public void FileIdLookup_ShowsTheHashOfANameAndNothingForAnEmptyOne()
+    {
+        using var vm = new MainViewModel();
+        vm.FileIdInputName = "crowd_pop";
+        Assert.Equal("3603211548 (0xD6C4A51C)", vm.FileIdResult);
+        vm.FileIdInputName = "";
+        Assert.Equal("", vm.FileIdResult);
     }
 
     [Fact]
@@ -56,8 +130,9 @@ public class NamesTests
         source.SetLabelByFileId(99, "Ninety-nine");
 
         var json = source.ExportToJson(new HashSet<int> { 2 });
+        var game = "Test_" + Guid.NewGuid().ToString("N");
         var target = new LabelOverrideService();
-        target.Clear();
+        target.LoadForGame(game);
         target.SetLabel(5, "Stale");
 
         Assert.Equal(2, target.ImportFromJson(json, merge: false));
@@ -66,6 +141,9 @@ public class NamesTests
         Assert.Equal("Ninety-nine", target.GetLabelByFileId(99));
         Assert.Null(target.GetLabel(5));
         Assert.Equal(2, System.Text.Json.JsonSerializer.Deserialize<LabelOverrideData>(json)!.Labels.Count);
+        var reloaded = new LabelOverrideService();
+        reloaded.LoadForGame(game);
+        Assert.Equal("One", reloaded.GetLabel(1));
     }
 
     [Fact]

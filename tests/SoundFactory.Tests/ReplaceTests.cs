@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Text;
 using SoundFactory.Services;
+using SoundFactory.ViewModels;
 using Xunit;
 
 namespace SoundFactory.Tests;
@@ -214,5 +215,88 @@ public class ReplaceTests
         var bytes = File.ReadAllBytes(output);
         Assert.Equal(bytes.Length, result.OutputFileSize);
         Assert.Equal("Opus", WwisePckService.DetectCodecFromWemBytes(bytes, bytes.Length));
+    }
+
+    private static async Task<MainViewModel> OpenAsync(string pck)
+    {
+        var vm = new MainViewModel();
+        await vm.OpenFromArgsAsync(["--open", pck]);
+        return vm;
+    }
+
+    private static string WriteWem(string dir, string name, int samples, int seed)
+    {
+        var path = Path.Combine(dir, name);
+        File.WriteAllBytes(path, PcmRiff(samples, seed));
+        return path;
+    }
+
+    [Fact]
+    public async Task DropWem_ReplacesTheRowAndBacksUpTheOriginalFirst()
+    {
+        var dir = NewTempDir();
+        var pck = Path.Combine(dir, $"drop{Guid.NewGuid():N}.pck");
+        File.Move(WritePck(dir, PcmRiff(300, 1), PcmRiff(400, 2)), pck);
+        var original = File.ReadAllBytes(pck);
+        var dropped = WriteWem(dir, "dropped.wem", 9600, 5);
+        using var vm = await OpenAsync(pck);
+
+        await vm.HandleAudioDropAsync(dropped, vm.Sounds[1]);
+
+        Assert.StartsWith("✓ Successfully replaced", vm.StatusText);
+        Assert.Equal((uint)new FileInfo(dropped).Length, vm.Sounds[1].FileSize);
+        Assert.Equal(File.ReadAllBytes(dropped), Extract(pck, 1, dir));
+        var backups = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SoundFactory", "pckbackups");
+        Assert.Equal(original, File.ReadAllBytes(Assert.Single(Directory.GetFiles(backups, Path.GetFileNameWithoutExtension(pck) + "_*"))));
+    }
+
+    [Fact]
+    public async Task BulkReplace_ReopenedPackPlaysTheNewAudioOfBothRows()
+    {
+        var dir = NewTempDir();
+        var pck = WritePck(dir, PcmRiff(4800, 1), PcmRiff(4800, 2), PcmRiff(4800, 3));
+        var first = WriteWem(dir, "first.wem", 24000, 4);
+        var second = WriteWem(dir, "second.wem", 12000, 5);
+        using var vm = await OpenAsync(pck);
+        vm.SelectedSound = vm.Sounds[0];
+        await vm.PlaySelectedCommand.ExecuteAsync(null); // extracts row 0's old audio
+        vm.OpenBulkReplaceView([vm.Sounds[0], vm.Sounds[2]]);
+        vm.BulkReplaceItems[0].FilePath = first;
+        vm.BulkReplaceItems[1].FilePath = second;
+
+        await vm.ExecuteBulkReplaceCommand.ExecuteAsync(null);
+        var status = vm.StatusText;
+        await vm.OpenFromArgsAsync(["--open", pck]);
+        vm.SelectedSound = vm.Sounds[0];
+        await vm.PlaySelectedCommand.ExecuteAsync(null);
+        for (int i = 0; i < 40 && vm.TotalDuration.TotalSeconds < 0.4; i++) await Task.Delay(50);
+
+        Assert.StartsWith("✓ Bulk Replace: 2 sound(s) replaced", status);
+        Assert.Equal(0.5, vm.TotalDuration.TotalSeconds, 2); // not the 0.1 s extracted before the replace
+        Assert.Equal(File.ReadAllBytes(second), Extract(pck, 2, dir));
+    }
+
+    [Fact]
+    public async Task Adjust_DecodesTheSoundForTheConverterAndPutsTheResultBack()
+    {
+        var dir = NewTempDir();
+        var pck = WritePck(dir, PcmRiff(300, 1), PcmRiff(4800, 2));
+        var adjusted = PcmRiff(4800, 2); // the converter's output: the same sound at half volume
+        for (int i = 44; i < adjusted.Length; i += 2) BinaryPrimitives.WriteInt16LittleEndian(adjusted.AsSpan(i), (short)(BinaryPrimitives.ReadInt16LittleEndian(adjusted.AsSpan(i)) / 2));
+        var result = Path.Combine(dir, "adjusted.wem");
+        File.WriteAllBytes(result, adjusted);
+        using var vm = await OpenAsync(pck);
+        vm.SelectedSound = vm.Sounds[1];
+
+        await vm.AdjustSelectedAudioCommand.ExecuteAsync(null);
+        var decodedForConverter = File.Exists(vm.PendingAdjustWavPath);
+        var viewDuringAdjust = vm.ActiveView;
+        await vm.CompleteAdjustmentAsync(result);
+
+        Assert.Equal("converter", viewDuringAdjust);
+        Assert.True(decodedForConverter);
+        Assert.Equal(adjusted, Extract(pck, 1, dir));
+        Assert.Equal("browser", vm.ActiveView);
+        Assert.Equal(1001u, vm.SelectedSound?.FileId);
     }
 }

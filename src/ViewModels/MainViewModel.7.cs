@@ -602,6 +602,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
             // Step 1: Parse the AKPK header
             var pckInfo = await Task.Run(() => WwisePckService.ParsePck(filePath), ct);
+            // Codec, rate and length of each WEM from its header, for the list's Length column.
+            await Task.Run(() => WwisePckService.ReadAllWemInfoFast(filePath, pckInfo), ct);
 
             if (pckInfo.EmbeddedFiles.Count == 0)
             {
@@ -685,6 +687,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
                     FileSize = embFile.Size,
                     SlotSize = embFile.SlotSize,
                     Category = embFile.Category,
+                    SampleRate = embFile.SampleRate,
+                    Channels = embFile.Channels,
+                    Codec = embFile.Codec,
+                    TotalSamples = embFile.TotalSamples > 0 ? embFile.TotalSamples : (long)(embFile.DurationSeconds * embFile.SampleRate),
                     SourceFilePath = filePath
                 };
 

@@ -802,8 +802,8 @@ public partial class AudioEditorView : UserControl
 
     public void Cleanup()
     {
+        // Stops only: Initialize creates the playback once, and the editor is shown again later.
         StopPlayback();
         _playTimer?.Stop();
-        _playback?.Dispose();
     }
 }

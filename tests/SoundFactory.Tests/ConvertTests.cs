@@ -1,7 +1,11 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using SoundFactory.Models;
 using SoundFactory.Services;
+using SoundFactory.Views;
 using Xunit;
 
 namespace SoundFactory.Tests;
@@ -63,6 +67,37 @@ public class ConvertTests : IDisposable
     }
 
     [Fact]
+    public async Task ConverterPage_TwoWavsToWem_TrimmedAndDecodable()
+    {
+        // what the converter page's Convert button hands over: the queued files, its output folder, its settings
+        var outDir = Directory.CreateDirectory(Path.Combine(_dir, "out")).FullName;
+        var svc = new WwiseConverterService();
+        Assert.True(svc.IsAvailable); // the WwiseConsole stand-in under ~/Audiokinetic
+
+        var results = await svc.ConvertBatchAsync([MakeWav("a.wav", 3), MakeWav("b.wav", 2)], outDir,
+            new WwiseConversionSettings { TrimEndSeconds = 1.5 });
+
+        var vgm = new VgmStreamService();
+        vgm.Detect();
+        foreach (var r in results)
+        {
+            Assert.True(r.Success, r.ErrorMessage);
+            var wav = await vgm.DecodeToWavAsync(r.OutputPath!, 1, r.OutputPath + ".wav");
+            Assert.Equal(1.5, AudioEditorService.GetDuration(wav!), 0.01);
+        }
+    }
+
+    [Fact]
+    public async Task ConverterPage_MissingInput_GivesOwnMessage()
+    {
+        var missing = Path.Combine(_dir, "gone.wav");
+
+        var results = await new WwiseConverterService().ConvertBatchAsync([missing]);
+
+        Assert.Equal($"Input file not found: {missing}", Assert.Single(results).ErrorMessage);
+    }
+
+    [Fact]
     public void EditorSave_TrimsFadesAndDropsMutedRegion()
     {
         var input = MakeWav("src.wav", 3);
@@ -80,6 +115,27 @@ public class ConvertTests : IDisposable
         var head = new float[480]; // first 5 ms of the fade-in
         r.Read(head, 0, head.Length);
         Assert.True(head.Max(Math.Abs) < 0.01f);
+    }
+
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    [Fact]
+    public async Task Editor_LoadsAgainAfterLeavingThePage()
+    {
+        var wav = MakeWav("ed.wav", 1);
+        using var session = HeadlessUnitTestSession.StartNew(typeof(ConvertTests));
+
+        var status = await session.Dispatch(async () =>
+        {
+            var editor = new AudioEditorView();
+            editor.Initialize();
+            await editor.LoadFileAsync(wav);
+            editor.Cleanup(); // what MainWindow does when the editor page is left
+            await editor.LoadFileAsync(wav); // the next visit (it used to throw: playback disposed)
+            return editor.FindControl<TextBlock>("StatusText")!.Text;
+        }, CancellationToken.None);
+
+        Assert.StartsWith("Loaded: ed.wav", status);
     }
 
     [Fact]

@@ -1,5 +1,8 @@
 using System.Text;
+using NAudio.Wave;
+using NAudio.Wave.SampleProviders;
 using SoundFactory.Services;
+using SoundFactory.Views;
 using Xunit;
 
 namespace SoundFactory.Tests;
@@ -163,6 +166,78 @@ public class CustomMusicTests : IDisposable
         Assert.Equal(1 + 6, Count(bytes, SoundTail));          // the new Sounds are clones of the game's
         Assert.Equal("RIFF", Encoding.ASCII.GetString(bytes, 8192, 4));   // the bank moved past the WEM
         Assert.Equal(3, extender.ParseMusicPck(music)!.ExistingCustomMusicSlots);
+    }
+
+    [Fact]
+    public async Task PageSync_AfterTheAddSlotButton_StillRoutesTheLegacySlotsThePageShows()
+    {
+        var music = GameMusicPck();
+        var path = CreateCustomPck("Custom_Music.pck");
+        // what the page's ＋ (AddSingleSlot) writes; its sidecar makes ParsePck leave 3000-3002 unresolved
+        Assert.True(_pck.AddSlotWithAudio(path, Wem(3000, 0x33), 3005, CustomMusicPckService.MusicIdToFileId(3005), out _));
+        using var page = new CustomMusicWindowViewModel(null!, sharedMusicPckPath: music);
+
+        await page.SyncMusicPckCommand.ExecuteAsync(null);
+
+        Assert.StartsWith("✓ Sync complete!", page.StatusText);
+        Assert.Equal(new[] { 7, 3000, 3001, 3002, 3005 }, new MusicBankParser().Parse(music).Keys.Order());
+    }
+
+    [Fact]
+    public void AddSlots_KeepsTheAudioAndAppendsPlaceholdersAfterTheLastId()
+    {
+        var path = CreateCustomPck("Custom_Music.pck");
+        var wem = Wem(5000, 0x44);
+        _pck.ReplaceSlotAudio(path, 2, wem, out _, out _);
+
+        Assert.True(_pck.ExtendPck(path, 2, out var error), error);
+
+        var pck = _pck.ParsePck(path)!;
+        Assert.Equal(new[] { 3000, 3001, 3002, 3003, 3004 }, pck.Entries.Select(e => e.MusicId));
+        Assert.Equal(wem, _pck.ExtractSlotAudio(pck, 2));
+    }
+
+    [Fact]
+    public void BulkReplace_TwoSlotsByTheIndexMapTakenBeforeTheFirstWrite()
+    {
+        var path = CreateCustomPck("Custom_Music.pck");
+        var slotOf = _pck.ParsePck(path)!.Entries.ToDictionary(e => e.MusicId, e => e.Index);
+        var (a, b) = (Wem(9000, 0x51), Wem(5000, 0x52));
+
+        Assert.True(_pck.ReplaceSlotAudio(path, slotOf[3000], a, out _));
+        Assert.True(_pck.ReplaceSlotAudio(path, slotOf[3001], b, out _));
+
+        var pck = _pck.ParsePck(path)!;
+        Assert.Equal(a, _pck.ExtractSlotAudio(pck, 0));
+        Assert.Equal(b, _pck.ExtractSlotAudio(pck, 1));
+    }
+
+    [Fact]
+    public async Task Preview_DecodesSlot2AndPlaysItWithItsLength()
+    {
+        var path = CreateCustomPck("Custom_Music.pck");
+        var wav = Path.Combine(_dir, "theme.wav");
+        WaveFileWriter.CreateWaveFile16(wav, new OffsetSampleProvider(new SignalGenerator(48000, 2)) { Take = TimeSpan.FromSeconds(3) });
+        _pck.ReplaceSlotAudio(path, 2, WwisePckService.BuildPcmRifxWemFromWav(wav), out _, out _);
+        var wem = Path.Combine(_dir, "preview.wem");
+        File.WriteAllBytes(wem, _pck.ExtractSlotAudio(_pck.ParsePck(path)!, 2)!);
+        var vgm = new VgmStreamService();
+        vgm.Detect();
+        using var player = AudioPlaybackFactory.Create();
+
+        await player.PlayAsync((await vgm.DecodeToWavAsync(wem, 1))!);
+
+        Assert.Equal(3.0, player.TotalDuration.TotalSeconds, 2);
+    }
+
+    [Fact]
+    public async Task BatchJsfb_RefusesACountOutsideOneTo10000()
+    {
+        using var page = new CustomMusicWindowViewModel(null!) { BatchCount = "0" };
+
+        await page.CopyBatchEntriesCommand.ExecuteAsync(null);
+
+        Assert.Equal("Count must be between 1 and 10000", page.StatusText);
     }
 
     [Fact]

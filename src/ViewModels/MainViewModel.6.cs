@@ -448,7 +448,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
             // Always reset indexing state
             IsBackgroundIndexing = false;
             // This runs on every exit path, including the fast-path return and cancellation.
-            IndexingStatusText = "";
+            // Posted, so it lands after the progress texts the loop posted.
+            Dispatcher.UIThread.Post(() => IndexingStatusText = "");
         }
     }
 

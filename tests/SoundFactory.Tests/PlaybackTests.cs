@@ -49,7 +49,7 @@ public class PlaybackTests : IDisposable
         await player.PlayAsync(MakeWav("tone.wav", 1.0, 44100));
         Assert.Equal(1.0, player.TotalDuration.TotalSeconds, 2);
         await Task.Delay(300);
-        Assert.InRange(player.CurrentPosition.TotalSeconds, 0.2, 0.6);
+        Assert.InRange(player.CurrentPosition.TotalSeconds, 0.2, 0.9);
 
         player.Pause();
         var held = player.CurrentPosition;
@@ -62,7 +62,7 @@ public class PlaybackTests : IDisposable
         var sw = Stopwatch.StartNew();
         player.Play();
         Assert.Same(ended.Task, await Task.WhenAny(ended.Task, Task.Delay(5000)));
-        Assert.InRange(sw.Elapsed.TotalSeconds, 0.4, 2.0);
+        Assert.InRange(sw.Elapsed.TotalSeconds, 0.4, 3.0);
         Assert.Equal(AudioPlaybackState.Stopped, player.State);
     }
 

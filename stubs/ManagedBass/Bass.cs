@@ -123,6 +123,7 @@ public static class Bass
         lock (Gate)
         {
             if (Get(Handle) is not { } s) return false;
+            CatchUp(s);
             Halt(s);
             return true;
         }
@@ -143,21 +144,33 @@ public static class Bass
         Stream? ended = null;
         lock (Gate)
         {
-            if (!Streams.TryGetValue(handle, out var s) || !s.Clock.IsRunning) return;
-            var format = s.Reader.WaveFormat;
-            long due = (long)(s.Clock.Elapsed.TotalSeconds * format.SampleRate) - s.Played;
-            if (due <= 0) return;
-            var buffer = new float[due * format.Channels];
-            int read = s.Reader.Read(buffer, 0, buffer.Length);
-            s.Played += due;
-            if (read < buffer.Length) { Halt(s); ended = s; }
+            if (Streams.TryGetValue(handle, out var s) && CatchUp(s)) { Halt(s); ended = s; }
         }
         ended?.End?.Invoke(0, handle, 0, ended.User);
     }
 
+    /// <summary>Consumes what the clock has played; true at the end of the stream.</summary>
+    private static bool CatchUp(Stream s)
+    {
+        if (!s.Clock.IsRunning) return false;
+        var format = s.Reader.WaveFormat;
+        long due = (long)(s.Clock.Elapsed.TotalSeconds * format.SampleRate) - s.Played;
+        if (due <= 0) return false;
+        var buffer = new float[due * format.Channels];
+        int read = s.Reader.Read(buffer, 0, buffer.Length);
+        s.Played += due;
+        return read < buffer.Length;
+    }
+
     public static long ChannelGetPosition(int Handle, int Mode = 0)
     {
-        lock (Gate) return Get(Handle)?.Reader.Position ?? -1;
+        lock (Gate)
+        {
+            // Catching up here keeps the position on the clock when the timer runs late.
+            if (Get(Handle) is not { } s) return -1;
+            CatchUp(s);
+            return s.Reader.Position;
+        }
     }
 
     public static long ChannelGetLength(int Handle, int Mode = 0)

@@ -59,7 +59,8 @@ public class TitantronService : IDisposable
                 }
             };
 
-            _mediaPlayer = new MediaPlayer(_libVlc);
+            // Clicks on the picture go to the overlay's PointerPressed, not to VLC's own window.
+            _mediaPlayer = new MediaPlayer(_libVlc) { EnableMouseInput = false };
             _mediaPlayer.Playing += (_, _) => { };
             _mediaPlayer.EncounteredError += (_, _) => { };
             _mediaPlayer.Buffering += (_, e) => { _ = e.Cache; };

@@ -39,7 +39,7 @@ public class BrowseTests : IDisposable
     }
 
     /// <summary>AKPK v2 with one WEM per (id, seconds), each in its own 256-byte-aligned slot.</summary>
-    string Pck(string path, params (uint Id, double Seconds)[] sounds)
+    internal static string Pck(string path, params (uint Id, double Seconds)[] sounds)
     {
         var wems = sounds.Select(s => PcmWem(s.Seconds)).ToArray();
         var w = new BinaryWriter(new MemoryStream());

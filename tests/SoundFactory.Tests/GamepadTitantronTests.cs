@@ -1,5 +1,12 @@
 using System.Runtime.InteropServices;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using SoundFactory.Services;
+using SoundFactory.ViewModels;
+using SoundFactory.Views;
 using SoundFactory.Views.Controls;
 using Xunit;
 
@@ -8,7 +15,9 @@ namespace SoundFactory.Tests;
 /// <summary>
 /// Gamepad (stubs/xinput stand-in, built by .ci/run into LD_LIBRARY_PATH) and Titantron
 /// (stubs/yt-dlp stand-in, copied here to where YouTubeLookupService looks).
+/// Main windows here and in BrowseTests poll the same stand-in controller, so they run one at a time.
 /// </summary>
+[Collection("Browse")]
 public class GamepadTitantronTests
 {
     [DllImport("libc", EntryPoint = "setenv")]
@@ -135,5 +144,212 @@ public class GamepadTitantronTests
             Assert.Equal(video!.VideoId, cache.GetCachedEntry(7)?.VideoId);
         }
         finally { File.Delete(bundle); }
+    }
+
+    private readonly string _pad = Path.Combine(Path.GetTempPath(), $"sf-pad-{Guid.NewGuid():N}.txt");
+
+    /// <summary>Sets the connected stand-in controller's state ("buttons=2 lx=-32767") and waits a few polls.</summary>
+    private async Task Pad(string state = "")
+    {
+        File.WriteAllText(_pad + ".new", "connected=1\n" + state.Replace(' ', '\n') + "\n");
+        File.Move(_pad + ".new", _pad, true);
+        await Task.Delay(200);
+    }
+
+    private async Task Press(ushort button)
+    {
+        await Pad($"buttons={button}");
+        await Pad();
+    }
+
+    /// <summary>Runs body on a headless UI thread. Avalonia 11.3's session Dispose can throw
+    /// NullReferenceException when its worker ran before StartNew stored its task (an upstream race, fixed
+    /// later); the worker has been cancelled by then.</summary>
+    private static async Task<T> OnUiThread<T>(Func<Task<T>> body)
+    {
+        var session = HeadlessUnitTestSession.StartNew(typeof(BrowseTests));
+        try { return await session.Dispatch(body, CancellationToken.None); }
+        finally { try { session.Dispose(); } catch (NullReferenceException) { } }
+    }
+
+    private static async Task<bool> Until(Func<bool> condition)
+    {
+        for (int i = 0; i < 60 && !condition(); i++) await Task.Delay(50);
+        return condition();
+    }
+
+    /// <summary>Runs body on the shown main window with a three-sound PCK open, its first sound
+    /// selected, and the stand-in controller connected.</summary>
+    private async Task<T> OnMainWindow<T>(Func<MainWindow, MainViewModel, Task<T>> body)
+    {
+        var pck = BrowseTests.Pck(Path.Combine(Directory.CreateTempSubdirectory("sf-pad").FullName, "sfx.pck"), (1, 0.5), (2, 0.5), (3, 0.5));
+        File.WriteAllText(_pad, "connected=0\n");
+        SetNativeEnv("SF_GAMEPAD_STATE", _pad, 1);
+        return await OnUiThread(async () =>
+        {
+            var vm = new MainViewModel();
+            var window = new MainWindow { DataContext = vm };
+            window.Show();
+            try
+            {
+                await vm.OpenFromArgsAsync(["--open", pck]);
+                vm.SelectedSound = vm.Sounds[0];
+                await Pad();
+                Assert.True(await Until(() => vm.IsGamepadConnected));
+                return await body(window, vm);
+            }
+            finally { window.Close(); File.Delete(_pad); }
+        });
+    }
+
+    [Fact]
+    public async Task MainWindow_ShowsTheXboxControllerTheStandInReports_AndNoneWithoutOne()
+    {
+        var (with, without) = await OnMainWindow(async (window, vm) =>
+        {
+            bool Shown() => window.GetVisualDescendants().OfType<TextBlock>()
+                .Any(t => t.Text == "Xbox controller" && t.IsEffectivelyVisible);
+            var with = Shown();
+            File.WriteAllText(_pad, "connected=0\n");
+            await Until(() => !vm.IsGamepadConnected);
+            return (with, Shown());
+        });
+
+        Assert.True(with);
+        Assert.False(without);
+    }
+
+    [Fact]
+    public async Task DpadDownTwice_MovesTwoRows_AndAPlaysThatSound()
+    {
+        var (row, playing) = await OnMainWindow(async (window, vm) =>
+        {
+            await Press(GamepadService.DPAD_DOWN);
+            await Press(GamepadService.DPAD_DOWN);
+            var row = vm.Sounds.IndexOf(vm.SelectedSound!);
+            await Press(GamepadService.A_BUTTON);
+            await Until(() => vm.IsPlaying);
+            return (row, vm.Sounds.SingleOrDefault(s => s.IsPlaying)?.FileId);
+        });
+
+        Assert.Equal(2, row);
+        Assert.Equal(3u, playing);
+    }
+
+    [Fact]
+    public async Task RadialMenuButton_OpensIt_AndAStickDirectionPicksTheItemThatARuns()
+    {
+        var (opened, picked, tiles) = await OnMainWindow(async (window, vm) =>
+        {
+            var menu = window.FindControl<RadialMenuControl>("RadialMenu")!;
+            await Press(GamepadService.BACK);
+            var opened = await Until(() => vm.IsRadialMenuOpen);
+            await Pad("lx=-32767"); // left: "View"
+            var picked = await Until(() => menu.HighlightedIndex == 6);
+            await Pad();
+            await Press(GamepadService.A_BUTTON);
+            return (opened, picked, await Until(() => vm.IsTileView));
+        });
+
+        Assert.True(opened);
+        Assert.True(picked);
+        Assert.True(tiles);
+    }
+
+    [Fact]
+    public async Task LeftStick_MovesTheVirtualCursor_WhereAClicks()
+    {
+        var (first, second) = await OnMainWindow(async (window, vm) =>
+        {
+            var clicks = new List<Avalonia.Point>();
+            window.AddHandler(InputElement.PointerPressedEvent, (_, e) => clicks.Add(e.GetPosition(window)),
+                RoutingStrategies.Tunnel, handledEventsToo: true);
+            await Press(GamepadService.LEFT_THUMB); // cursor on
+            await Press(GamepadService.A_BUTTON);
+            await Pad("lx=32767");
+            await Pad();
+            await Press(GamepadService.A_BUTTON);
+            return (clicks[0], clicks[^1]);
+        });
+
+        Assert.InRange(second.X - first.X, 60, 1000);
+        Assert.Equal(first.Y, second.Y, 1);
+    }
+
+    /// <summary>A music PCK open, its two sounds named (as Save Label does) after a video and after nothing.</summary>
+    private static async Task<MainViewModel> MusicVm()
+    {
+        var pck = BrowseTests.Pck(Path.Combine(Directory.CreateTempSubdirectory("sf-music").FullName, "music_test.pck"), (4242001, 0.5), (4242002, 0.5));
+        var vm = new MainViewModel();
+        await vm.OpenFromArgsAsync(["--open", pck]);
+        string[] names = ["Alpha - Beta", "Zeta - Omega"];
+        for (int i = 0; i < names.Length; i++)
+        {
+            vm.SelectedSound = vm.Sounds[i];
+            vm.LabelNewName = names[i];
+            vm.SaveLabelCommand.Execute(null);
+        }
+        return vm;
+    }
+
+    private static async Task WaitForVideo(MainViewModel vm)
+    {
+        for (int i = 0; i < 100 && !vm.IsTitantronVisible; i++) await Task.Delay(50);
+    }
+
+    [Fact]
+    public async Task PlayingANamedMusicTrack_ShowsItsVideo_AndATrackWithNoMatchShowsNone()
+    {
+        SetUpYtDlp();
+        var settings = AppSettingsService.Current;
+        var saved = (settings.TitantronEnabled, settings.TitantronAutoCache);
+        (settings.TitantronEnabled, settings.TitantronAutoCache) = (true, false);
+        try
+        {
+            using var vm = await MusicVm();
+
+            await vm.PlaySoundCommand.ExecuteAsync(vm.Sounds[0]);
+            await WaitForVideo(vm);
+            var (shown, title) = (vm.IsTitantronVisible, vm.TitantronTitle);
+            vm.StopCommand.Execute(null);
+            await vm.PlaySoundCommand.ExecuteAsync(vm.Sounds[1]);
+            await Task.Delay(2000);
+
+            Assert.True(shown);
+            Assert.Equal("Alpha Beta Entrance Video", title);
+            Assert.False(vm.IsTitantronVisible);
+        }
+        finally { (settings.TitantronEnabled, settings.TitantronAutoCache) = saved; }
+    }
+
+    [Fact]
+    public async Task CacheNow_PutsTheShownVideoInTheCache_AndBundleReportsItsSize()
+    {
+        SetUpYtDlp();
+        var settings = AppSettingsService.Current;
+        var saved = (settings.TitantronEnabled, settings.TitantronAutoCache, settings.DefaultOutputFolder);
+        var outDir = Directory.CreateTempSubdirectory("sf-bundle").FullName;
+        (settings.TitantronEnabled, settings.TitantronAutoCache, settings.DefaultOutputFolder) = (true, false, outDir);
+        try
+        {
+            using var vm = await MusicVm();
+            vm.ClearTitantronCacheCommand.Execute(null);
+            await vm.PlaySoundCommand.ExecuteAsync(vm.Sounds[0]);
+            await WaitForVideo(vm);
+
+            await vm.CacheTitantronNowCommand.ExecuteAsync(null);
+            // On the UI thread, as the settings page runs it: the progress texts are posted there before the result.
+            var status = await OnUiThread(async () =>
+            {
+                await vm.BundleTitantronsCommand.ExecuteAsync(null);
+                return vm.TitantronCacheStatus;
+            });
+
+            Assert.True(vm.IsTitantronCached);
+            Assert.Equal("alpha video", File.ReadAllText(new TitantronCacheService().GetCachedPath(4242001)!));
+            Assert.Equal("Bundle saved: Titantrons.zip (0MB, 1 videos)", status);
+            Assert.True(File.Exists(Path.Combine(outDir, "Titantrons.zip")));
+        }
+        finally { (settings.TitantronEnabled, settings.TitantronAutoCache, settings.DefaultOutputFolder) = saved; }
     }
 }

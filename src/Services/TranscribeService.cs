@@ -237,7 +237,8 @@ public static class TranscribeCheckpointService
 
     public static Task DeleteAsync(string pckPath)
     {
-        File.Delete(PathFor(pckPath));
+        // File.Delete throws when the folder is missing (no run has been stopped yet).
+        if (File.Exists(PathFor(pckPath))) File.Delete(PathFor(pckPath));
         return Task.CompletedTask;
     }
 }

@@ -725,6 +725,8 @@ namespace SoundFactory.ViewModels
                 }
 
                 var llmRequests = new ConcurrentBag<LlmPostProcessRequest>();
+                // Each request's sound: IndexIds are not unique (unresolved ones are all 0).
+                var requestSounds = new ConcurrentDictionary<LlmPostProcessRequest, SoundEntry>();
                 var results = await TranscribeService.TranscribeBatchAsync(
                     toTranscribe,
                     (sound, text) =>
@@ -829,6 +831,7 @@ namespace SoundFactory.ViewModels
                                 // Every request is kept here, whether queued or handled inline, so
                                 // the fuzzy-matching pass after the batch sees all of them.
                                 llmRequests.Add(req);
+                                requestSounds[req] = sound;
 
                                 var enqueued = LlmPostProcessQueue.TryEnqueue(req);
                                 // When the queue accepts the request, the raw Whisper text becomes
@@ -925,7 +928,7 @@ namespace SoundFactory.ViewModels
                             continue;
 
                         // The requests came back in any order and only for some sounds.
-                        var sound = toTranscribe.First(s => s.IndexId == req.IndexId);
+                        var sound = requestSounds[req];
                         var oldName = sound.Name ?? "";
 
                         sound.Name = req.FinalLabel;

@@ -642,8 +642,8 @@ public partial class SettingsView
         {
             Header("Wwise Installation"),
             Section(wwisePanel),
-            Header("Other Tools", false),
-            Section(otherToolsPanel, false),
+            Header("Other Tools"),
+            Section(otherToolsPanel),
             Header("Conversion Output"),
             Section(outputPanel),
             Header("Steam Games"),

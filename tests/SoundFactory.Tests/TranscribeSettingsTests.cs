@@ -2,10 +2,13 @@ using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using NAudio.Wave;
+using SoundFactory.Models;
 using SoundFactory.Services;
+using SoundFactory.ViewModels;
 using SoundFactory.Views;
 using Whisper.net;
 using Xunit;
@@ -153,6 +156,72 @@ public class TranscribeSettingsTests
         Assert.NotEmpty(result.Segments);
     }
 
+    /// <summary>An AKPK with two half-second mono PCM WEMs (FileIds 1000, 1001) in 256-byte blocks.</summary>
+    private static string WriteSpeechPck(string dir)
+    {
+        var wems = new[] { 1, 3 }.Select(seed =>
+        {
+            var w = new BinaryWriter(new MemoryStream());
+            w.Write("RIFF"u8); w.Write(36 + 48000); w.Write("WAVEfmt "u8); w.Write(16);
+            w.Write((short)1); w.Write((short)1); w.Write(48000); w.Write(96000); w.Write((short)2); w.Write((short)16);
+            w.Write("data"u8); w.Write(48000);
+            for (int i = 0; i < 24000; i++) w.Write((short)(Math.Sin(i * 0.05 * seed) * 8000));
+            return ((MemoryStream)w.BaseStream).ToArray();
+        }).ToArray();
+        var pck = new BinaryWriter(new MemoryStream());
+        pck.Write("AKPK"u8); pck.Write(56 + 40 - 8); pck.Write(2); pck.Write(0);
+        pck.Write(16); pck.Write(0); pck.Write(0L); pck.Write(16); pck.Write(0); pck.Write(0L);
+        pck.Write(0); pck.Write(2);
+        uint block = 1;
+        for (int i = 0; i < 2; i++, block += (uint)(wems[0].Length + 255) / 256)
+        { pck.Write(1000u + (uint)i); pck.Write(256); pck.Write(wems[i].Length); pck.Write(block); pck.Write(0); }
+        for (int i = 0; i < 2; i++) { pck.BaseStream.Position = (1 + i * ((wems[0].Length + 255) / 256)) * 256; pck.Write(wems[i]); }
+        var path = Path.Combine(dir, "speech.pck");
+        File.WriteAllBytes(path, ((MemoryStream)pck.BaseStream).ToArray());
+        return path;
+    }
+
+    [Fact]
+    public async Task TranscribeAll_FillsBothSoundsWithTheLlmReplyAndReachesTwoOfTwo()
+    {
+        using var _ = new SettingsSnapshot();
+        using var server = new LlmStandIn();
+        var dir = NewTempDir();
+        var model = Path.Combine(dir, "ggml-tiny-random.bin");
+        using (var python = Process.Start("python3", [RepoFile("stubs/whisper-model/make_tiny_model.py"), model]))
+            python.WaitForExit();
+        AppSettingsService.Update(s => { s.WhisperModelPath = model; s.LlmProvider = "ollama"; s.LlmEndpoint = server.Endpoint; s.LlmModel = null; });
+        var pck = WriteSpeechPck(dir);
+        using var session = HeadlessUnitTestSession.StartNew(typeof(ConvertTests));
+
+        var (progress, whisper, names) = await session.Dispatch(async () =>
+        {
+            using var vm = new MainViewModel();
+            await vm.OpenFromArgsAsync(["--open", pck]);
+            var progress = new List<string>();
+            var whisper = new Dictionary<SoundEntry, string>(); // each sound's first label: Whisper's text
+            foreach (var sound in vm.Sounds)
+                sound.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(SoundEntry.Name)) whisper.TryAdd(sound, sound.Name); };
+            var finished = new TaskCompletionSource();
+            vm.PropertyChanged += (_, e) =>
+            {
+                if (e.PropertyName == nameof(vm.TranscribingStatusText)) progress.Add(vm.TranscribingStatusText);
+                if (e.PropertyName == nameof(vm.IsTranscribing) && !vm.IsTranscribing) finished.TrySetResult();
+            };
+
+            await vm.TranscribeAllCommand.ExecuteAsync(null);
+            await finished.Task.WaitAsync(TimeSpan.FromMinutes(3));
+            return (progress, vm.Sounds.Select(s => whisper[s]).ToList(), vm.Sounds.Select(s => s.Name).ToList());
+        }, CancellationToken.None);
+
+        Assert.Contains("Transcribing 2/2...", progress);
+        for (int i = 0; i < 2; i++)
+        {
+            var reply = await LlmPostProcessService.PostProcessAsync(new LlmPostProcessRequest { WhisperText = whisper[i] }, CancellationToken.None);
+            Assert.Equal(reply!.Label, names[i]);
+        }
+    }
+
     [Fact]
     public void LoadModel_EmptyPathFailsWithWhisperMessage()
     {
@@ -200,6 +269,7 @@ public class TranscribeSettingsTests
         Assert.False(reopened.FindControl<CheckBox>("ControllerEnabledCheck")!.IsChecked);
         Assert.Equal(dir, reopened.FindControl<TextBox>("OutputFolderText")!.Text);
         Assert.Equal("Selected", Text(reopened, "FfmpegStatusText"));
+        Assert.All(reopened.FindControl<TextBlock>("FfmpegStatusText")!.GetLogicalAncestors().OfType<Control>(), c => Assert.True(c.IsVisible));
         Assert.Equal(ffmpeg, Text(reopened, "FfmpegPath"));
         Assert.Equal("Selected", Text(reopened, "VgmstreamStatusText"));
         Assert.Equal(vgmstream, Text(reopened, "VgmstreamPath"));

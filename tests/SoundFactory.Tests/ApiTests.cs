@@ -41,40 +41,6 @@ public class ApiTests
         return pack.Data.AudioContainerPath;
     }
 
-    /// <summary>The game's music.pck as CustomMusicTests makes it: an AKPK whose bank holds Sound 111 (file 555), its Play action and Play_MUS_ID_7.</summary>
-    private string MusicPck()
-    {
-        var sound = new byte[21];
-        BitConverter.TryWriteBytes(sound.AsSpan(0), 111u);
-        BitConverter.TryWriteBytes(sound.AsSpan(9), 555u);
-        var action = new byte[18];
-        BitConverter.TryWriteBytes(action.AsSpan(0), 222u);
-        action[4] = 3; action[5] = 4;
-        BitConverter.TryWriteBytes(action.AsSpan(6), 111u);
-        BitConverter.TryWriteBytes(action.AsSpan(14), 99u);
-        var ev = new byte[9];
-        BitConverter.TryWriteBytes(ev.AsSpan(0), MusicBankParser.Fnv1Hash("Play_MUS_ID_7"));
-        ev[4] = 1;
-        BitConverter.TryWriteBytes(ev.AsSpan(5), 222u);
-        var b = new BinaryWriter(new MemoryStream());
-        b.Write("BKHD"u8); b.Write(8); b.Write(134u); b.Write(99u);
-        b.Write("HIRC"u8); b.Write(4 + 3 * 5 + sound.Length + action.Length + ev.Length); b.Write(3);
-        foreach (var (type, body) in new[] { ((byte)2, sound), ((byte)3, action), ((byte)4, ev) }) { b.Write(type); b.Write(body.Length); b.Write(body); }
-        var bank = ((MemoryStream)b.BaseStream).ToArray();
-
-        var w = new BinaryWriter(new MemoryStream());
-        w.Write("AKPK"u8);
-        foreach (var v in new uint[] { 92, 1, 20, 24, 24, 4, 1, 12, 0 }) w.Write(v);
-        w.Write(Encoding.Unicode.GetBytes("sfx\0"));
-        foreach (var v in new uint[] { 1, 99, 16, (uint)bank.Length, 4096 / 16, 0 }) w.Write(v);
-        foreach (var v in new uint[] { 1, 555, 4096, 300, 2, 0, 0 }) w.Write(v);
-        w.BaseStream.Position = 4096; w.Write(bank);
-        w.BaseStream.Position = 8192; w.Write("RIFF"u8); w.Write(new byte[296]);
-        var path = Path.Combine(_dir, "music.pck");
-        File.WriteAllBytes(path, ((MemoryStream)w.BaseStream).ToArray());
-        return path;
-    }
-
     [Fact]
     public void LoadPck_MadePack_ListsItsSlots()
     {
@@ -194,7 +160,7 @@ public class ApiTests
     public void ExtendSoundBank_AddsRoutingThatParseSoundBankCounts()
     {
         var api = NewApi();
-        var music = MusicPck();
+        var music = CustomMusicTests.GameMusicPck(_dir, "");
 
         var extended = api.ExtendSoundBank(music, 2);
         var info = api.ParseSoundBank(music);

@@ -21,7 +21,10 @@ public class CustomMusicTests : IDisposable
 
     static readonly byte[] SoundTail = Enumerable.Repeat((byte)0xEE, 8).ToArray();
 
-    string GameMusicPck(string subDir = "")
+    string GameMusicPck(string subDir = "") => GameMusicPck(_dir, subDir);
+
+    /// <summary>A game music.pck: one bank routing Play_MUS_ID_7 to file 555, and that WEM.</summary>
+    internal static string GameMusicPck(string root, string subDir)
     {
         var sound = new byte[13].Concat(SoundTail).ToArray();
         BitConverter.TryWriteBytes(sound.AsSpan(0), 111u);
@@ -56,7 +59,7 @@ public class CustomMusicTests : IDisposable
         pck.Position = 4096; w.Write(bank.ToArray());
         pck.Position = 8192; w.Write("RIFF"u8.ToArray()); w.Write(new byte[296]);
 
-        var dir = Directory.CreateDirectory(Path.Combine(_dir, subDir)).FullName;
+        var dir = Directory.CreateDirectory(Path.Combine(root, subDir)).FullName;
         var path = Path.Combine(dir, "music.pck");
         File.WriteAllBytes(path, pck.ToArray());
         return path;

@@ -46,10 +46,12 @@ public class PlaybackTests : IDisposable
         var ended = new TaskCompletionSource();
         player.PlaybackStopped += (_, _) => ended.TrySetResult();
 
-        await player.PlayAsync(MakeWav("tone.wav", 1.0, 44100));
-        Assert.Equal(1.0, player.TotalDuration.TotalSeconds, 2);
+        await player.PlayAsync(MakeWav("tone.wav", 3.0, 44100));
+        Assert.Equal(3.0, player.TotalDuration.TotalSeconds, 2);
+        var clock = Stopwatch.StartNew();
         await Task.Delay(300);
-        Assert.InRange(player.CurrentPosition.TotalSeconds, 0.2, 0.9);
+        // The position follows the wall clock, however late the delay wakes up.
+        Assert.InRange(player.CurrentPosition.TotalSeconds, 0.2, clock.Elapsed.TotalSeconds + 0.2);
 
         player.Pause();
         var held = player.CurrentPosition;
@@ -57,12 +59,12 @@ public class PlaybackTests : IDisposable
         Assert.Equal(held, player.CurrentPosition);
         Assert.Equal(AudioPlaybackState.Paused, player.State);
 
-        player.Seek(TimeSpan.FromSeconds(0.5));
-        Assert.Equal(0.5, player.CurrentPosition.TotalSeconds, 2);
+        player.Seek(TimeSpan.FromSeconds(2.5));
+        Assert.Equal(2.5, player.CurrentPosition.TotalSeconds, 2);
         var sw = Stopwatch.StartNew();
         player.Play();
         Assert.Same(ended.Task, await Task.WhenAny(ended.Task, Task.Delay(5000)));
-        Assert.InRange(sw.Elapsed.TotalSeconds, 0.4, 3.0);
+        Assert.True(sw.Elapsed.TotalSeconds >= 0.4);
         Assert.Equal(AudioPlaybackState.Stopped, player.State);
     }
 

@@ -115,9 +115,9 @@ public partial class MainViewModel
         int resolved = 0;
         foreach (var entry in entries)
         {
-            if (!entry.IsIndexResolved && entry.FileId >= 1080000000U && entry.FileId < 1580000000U)
+            if (!entry.IsIndexResolved && CustomMusicPckService.IsLegacyFileId(entry.FileId))
             {
-                entry.IndexId = (int)entry.FileId - 1080000000 + 3000;
+                entry.IndexId = CustomMusicPckService.FileIdToMusicId(entry.FileId);
                 entry.IsIndexResolved = true;
                 Dispatcher.UIThread.Post(entry.RefreshIndexId);
             }

@@ -542,9 +542,11 @@ public partial class AudioEditorView : UserControl
                 }
             }
             _regions = newRegions;
+            _selectedRegion = _regions.FirstOrDefault(r => r.Id == _selectedRegion?.Id) ?? _regions.FirstOrDefault();
             wf.Selection = null;
             SyncWaveform();
             RefreshSegmentStrip();
+            LoadSelectedToSliders();
         }
         else if (_selectedRegion != null && _regions.Count > 1)
         {

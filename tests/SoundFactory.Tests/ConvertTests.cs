@@ -139,6 +139,38 @@ public class ConvertTests : IDisposable
     }
 
     [Fact]
+    public async Task Editor_FadesSetRightAfterDeletingASelectionAreRendered()
+    {
+        var wav = MakeWav("long.wav", 3.5);
+        using var session = HeadlessUnitTestSession.StartNew(typeof(ConvertTests));
+
+        var result = await session.Dispatch(async () =>
+        {
+            var editor = new AudioEditorView();
+            editor.Initialize();
+            await editor.LoadFileAsync(wav);
+            var applied = new TaskCompletionSource();
+            editor.OnApplied = applied.SetResult;
+            editor.FindControl<SoundFactory.Views.Controls.WaveformControl>("Waveform")!.Selection = (2.5 / 3.5, 1.0);
+            editor.RaiseEvent(new Avalonia.Input.KeyEventArgs { RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent, Key = Avalonia.Input.Key.Delete });
+            editor.FindControl<Slider>("FadeInSlider")!.Value = 1.0;
+            editor.FindControl<Slider>("FadeOutSlider")!.Value = 1.0;
+            editor.FindControl<Button>("BtnApply")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            await applied.Task;
+            return editor.ResultWavPath;
+        }, CancellationToken.None);
+
+        Assert.Equal(2.5, AudioEditorService.GetDuration(result), 0.01);
+        using var r = new AudioFileReader(result);
+        var edge = new float[960]; // 5 ms of stereo at each end
+        r.Read(edge, 0, edge.Length);
+        Assert.True(edge.Max(Math.Abs) < 0.01f);
+        r.CurrentTime = TimeSpan.FromSeconds(2.495);
+        r.Read(edge, 0, edge.Length);
+        Assert.True(edge.Max(Math.Abs) < 0.01f);
+    }
+
+    [Fact]
     public void EditorSave_CrossfadeOverlapsRegions()
     {
         var input = MakeWav("src.wav", 3);

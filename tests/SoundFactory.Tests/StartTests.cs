@@ -1,8 +1,14 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using SoundFactory.ViewModels;
+using SoundFactory.Views;
 using Xunit;
 
 namespace SoundFactory.Tests;
 
+[Collection("Browse")] // its headless window runs alone
 public class StartTests
 {
     [Fact]
@@ -68,5 +74,25 @@ public class StartTests
         await vm.OpenFromArgsAsync(["--slot", "3"]);
 
         Assert.Equal("", vm.CurrentFilePath);
+    }
+
+    [Fact]
+    public async Task DetectWwise_ShowsTheFoundVersionInTheStatusBar()
+    {
+        using var session = HeadlessUnitTestSession.StartNew(typeof(BrowseTests));
+        var (status, shown) = await session.Dispatch(() =>
+        {
+            using var vm = new MainViewModel();
+            var window = new MainWindow { DataContext = vm };
+            window.Show();
+            vm.DetectWwiseCommand.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+            var shown = window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == vm.WwiseStatus && t.IsEffectivelyVisible);
+            window.Close();
+            return (vm.WwiseStatus, shown);
+        }, CancellationToken.None);
+
+        Assert.Matches(@"^Wwise \S+ detected$", status); // the stand-in under ~/Audiokinetic
+        Assert.True(shown);
     }
 }

@@ -457,7 +457,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private void ExitMultiFileMode()
     {
 
-        // The index and search data are kept, so only the mode and count are cleared here.
+        // The index and search data are kept; clearing the query goes back to the loaded file's
+        // own list, as ApplySearchFilter does for an empty query.
+        SearchText = "";
         IsMultiFileMode = false;
         IndexedFileCount = 0;
     }

@@ -177,7 +177,7 @@ public class BrowseTests : IDisposable
     }
 
     [Fact]
-    public async Task IndexingTheGame_SearchFindsASoundOfTheSecondPck()
+    public async Task IndexingTheGame_SearchFindsASoundOfTheSecondPck_LeavingGoesBackToTheOpenFile()
     {
         var (steam, _, sfx2) = SteamLibrary();
         var settings = AppSettingsService.Current;
@@ -185,19 +185,24 @@ public class BrowseTests : IDisposable
         using var session = HeadlessUnitTestSession.StartNew(typeof(BrowseTests));
         try
         {
-            var (found, indexing) = await session.Dispatch(() =>
+            var open = Pck(Path.Combine(_dir, "vo.pck"), (8001, 0.25));
+            var (found, indexing, left) = await session.Dispatch(async () =>
             {
                 using var vm = new MainViewModel();
+                await vm.OpenFromArgsAsync(["--open", open]);
                 (settings.SteamPath, settings.IndexCacheEnabled) = (steam, false);
                 vm.SelectedGame = Assert.Single(new SteamGameService().ScanForGames()); // what start-up does
                 // Held on the UI thread, so the progress texts stay queued until the run is over.
                 vm.IndexAllGamePcksCommand.ExecuteAsync(null).Wait();
                 Dispatcher.UIThread.RunJobs();
                 vm.SearchText = "987654";
-                return (vm.Sounds.Select(s => (s.FileId, s.SourceFilePath)).ToList(), vm.IndexingStatusText);
+                var found = vm.Sounds.Select(s => (s.FileId, s.SourceFilePath)).ToList();
+                vm.ExitMultiFileModeCommand.Execute(null);
+                return (found, vm.IndexingStatusText, vm.Sounds.Select(s => s.FileId).ToList());
             }, CancellationToken.None);
 
             Assert.Equal(new[] { (987654321u, (string?)sfx2) }, found);
+            Assert.Equal(new uint[] { 8001 }, left);
             Assert.Equal("", indexing); // stayed "Indexing 2/2 PCK files..."
         }
         finally { (settings.SteamPath, settings.IndexCacheEnabled) = saved; }

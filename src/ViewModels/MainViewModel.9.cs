@@ -709,6 +709,14 @@ public partial class MainViewModel : ObservableObject, IDisposable
             // Drop any cached WAVs built from the pre-replace audio.
             ClearWavCache();
 
+            // Single-file mode: reload the open file, as Replace Selected does, so its list,
+            // playback and extraction see the new entries.
+            if (!IsMultiFileMode && CurrentFilePath != null && modifiedPcks.Contains(CurrentFilePath))
+            {
+                IsLoading = false;
+                await LoadFileAsync(CurrentFilePath);
+            }
+
             // Report successes and failures.
             if (failCount == 0)
                 StatusText = $"✓ Bulk Replace: {successCount} sound(s) replaced across {modifiedPcks.Count} PCK(s).";

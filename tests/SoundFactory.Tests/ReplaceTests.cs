@@ -251,7 +251,7 @@ public class ReplaceTests
     }
 
     [Fact]
-    public async Task BulkReplace_ReopenedPackPlaysTheNewAudioOfBothRows()
+    public async Task BulkReplace_OpenPackListsAndPlaysTheNewAudioOfBothRows()
     {
         var dir = NewTempDir();
         var pck = WritePck(dir, PcmRiff(4800, 1), PcmRiff(4800, 2), PcmRiff(4800, 3));
@@ -266,7 +266,6 @@ public class ReplaceTests
 
         await vm.ExecuteBulkReplaceCommand.ExecuteAsync(null);
         var status = vm.StatusText;
-        await vm.OpenFromArgsAsync(["--open", pck]);
         vm.SelectedSound = vm.Sounds[0];
         await vm.PlaySelectedCommand.ExecuteAsync(null);
         for (int i = 0; i < 40 && vm.TotalDuration.TotalSeconds < 0.4; i++) await Task.Delay(50);
@@ -274,6 +273,7 @@ public class ReplaceTests
         Assert.StartsWith("✓ Bulk Replace: 2 sound(s) replaced", status);
         Assert.Equal(0.5, vm.TotalDuration.TotalSeconds, 2); // not the 0.1 s extracted before the replace
         Assert.Equal(File.ReadAllBytes(second), Extract(pck, 2, dir));
+        Assert.Equal([new FileInfo(first).Length, 9644, new FileInfo(second).Length], vm.Sounds.Select(s => (long)s.FileSize));
     }
 
     [Fact]

@@ -59,6 +59,8 @@ public class LabelOverrideService
         return removed;
     }
 
+    public bool RemoveLabelByFileId(uint fileId) => _data.Labels.Remove(FileKey(fileId));
+
     public void Clear() => _data = new();
 
     public void LoadForGame(string gameName)

@@ -52,14 +52,19 @@ public partial class MainViewModel : ObservableObject, IDisposable
         var fileId = SelectedSound.FileId;
         var oldName = SelectedSound.Name;
 
-        // The stored custom name is removed first. The name then falls back to "Sound {fileId}",
-        // or to the music info's Superstar when that is non-empty.
-        _soundDatabase.RemoveName(fileId);
-
+        // The name falls back to "Sound {fileId}", or to the music info's Superstar when that is
+        // non-empty. The stored custom name and the user labels, which are applied again at every
+        // load, are removed after the row's refresh, whose auto-save would store the name again.
         SelectedSound.Name = $"Sound {fileId}";
         var musicInfo = _soundDatabase.GetMusicInfo(fileId);
         if (musicInfo != null && !string.IsNullOrEmpty(musicInfo.Superstar))
             SelectedSound.Name = musicInfo.Superstar;
+        SelectedSound.RefreshName();
+        _soundDatabase.RemoveName(fileId);
+        if (SelectedSound.IsIndexResolved) _labelOverrides.RemoveLabel(SelectedSound.IndexId);
+        _labelOverrides.RemoveLabelByFileId(fileId);
+        _labelOverrides.Save();
+        OnPropertyChanged(nameof(LabelOverrideCount));
 
         StatusText = $"✓ Reset name for FileID {fileId}\nWas: {oldName} → Now: {SelectedSound.Name}";
         // The count is refreshed because RemoveName may have shrunk the database.

@@ -79,6 +79,7 @@ namespace SoundFactory.ViewModels
                     {
                         sound.IndexId = indexId;
                         sound.IsIndexResolved = true;
+                        sound.RefreshIndexId();
                         resolved++;
                     }
                 }
@@ -477,9 +478,10 @@ namespace SoundFactory.ViewModels
                         !dbName.EndsWith(".ogg", StringComparison.OrdinalIgnoreCase) &&
                         !dbName.EndsWith(".mp3", StringComparison.OrdinalIgnoreCase))
                     {
-                        // If the entry is subscribed to OnSoundEntryPropertyChanged, this
-                        // assignment also writes the same name back to the database.
+                        // If the entry is subscribed to OnSoundEntryPropertyChanged, the refresh
+                        // also writes the same name back to the database.
                         sound.Name = dbName;
+                        sound.RefreshName();
                         applied++;
                     }
                 }

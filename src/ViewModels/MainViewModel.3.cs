@@ -370,8 +370,16 @@ namespace SoundFactory.ViewModels
             int applied = 0;
             foreach (var sound in _allSounds)
             {
-                // Only Index-resolved sounds are relabelled here. FileId-keyed overrides are not
-                // applied by this pass.
+                // FileId-keyed overrides win over everything, as when a file is loaded; the rest
+                // relabels only Index-resolved sounds.
+                var fileLabel = _labelOverrides.GetLabelByFileId(sound.FileId);
+                if (!string.IsNullOrEmpty(fileLabel))
+                {
+                    sound.Name = fileLabel;
+                    sound.RefreshName();
+                    applied++;
+                    continue;
+                }
                 if (!sound.IsIndexResolved)
                     continue;
 

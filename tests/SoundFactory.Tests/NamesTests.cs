@@ -50,6 +50,30 @@ public class NamesTests
     }
 
     [Fact]
+    public async Task ResetName_ShowsTheDefaultNameAtOnceAndAfterAReopen()
+    {
+        var pck = WritePck(424242, 424243);
+        using (var vm = new MainViewModel())
+        {
+            await vm.OpenFromArgsAsync(["--open", pck]);
+            vm.SelectedSound = vm.Sounds[0];
+            vm.LabelNewName = "Crowd Cheer Alpha";
+            vm.SaveLabelCommand.Execute(null);
+            var changed = new List<string?>();
+            vm.Sounds[0].PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+
+            vm.ResetSelectedNameCommand.Execute(null);
+
+            Assert.Equal("Sound 424242", vm.Sounds[0].Name);
+            Assert.Contains("Name", changed);
+        }
+
+        using var reopened = new MainViewModel();
+        await reopened.OpenFromArgsAsync(["--open", pck]);
+        Assert.Equal("Sound 424242", reopened.Sounds[0].Name);
+    }
+
+    [Fact]
     public async Task AddToProfile_TakesResolvedSoundsOnce()
     {
         using var vm = new MainViewModel();

@@ -1048,9 +1048,9 @@ namespace SoundFactory.Services
             if (validSections.Count == 0)
                 throw new InvalidDataException("V1 section scan found no valid entry sections");
             
-            // Entry positions vary per section, so edits rely on each entry's HeaderEntryOffset
-            // rather than this value.
-            info.EntryTableOffset = 16 + info.LanguageMapSize;
+            // The first section's first entry, its count just before it. Entry positions vary per
+            // section, so edits of one entry rely on its HeaderEntryOffset.
+            info.EntryTableOffset = validSections[0].entryOffset;
             info.ParseMethod = "Header";
             
             var fileSections = validSections;
@@ -3360,11 +3360,13 @@ namespace SoundFactory.Services
                 {
                     // 1. Copy header up to entry table
                     byte[] headerData = inputReader.ReadBytes((int)info.EntryTableOffset);
-                    // Update file count in header (file_count at offset 52)
+                    // Update the file count, the little-endian int just before the entry table
                     int newFileCount = info.EmbeddedFiles.Count + newEntryCount;
-                    // The count is written as a little-endian int at offset 52 of the copied
-                    // header. TryWriteBytes writes nothing when fewer than 56 bytes were copied.
-                    System.BitConverter.TryWriteBytes(headerData.AsSpan(52), newFileCount);
+                    System.BitConverter.TryWriteBytes(headerData.AsSpan((int)info.EntryTableOffset - 4), newFileCount);
+                    // Version 1 also sizes the header (offset 4) and the stream table (offset 20).
+                    if (info.Version == 1)
+                        foreach (int at in new[] { 4, 20 })
+                            System.BitConverter.TryWriteBytes(headerData.AsSpan(at), System.BitConverter.ToUInt32(headerData, at) + (uint)(newEntryCount * ENTRY_SIZE_V2));
                     outputWriter.Write(headerData);
 
                     // 2. Copy existing entries
@@ -3408,8 +3410,9 @@ namespace SoundFactory.Services
                         progress?.Report((i + 1) * 30 / wemFiles.Count);
                     }
 
-                    // 4. Pad up to where the original data began
-                    long tableEnd = info.EntryTableOffset + newFileCount * ENTRY_SIZE_V2;
+                    // 4. Pad up to where the original data began; version 1 keeps its externals count
+                    // (zero) after the table.
+                    long tableEnd = info.EntryTableOffset + newFileCount * ENTRY_SIZE_V2 + (info.Version == 1 ? 4 : 0);
                     long firstDataOriginalOffset = info.EmbeddedFiles.Count > 0 ? info.EmbeddedFiles[0].Offset : 32768;
                     // The check runs after the table was written. On overflow the output file is
                     // closed and deleted.
@@ -3499,7 +3502,8 @@ namespace SoundFactory.Services
             if (info.EmbeddedFiles.Count == 0 || info.EntryTableOffset == 0)
                 return 0;
 
-            long currentTableEnd = info.EntryTableOffset + info.EmbeddedFiles.Count * ENTRY_SIZE_V2;
+            // Version 1 keeps a 4-byte externals count after the table.
+            long currentTableEnd = info.EntryTableOffset + info.EmbeddedFiles.Count * ENTRY_SIZE_V2 + (info.Version == 1 ? 4 : 0);
             long firstDataOffset = info.EmbeddedFiles[0].Offset;
             // Counts the whole 20-byte entries that fit between the table end and the first
             // entry's data. Example: a table at 64 with 10 entries ends at 264, and data at 2048

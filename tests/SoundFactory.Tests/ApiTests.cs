@@ -72,28 +72,23 @@ public class ApiTests
     }
 
     [Fact]
-    public void AddSlots_AppendsPlaceholderSlotsWithFollowingIds()
+    public void AddSlots_OnAMadePack_AppendsPlaceholderSlotsWithFollowingIds()
     {
-        // AddNewSlots edits the v2 table layout of the game's packs (count at 52, entries at 56),
-        // so this pack is written by hand: two 256-byte blocks of data after the table.
         var api = NewApi();
-        var wem = File.ReadAllBytes(Wem("a.wem", 100));
-        var w = new BinaryWriter(new MemoryStream());
-        w.Write("AKPK"u8); w.Write(88); w.Write(2); w.Write(0); w.Write(16); w.Write(0); w.Write(0L); w.Write(16); w.Write(0); w.Write(0L); w.Write(0); w.Write(2);
-        for (uint i = 0; i < 2; i++) { w.Write(1080000000 + i); w.Write(256); w.Write(wem.Length); w.Write(i + 1); w.Write(0); }
-        for (int i = 1; i <= 2; i++) { w.BaseStream.Position = 256 * i; w.Write(wem); }
-        w.BaseStream.SetLength(768);
-        var pck = Path.Combine(_dir, "game.pck");
-        File.WriteAllBytes(pck, ((MemoryStream)w.BaseStream).ToArray());
+        var pck = MakePck(api, out var wems);
         var output = Path.Combine(_dir, "more.pck");
 
+        Assert.Equal(199, api.GetAvailableSlotSpace(pck)); // table from 56 and the externals count before the data at 4096
         var added = api.AddSlots(pck, 2, output);
 
         Assert.True(added.Success, added.Error);
         Assert.Equal(4, added.Data);
         var slots = api.LoadPck(output).Data!.Slots;
-        Assert.Equal(new uint[] { 1080000002, 1080000003 }, slots.Skip(2).Select(s => s.FileId));
+        Assert.Equal(new uint[] { 1080000000, 1080000001, 1080000002, 1080000003 }, slots.Select(s => s.FileId));
         Assert.All(slots.Skip(2), s => Assert.True(s.IsPlaceholder));
+        Assert.Equal(File.ReadAllBytes(wems[1]), File.ReadAllBytes(api.ExtractWem(output, 1, Directory.CreateDirectory(Path.Combine(_dir, "x1")).FullName).Data!));
+        Assert.Equal(197, api.GetAvailableSlotSpace(output));
+        Assert.Equal(slots.Select(s => s.FileId), WwisePckService.ParsePck(output).EmbeddedFiles.Select(e => e.FileId)); // as the main window lists it
     }
 
     [Fact]

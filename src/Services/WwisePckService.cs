@@ -3410,9 +3410,8 @@ namespace SoundFactory.Services
                         progress?.Report((i + 1) * 30 / wemFiles.Count);
                     }
 
-                    // 4. Pad up to where the original data began; version 1 keeps its externals count
-                    // (zero) after the table.
-                    long tableEnd = info.EntryTableOffset + newFileCount * ENTRY_SIZE_V2 + (info.Version == 1 ? 4 : 0);
+                    // 4. Pad up to where the original data began
+                    long tableEnd = EntryTableEnd(info, newFileCount);
                     long firstDataOriginalOffset = info.EmbeddedFiles.Count > 0 ? info.EmbeddedFiles[0].Offset : 32768;
                     // The check runs after the table was written. On overflow the output file is
                     // closed and deleted.
@@ -3493,6 +3492,11 @@ namespace SoundFactory.Services
             return result;
         }
 
+        /// <summary>Where a table of <paramref name="entryCount"/> entries ends; version 1 keeps a
+        /// 4-byte externals count (zero) after it.</summary>
+        private static long EntryTableEnd(PckFileInfo info, int entryCount) =>
+            info.EntryTableOffset + (long)entryCount * ENTRY_SIZE_V2 + (info.Version == 1 ? 4 : 0);
+
         /// <summary>
         /// Get available space in header for adding new slots
         /// </summary>
@@ -3502,8 +3506,7 @@ namespace SoundFactory.Services
             if (info.EmbeddedFiles.Count == 0 || info.EntryTableOffset == 0)
                 return 0;
 
-            // Version 1 keeps a 4-byte externals count after the table.
-            long currentTableEnd = info.EntryTableOffset + info.EmbeddedFiles.Count * ENTRY_SIZE_V2 + (info.Version == 1 ? 4 : 0);
+            long currentTableEnd = EntryTableEnd(info, info.EmbeddedFiles.Count);
             long firstDataOffset = info.EmbeddedFiles[0].Offset;
             // Counts the whole 20-byte entries that fit between the table end and the first
             // entry's data. Example: a table at 64 with 10 entries ends at 264, and data at 2048

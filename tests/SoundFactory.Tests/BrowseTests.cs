@@ -27,6 +27,16 @@ public class BrowseTests : IDisposable
 
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
+    /// <summary>Runs body on a headless UI thread. Avalonia 11.3's session Dispose can throw
+    /// NullReferenceException when its worker ran before StartNew stored its task (an upstream race, fixed
+    /// later); the worker has been cancelled by then.</summary>
+    internal static async Task<T> OnUiThread<T>(Func<Task<T>> body)
+    {
+        var session = HeadlessUnitTestSession.StartNew(typeof(BrowseTests));
+        try { return await session.Dispatch(body, CancellationToken.None); }
+        finally { try { session.Dispose(); } catch (NullReferenceException) { } }
+    }
+
     /// <summary>A 48 kHz mono 16-bit PCM WEM (RIFF) of the given length.</summary>
     static byte[] PcmWem(double seconds)
     {
@@ -130,9 +140,7 @@ public class BrowseTests : IDisposable
     public async Task DroppingAPckOnTheMainWindow_ListsItsSounds()
     {
         var pck = Pck(Path.Combine(_dir, "drop.pck"), (5, 0.5), (6, 0.5), (7, 0.5));
-        using var session = HeadlessUnitTestSession.StartNew(typeof(BrowseTests));
-
-        var ids = await session.Dispatch(async () =>
+        var ids = await OnUiThread(async () =>
         {
             var vm = new MainViewModel();
             var window = new MainWindow { DataContext = vm };
@@ -145,7 +153,7 @@ public class BrowseTests : IDisposable
             for (int i = 0; i < 100 && vm.Sounds.Count < 3; i++) await Task.Delay(50);
             window.Close();
             return vm.Sounds.Select(s => s.FileId).ToList();
-        }, CancellationToken.None);
+        });
 
         Assert.Equal(new uint[] { 5, 6, 7 }, ids);
     }
@@ -156,10 +164,9 @@ public class BrowseTests : IDisposable
         var (steam, sfx1, sfx2) = SteamLibrary();
         var saved = AppSettingsService.Current.SteamPath;
         AppSettingsService.Current.SteamPath = steam;
-        using var session = HeadlessUnitTestSession.StartNew(typeof(BrowseTests));
         try
         {
-            var (tiles, picked) = await session.Dispatch(async () =>
+            var (tiles, picked) = await OnUiThread(async () =>
             {
                 var owner = new Window();
                 owner.Show();
@@ -168,7 +175,7 @@ public class BrowseTests : IDisposable
                 var buttons = browser.GetLogicalDescendants().OfType<Button>().Where(b => b.Tag is string).ToList();
                 buttons.Last().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                 return (buttons.Select(b => (string)b.Tag!).ToList(), await result);
-            }, CancellationToken.None);
+            });
 
             Assert.Equal(new[] { sfx1, sfx2 }, tiles);
             Assert.Equal(sfx2, picked);
@@ -182,11 +189,10 @@ public class BrowseTests : IDisposable
         var (steam, _, sfx2) = SteamLibrary();
         var settings = AppSettingsService.Current;
         var saved = (settings.SteamPath, settings.IndexCacheEnabled);
-        using var session = HeadlessUnitTestSession.StartNew(typeof(BrowseTests));
         try
         {
             var open = Pck(Path.Combine(_dir, "vo.pck"), (8001, 0.25));
-            var (found, indexing, left) = await session.Dispatch(async () =>
+            var (found, indexing, left) = await OnUiThread(async () =>
             {
                 using var vm = new MainViewModel();
                 await vm.OpenFromArgsAsync(["--open", open]);
@@ -199,7 +205,7 @@ public class BrowseTests : IDisposable
                 var found = vm.Sounds.Select(s => (s.FileId, s.SourceFilePath)).ToList();
                 vm.ExitMultiFileModeCommand.Execute(null);
                 return (found, vm.IndexingStatusText, vm.Sounds.Select(s => s.FileId).ToList());
-            }, CancellationToken.None);
+            });
 
             Assert.Equal(new[] { (987654321u, (string?)sfx2) }, found);
             Assert.Equal(new uint[] { 8001 }, left);

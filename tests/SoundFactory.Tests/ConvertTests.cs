@@ -117,15 +117,11 @@ public class ConvertTests : IDisposable
         Assert.True(head.Max(Math.Abs) < 0.01f);
     }
 
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
-
     [Fact]
     public async Task Editor_LoadsAgainAfterLeavingThePage()
     {
         var wav = MakeWav("ed.wav", 1);
-        using var session = HeadlessUnitTestSession.StartNew(typeof(ConvertTests));
-
-        var status = await session.Dispatch(async () =>
+        var status = await BrowseTests.OnUiThread(async () =>
         {
             var editor = new AudioEditorView();
             editor.Initialize();
@@ -133,7 +129,7 @@ public class ConvertTests : IDisposable
             editor.Cleanup(); // what MainWindow does when the editor page is left
             await editor.LoadFileAsync(wav); // the next visit (it used to throw: playback disposed)
             return editor.FindControl<TextBlock>("StatusText")!.Text;
-        }, CancellationToken.None);
+        });
 
         Assert.StartsWith("Loaded: ed.wav", status);
     }
@@ -142,9 +138,7 @@ public class ConvertTests : IDisposable
     public async Task Editor_FadesSetRightAfterDeletingASelectionAreRendered()
     {
         var wav = MakeWav("long.wav", 3.5);
-        using var session = HeadlessUnitTestSession.StartNew(typeof(ConvertTests));
-
-        var result = await session.Dispatch(async () =>
+        var result = await BrowseTests.OnUiThread(async () =>
         {
             var editor = new AudioEditorView();
             editor.Initialize();
@@ -158,7 +152,7 @@ public class ConvertTests : IDisposable
             editor.FindControl<Button>("BtnApply")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
             await applied.Task;
             return editor.ResultWavPath;
-        }, CancellationToken.None);
+        });
 
         Assert.Equal(2.5, AudioEditorService.GetDuration(result), 0.01);
         using var r = new AudioFileReader(result);

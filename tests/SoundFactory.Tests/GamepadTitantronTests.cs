@@ -162,16 +162,6 @@ public class GamepadTitantronTests
         await Pad();
     }
 
-    /// <summary>Runs body on a headless UI thread. Avalonia 11.3's session Dispose can throw
-    /// NullReferenceException when its worker ran before StartNew stored its task (an upstream race, fixed
-    /// later); the worker has been cancelled by then.</summary>
-    private static async Task<T> OnUiThread<T>(Func<Task<T>> body)
-    {
-        var session = HeadlessUnitTestSession.StartNew(typeof(BrowseTests));
-        try { return await session.Dispatch(body, CancellationToken.None); }
-        finally { try { session.Dispose(); } catch (NullReferenceException) { } }
-    }
-
     private static async Task<bool> Until(Func<bool> condition)
     {
         for (int i = 0; i < 60 && !condition(); i++) await Task.Delay(50);
@@ -185,7 +175,7 @@ public class GamepadTitantronTests
         var pck = BrowseTests.Pck(Path.Combine(Directory.CreateTempSubdirectory("sf-pad").FullName, "sfx.pck"), (1, 0.5), (2, 0.5), (3, 0.5));
         File.WriteAllText(_pad, "connected=0\n");
         SetNativeEnv("SF_GAMEPAD_STATE", _pad, 1);
-        return await OnUiThread(async () =>
+        return await BrowseTests.OnUiThread(async () =>
         {
             var vm = new MainViewModel();
             var window = new MainWindow { DataContext = vm };
@@ -339,7 +329,7 @@ public class GamepadTitantronTests
 
             await vm.CacheTitantronNowCommand.ExecuteAsync(null);
             // On the UI thread, as the settings page runs it: the progress texts are posted there before the result.
-            var status = await OnUiThread(async () =>
+            var status = await BrowseTests.OnUiThread(async () =>
             {
                 await vm.BundleTitantronsCommand.ExecuteAsync(null);
                 return vm.TitantronCacheStatus;

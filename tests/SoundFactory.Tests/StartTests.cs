@@ -79,8 +79,7 @@ public class StartTests
     [Fact]
     public async Task DetectWwise_ShowsTheFoundVersionInTheStatusBar()
     {
-        using var session = HeadlessUnitTestSession.StartNew(typeof(BrowseTests));
-        var (status, shown) = await session.Dispatch(() =>
+        var (status, shown) = await BrowseTests.OnUiThread(() =>
         {
             using var vm = new MainViewModel();
             var window = new MainWindow { DataContext = vm };
@@ -89,8 +88,8 @@ public class StartTests
             Dispatcher.UIThread.RunJobs();
             var shown = window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == vm.WwiseStatus && t.IsEffectivelyVisible);
             window.Close();
-            return (vm.WwiseStatus, shown);
-        }, CancellationToken.None);
+            return Task.FromResult((vm.WwiseStatus, shown));
+        });
 
         Assert.Matches(@"^Wwise \S+ detected$", status); // the stand-in under ~/Audiokinetic
         Assert.True(shown);

@@ -192,9 +192,7 @@ public class TranscribeSettingsTests
             python.WaitForExit();
         AppSettingsService.Update(s => { s.WhisperModelPath = model; s.LlmProvider = "ollama"; s.LlmEndpoint = server.Endpoint; s.LlmModel = null; });
         var pck = WriteSpeechPck(dir);
-        using var session = HeadlessUnitTestSession.StartNew(typeof(ConvertTests));
-
-        var (progress, whisper, names) = await session.Dispatch(async () =>
+        var (progress, whisper, names) = await BrowseTests.OnUiThread(async () =>
         {
             using var vm = new MainViewModel();
             await vm.OpenFromArgsAsync(["--open", pck]);
@@ -212,7 +210,7 @@ public class TranscribeSettingsTests
             await vm.TranscribeAllCommand.ExecuteAsync(null);
             await finished.Task.WaitAsync(TimeSpan.FromMinutes(3));
             return (progress, vm.Sounds.Select(s => whisper[s]).ToList(), vm.Sounds.Select(s => s.Name).ToList());
-        }, CancellationToken.None);
+        });
 
         Assert.Contains("Transcribing 2/2...", progress);
         for (int i = 0; i < 2; i++)

@@ -60,6 +60,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         if (musicInfo != null && !string.IsNullOrEmpty(musicInfo.Superstar))
             SelectedSound.Name = musicInfo.Superstar;
         SelectedSound.RefreshName();
+        LabelCurrentName = LabelNewName = SelectedSound.Name; // as Rename Sound does
         _soundDatabase.RemoveName(fileId);
         if (SelectedSound.IsIndexResolved) _labelOverrides.RemoveLabel(SelectedSound.IndexId);
         _labelOverrides.RemoveLabelByFileId(fileId);

@@ -66,6 +66,7 @@ public class NamesTests
 
             Assert.Equal("Sound 424242", vm.Sounds[0].Name);
             Assert.Contains("Name", changed);
+            vm.SaveLabelCommand.Execute(null); // the panel's name fields show the reset name too
         }
 
         using var reopened = new MainViewModel();

@@ -265,7 +265,9 @@ public class CakeMusicApi : ICakeMusicApi
                 options.BaseIndexId,
                 0);
             
-            return ApiResult<MusicPackResult>.Ok(result, $"Created pack: {result.SlotCount} slots");
+            return result.Success
+                ? ApiResult<MusicPackResult>.Ok(result, $"Created pack: {result.SlotCount} slots")
+                : ApiResult<MusicPackResult>.Fail(result.Message ?? "Pack creation failed");
         }
         catch (Exception ex)
         {

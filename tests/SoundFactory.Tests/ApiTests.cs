@@ -113,7 +113,8 @@ public class ApiTests
         var results = new ApiResult[]
         {
             api.LoadPck(missing), api.ReplaceSlot(missing, 0, missing), api.ExtractWem(missing, 0),
-            api.AddSlots(missing, 1, missing + ".out"), api.ExportSlotMapping(missing, missing + ".tsv")
+            api.AddSlots(missing, 1, missing + ".out"), api.ExportSlotMapping(missing, missing + ".tsv"),
+            api.CreateMusicPack(new CreatePackOptions { WemFiles = [Wem("a.wem", 3000)], OutputDirectory = missing })
         };
 
         Assert.All(results, r => { Assert.False(r.Success); Assert.Contains("none.pck", r.Error); });

@@ -130,7 +130,13 @@ public partial class MainViewModel
             entry.Name = name;
             resolved++;
         }
-        Dispatcher.UIThread.Post(() => NamedCount += resolved);
+        int named = entries.Count(e => !e.Name.StartsWith("Sound ") && !e.Name.StartsWith("Music ID "));
+        Dispatcher.UIThread.Post(() =>
+        {
+            NamedCount += resolved;
+            // Ends the load's "resolving names..." status.
+            StatusText = $"Loaded {entries.Count} sounds • {named} named";
+        });
     }
 
     /// <summary>

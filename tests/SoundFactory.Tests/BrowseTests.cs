@@ -90,12 +90,19 @@ public class BrowseTests : IDisposable
     public async Task OpenPck_ListsEachWemWithItsIdSizeAndLength()
     {
         var pck = Pck(Path.Combine(_dir, "three.pck"), (111111, 2.0), (222222, 4.5), (333333, 7.25));
-        using var vm = new MainViewModel();
-        await vm.OpenFromArgsAsync(["--open", pck]);
+        var (sounds, status) = await OnUiThread(async () =>
+        {
+            using var vm = new MainViewModel();
+            await GamepadTitantronTests.Until(() => !vm.StatusText.StartsWith("Scanning")); // start-up's own status
+            await vm.OpenFromArgsAsync(["--open", pck]);
+            await GamepadTitantronTests.Until(() => !vm.StatusText.Contains("resolving"));
+            return (vm.Sounds.ToList(), vm.StatusText);
+        });
 
-        Assert.Equal(new uint[] { 111111, 222222, 333333 }, vm.Sounds.Select(s => s.FileId));
-        Assert.Equal(new uint[] { 192044, 432044, 696044 }, vm.Sounds.Select(s => s.FileSize));
-        Assert.Equal(new[] { "0:02.0", "0:04.5", "0:07.2" }, vm.Sounds.Select(s => s.DurationFormatted)); // were 0:00.0
+        Assert.Equal(new uint[] { 111111, 222222, 333333 }, sounds.Select(s => s.FileId));
+        Assert.Equal(new uint[] { 192044, 432044, 696044 }, sounds.Select(s => s.FileSize));
+        Assert.Equal(new[] { "0:02.0", "0:04.5", "0:07.2" }, sounds.Select(s => s.DurationFormatted)); // were 0:00.0
+        Assert.Equal("Loaded 3 sounds • 0 named", status); // stayed "Loaded 3 sounds — resolving names..."
     }
 
     [Fact]

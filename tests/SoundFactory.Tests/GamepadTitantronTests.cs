@@ -162,7 +162,7 @@ public class GamepadTitantronTests
         await Pad();
     }
 
-    private static async Task<bool> Until(Func<bool> condition)
+    internal static async Task<bool> Until(Func<bool> condition)
     {
         for (int i = 0; i < 60 && !condition(); i++) await Task.Delay(50);
         return condition();

@@ -544,6 +544,7 @@ public partial class AudioEditorView : UserControl
             _regions = newRegions;
             _selectedRegion = _regions.FirstOrDefault(r => r.Id == _selectedRegion?.Id) ?? _regions.FirstOrDefault();
             wf.Selection = null;
+            UpdateSelectionLabel();
             SyncWaveform();
             RefreshSegmentStrip();
             LoadSelectedToSliders();

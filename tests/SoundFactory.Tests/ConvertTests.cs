@@ -146,7 +146,10 @@ public class ConvertTests : IDisposable
             var applied = new TaskCompletionSource();
             editor.OnApplied = applied.SetResult;
             editor.FindControl<SoundFactory.Views.Controls.WaveformControl>("Waveform")!.Selection = (2.5 / 3.5, 1.0);
+            var label = editor.FindControl<TextBlock>("SelectionLabel")!;
+            label.Text = "Sel: 0:02.50 → 0:03.50 (0:01.00)"; // as dragging the selection shows it
             editor.RaiseEvent(new Avalonia.Input.KeyEventArgs { RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent, Key = Avalonia.Input.Key.Delete });
+            Assert.Equal("", label.Text); // kept the deleted range
             editor.FindControl<Slider>("FadeInSlider")!.Value = 1.0;
             editor.FindControl<Slider>("FadeOutSlider")!.Value = 1.0;
             editor.FindControl<Button>("BtnApply")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));

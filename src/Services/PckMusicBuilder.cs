@@ -38,8 +38,12 @@ public class CustomMusicPck
 /// <summary>
 /// Represents a music slot entry in the PCK with metadata fields.
 /// </summary>
-public class MusicSlotEntry
+public class MusicSlotEntry : System.ComponentModel.INotifyPropertyChanged
 {
+    public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+    /// <summary>Makes bound rows read every column again after the entry was changed in place.</summary>
+    public void RaiseAllChanged() => PropertyChanged?.Invoke(this, new(null));
+
     public int Index { get; set; }
     public uint FileId { get; set; }
     public uint BlockSize { get; set; }

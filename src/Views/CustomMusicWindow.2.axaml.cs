@@ -436,11 +436,12 @@ namespace SoundFactory.Views
             var displayEntry = Slots.FirstOrDefault(s => s.Index == slotIndex);
             if (displayEntry != null)
             {
-                // Force Avalonia to re-render this item by replacing it in the collection
+                // Force Avalonia to re-render this item: putting the same entry back in the
+                // collection redraws nothing, so the entry tells its row that it changed.
                 var idx = Slots.IndexOf(displayEntry);
                 if (idx >= 0)
                 {
-                    Slots[idx] = entry;
+                    entry.RaiseAllChanged();
                     // If the patched slot is not in the filtered view, the selection is left
                     // unchanged.
                     SelectedSlot = entry;  // Keep selection on the patched entry

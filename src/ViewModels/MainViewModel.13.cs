@@ -467,7 +467,7 @@ namespace SoundFactory.ViewModels
             foreach (var sound in Sounds)
             {
                 // Always check the database first — it overrides hardcoded/generic names.
-                if (string.IsNullOrEmpty(sound.Name) || sound.Name.StartsWith("Sound ") || Regex.IsMatch(sound.Name, @"^[a-z_()]+_\d+$", RegexOptions.IgnoreCase))
+                if (string.IsNullOrEmpty(sound.Name) || sound.Name.StartsWith("Sound ") || sound.Name.StartsWith("Music ID ") || Regex.IsMatch(sound.Name, @"^[a-z_()]+_\d+$", RegexOptions.IgnoreCase))
                 {
                     var dbName = _soundDatabase.GetName(sound.FileId);
                     // Filename-like database values are rejected here with the same extension list

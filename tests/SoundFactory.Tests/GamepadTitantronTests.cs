@@ -210,6 +210,22 @@ public class GamepadTitantronTests
     }
 
     [Fact]
+    public async Task TitantronVideo_ShowsOverTheSoundListOnly()
+    {
+        var (onList, onConverter) = await OnMainWindow((window, vm) =>
+        {
+            bool Shown() => window.GetVisualDescendants().OfType<LibVLCSharp.Avalonia.VideoView>().Single().IsEffectivelyVisible;
+            vm.IsTitantronVisible = true;
+            var onList = Shown();
+            vm.NavigateToCommand.Execute("converter");
+            return Task.FromResult((onList, Shown()));
+        });
+
+        Assert.True(onList);
+        Assert.False(onConverter); // covered the converter's Cancel and Apply & Replace
+    }
+
+    [Fact]
     public async Task DpadDownTwice_MovesTwoRows_AndAPlaysThatSound()
     {
         var (row, playing) = await OnMainWindow(async (window, vm) =>

@@ -165,6 +165,10 @@ namespace SoundFactory.ViewModels
             // another OnSoundEntryPropertyChanged on the same objects.
             UnsubscribeFromSoundEntries();
 
+            // A selected category shows only its own entries; none, "" or "All" shows every entry.
+            bool InSelectedCategory(SoundEntry s) =>
+                string.IsNullOrEmpty(SelectedCategory) || SelectedCategory == "All" || s.Category == SelectedCategory;
+
             if (string.IsNullOrWhiteSpace(SearchText))
             {
                 // An empty query goes back to the loaded file's own list. The whole index is shown
@@ -172,10 +176,11 @@ namespace SoundFactory.ViewModels
                 if (_allSounds.Count > 0)
                 {
                     if (IsMultiFileMode) IsMultiFileMode = false;
-                    foreach (var s in _allSounds)
+                    var shown = _allSounds.Where(InSelectedCategory).ToList();
+                    foreach (var s in shown)
                         s.PropertyChanged += OnSoundEntryPropertyChanged;
-                    Sounds.Replace(_allSounds);
-                    StatusText = $"Showing {_allSounds.Count} sounds from {CurrentFileName ?? "current file"}.";
+                    Sounds.Replace(shown);
+                    StatusText = $"Showing {shown.Count} sounds from {CurrentFileName ?? "current file"}.";
                     return;
                 }
 
@@ -249,6 +254,7 @@ namespace SoundFactory.ViewModels
 
                     return false;
                 })
+                .Where(InSelectedCategory)
                 .ToList();
 
             foreach (var s in filtered)

@@ -767,6 +767,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
             _allSounds.Clear();
             _allSounds.AddRange(entries);
             Sounds.Replace(entries);
+            // LoadIndexAndPckInfoAsync builds this file's category list.
+            Categories.Replace(null!);
+            SelectedCategory = null;
 
             if (Sounds.Count > 0)
                 SelectedSound = Sounds[0];
@@ -793,8 +796,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 // Posted even when nothing resolved, adding zero.
                 Dispatcher.UIThread.Post(() => NamedCount += resolved);
 
-                // Step 4: Auto-resolve names via database and custom IDs.
-                await Task.Run(() => AutoResolveNames(entries));
+                // Step 4: index IDs, names and the category list; then names via database and
+                // custom IDs.
+                await LoadIndexAndPckInfoAsync(filePath, entries, pckInfo,
+                    () => Task.Run(() => AutoResolveNames(entries)), ct);
             }, ct);
         }
         #endregion

@@ -72,6 +72,24 @@ public class BrowseTests : IDisposable
         return path;
     }
 
+    /// <summary>AKPK v1 without language names: one section of (id, folder) entries, each entry's data
+    /// at a byte offset (block size 1); the program names the folders Category_N.</summary>
+    static string PckV1(string path, params (uint Id, uint Folder)[] sounds)
+    {
+        var w = new BinaryWriter(new MemoryStream());
+        w.Write("AKPK"u8); w.Write(28 + sounds.Length * 20); w.Write(1); w.Write(16);
+        w.Write(new byte[16]); w.Write(sounds.Length);
+        var wem = PcmWem(0.5);
+        for (int i = 0; i < sounds.Length; i++)
+        {
+            w.Write(sounds[i].Id); w.Write(1); w.Write(wem.Length); w.Write(256 + i * wem.Length); w.Write(sounds[i].Folder);
+        }
+        w.BaseStream.Position = 256;
+        foreach (var _ in sounds) w.Write(wem);
+        File.WriteAllBytes(path, ((MemoryStream)w.BaseStream).ToArray());
+        return path;
+    }
+
     /// <summary>Steam at _dir/Steam whose libraryfolders.vdf names a second library holding WWE 2K25 (two audio PCKs).</summary>
     (string Steam, string Sfx1, string Sfx2) SteamLibrary()
     {
@@ -103,6 +121,60 @@ public class BrowseTests : IDisposable
         Assert.Equal(new uint[] { 192044, 432044, 696044 }, sounds.Select(s => s.FileSize));
         Assert.Equal(new[] { "0:02.0", "0:04.5", "0:07.2" }, sounds.Select(s => s.DurationFormatted)); // were 0:00.0
         Assert.Equal("Loaded 3 sounds • 0 named", status); // stayed "Loaded 3 sounds — resolving names..."
+    }
+
+    /// <summary>Opens each package in turn on a new view model, running between them what the
+    /// caller passes (the view model, after each load has resolved its names).</summary>
+    static Task<T> OpenInTurn<T>(Func<MainViewModel, T> after, params string[] packages) => OnUiThread(async () =>
+    {
+        using var vm = new MainViewModel();
+        await GamepadTitantronTests.Until(() => !vm.StatusText.StartsWith("Scanning"));
+        T result = default!;
+        foreach (var package in packages)
+        {
+            await vm.OpenFromArgsAsync(["--open", package]);
+            await GamepadTitantronTests.Until(() => !vm.StatusText.Contains("resolving"));
+            result = after(vm);
+        }
+        return result;
+    });
+
+    [Fact]
+    public async Task OpenPckInTwoFolders_PickingACategoryShowsOnlyItsSounds_AllShowsEverySound()
+    {
+        var pck = PckV1(Path.Combine(_dir, "folders.pck"), (11, 0), (12, 0), (21, 1));
+        var (categories, picked, all) = await OpenInTurn(vm =>
+        {
+            var categories = vm.Categories.Select(c => c.ToString()).ToList();
+            vm.SelectCategoryCommand.Execute("Category_1");
+            var picked = vm.Sounds.Select(s => s.FileId).ToList();
+            vm.SelectCategoryCommand.Execute("All");
+            return (categories, picked, vm.Sounds.Select(s => s.FileId).ToList());
+        }, pck);
+
+        Assert.Equal(new[] { "All (3)", "Category_0 (2)", "Category_1 (1)" }, categories); // was empty
+        Assert.Equal(new uint[] { 21 }, picked); // was every sound
+        Assert.Equal(new uint[] { 11, 12, 21 }, all);
+    }
+
+    [Fact]
+    public async Task OpenPckAfterPickingAnotherFilesCategory_ListsItsOwnCategoriesAndEverySound()
+    {
+        var first = PckV1(Path.Combine(_dir, "folders.pck"), (11, 0), (21, 1));
+        var second = Pck(Path.Combine(_dir, "three.pck"), (1, 0.5), (2, 0.5), (3, 0.5));
+        var (categories, sounds, afterSearch) = await OpenInTurn(vm =>
+        {
+            var (categories, sounds) = (vm.Categories.Select(c => c.ToString()).ToList(), vm.Sounds.Select(s => s.FileId).ToList());
+            vm.SearchText = "2";
+            vm.SearchText = "";
+            var afterSearch = vm.Sounds.Select(s => s.FileId).ToList();
+            vm.SelectCategoryCommand.Execute("Category_1"); // before the next file opens
+            return (categories, sounds, afterSearch);
+        }, first, second);
+
+        Assert.Equal(new[] { "All (3)" }, categories); // a PCK load built none
+        Assert.Equal(new uint[] { 1, 2, 3 }, sounds);
+        Assert.Equal(new uint[] { 1, 2, 3 }, afterSearch); // the first file's category filtered it
     }
 
     [Fact]

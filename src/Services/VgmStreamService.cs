@@ -39,9 +39,17 @@ namespace SoundFactory.Services
             _vgmstreamPath = string.Empty;
         }
 
+        /// <summary>
+        /// The vgmstream-cli saved on the Settings page wins while its file exists; else the
+        /// search's copy.
+        /// </summary>
         public void Detect()
         {
-            FindVgmstream();
+            string saved = AppSettingsService.Current.VgmstreamPath;
+            if (File.Exists(saved))
+                SetExecutablePath(saved);
+            else
+                FindVgmstream();
         }
 
         private void FindVgmstream()

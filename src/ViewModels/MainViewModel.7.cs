@@ -120,7 +120,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
             try
             {
-                // Verify vgmstream is available
+                // Verify vgmstream is available. Detecting again lets a path chosen on the Settings
+                // page since the start take effect.
+                _vgmStream.Detect();
                 VgmStreamAvailable = _vgmStream.IsAvailable;
                 VgmStreamPath = _vgmStream.ExecutablePath;
 

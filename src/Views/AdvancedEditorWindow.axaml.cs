@@ -92,6 +92,7 @@ public partial class AdvancedEditorWindow : Window
         if (ext == ".wem")
         {
             var vgm = new SoundFactory.Services.VgmStreamService();
+            vgm.Detect();
             if (vgm.IsAvailable)
             {
                 tempDecoded = Path.Combine(Path.GetTempPath(), $"sf_edit_{Guid.NewGuid():N}.wav");

@@ -186,6 +186,7 @@ public partial class AudioEditorView : UserControl
         if (ext == ".wem")
         {
             var vgm = new VgmStreamService();
+            vgm.Detect();
             if (vgm.IsAvailable)
             {
                 string tempDecoded = Path.Combine(Path.GetTempPath(), $"sf_ed_{Guid.NewGuid():N}.wav");

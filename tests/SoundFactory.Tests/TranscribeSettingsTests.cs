@@ -274,6 +274,36 @@ public class TranscribeSettingsTests
     }
 
     [Fact]
+    public async Task Settings_ChosenVgmstreamOpensAndPlaysAPackage_ADeletedOneFallsBackToTheSearch()
+    {
+        using var _ = new SettingsSnapshot();
+        var dir = NewTempDir();
+        var chosen = Path.Combine(dir, "vgmstream-cli"); // the search's copy, through a script that counts its runs
+        File.WriteAllText(chosen, $"#!/bin/sh\necho run >> {dir}/runs\nexec /usr/local/bin/vgmstream-cli \"$@\"\n");
+        File.SetUnixFileMode(chosen, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var pck = BrowseTests.Pck(Path.Combine(dir, "two.pck"), (1, 2.0), (2, 2.0));
+
+        var (opened, played, afterDelete) = await BrowseTests.OnUiThread(async () =>
+        {
+            using var vm = new MainViewModel();
+            await GamepadTitantronTests.Until(() => !vm.StatusText.StartsWith("Scanning"));
+            AppSettingsService.Update(s => s.VgmstreamPath = chosen); // chosen on the Settings page after the start
+            await vm.OpenFromArgsAsync(["--open", pck, "--slot", "0"]);
+            var opened = vm.VgmStreamPath;
+            await vm.PlaySelectedCommand.ExecuteAsync(null);
+            var played = await GamepadTitantronTests.Until(() => vm.IsPlaying);
+            File.Delete(chosen);
+            await vm.OpenFromArgsAsync(["--open", pck]);
+            return (opened, played, vm.VgmStreamPath);
+        });
+
+        Assert.Equal(chosen, opened); // was the search's copy
+        Assert.True(played);
+        Assert.True(File.Exists(Path.Combine(dir, "runs")));
+        Assert.Equal("/usr/local/bin/vgmstream-cli", afterDelete);
+    }
+
+    [Fact]
     public void Settings_MissingWprojPathShowsNotFound()
     {
         using var _ = new SettingsSnapshot();

@@ -414,10 +414,8 @@ namespace SoundFactory.ViewModels
                 // A cancel here does not undo the block already posted to the UI.
                 ct.ThrowIfCancellationRequested();
 
-                // 5. Load PCK info on this background thread
-                WwisePckService.ReadAllWemInfoFast(filePath, pckInfo, null);
-                // pckInfo is stored only after it has been filled. A cancel or error before this
-                // leaves the cache unchanged.
+                // 5. Cache the PCK info, which LoadPckFileAsync filled from each WEM's header before
+                // the list showed. A cancel or error before this leaves the cache unchanged.
                 _indexedPckData[filePath] = pckInfo;
                 _gameCache?.UpdatePck(filePath, pckInfo);
 

@@ -11,6 +11,7 @@ using Xunit;
 namespace SoundFactory.Tests;
 
 // Needs ffmpeg/ffprobe (Debian ffmpeg) and libmp3lame0.
+[Collection("Browse")] // its headless editor sessions run alone
 public class ConvertTests : IDisposable
 {
     readonly string _dir = Directory.CreateTempSubdirectory("sf_convert_").FullName;

@@ -149,9 +149,6 @@ public partial class MainViewModel
         int open = Array.IndexOf(args, "--open"), slot = Array.IndexOf(args, "--slot");
         if (open < 0 || open + 1 >= args.Length)
             return;
-        // Tool detection in InitializeAsync may not have finished yet at start.
-        if (!_vgmStream.IsAvailable)
-            await Task.Run(_vgmStream.Detect);
         await LoadFileAsync(args[open + 1]);
         if (slot >= 0 && slot + 1 < args.Length && int.TryParse(args[slot + 1], out int n)
             && Sounds.FirstOrDefault(s => s.Index == n) is { } entry)

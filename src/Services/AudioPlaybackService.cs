@@ -103,7 +103,7 @@ public class AudioPlaybackService : IAudioPlaybackService, IDisposable
                 16 => new Pcm16BitToSampleProvider(source),
                 24 => new Pcm24BitToSampleProvider(source),
                 32 => new Pcm32BitToSampleProvider(source),
-                8  => new WaveToSampleProvider(new Wave16ToFloatProvider(source)),
+                8  => new Pcm8BitToSampleProvider(source),
                 _  => new WaveToSampleProvider(new Wave16ToFloatProvider(source))
             };
         }
@@ -382,11 +382,12 @@ public class AudioPlaybackService : IAudioPlaybackService, IDisposable
         try
         {
             StopInternal();
-            // The loaded file is treated as temporary: the next StopInternal deletes it from disk.
-            _currentTempFile = wavFilePath;
+            // The loaded file belongs to the caller and is not tracked as a temp file, so the
+            // next StopInternal leaves it on disk.
+            _currentTempFile = null;
             _waveStream = newWaveStream;
             _sampleProvider = newPipeline;
-            if (newVP != null) _volumeProvider = newVP;
+            _volumeProvider = newVP ?? newPipeline as VolumeSampleProvider;
             _wavePlayer = newWavePlayer;
             _wavePlayer.PlaybackStopped += OnPlaybackStopped;
         }

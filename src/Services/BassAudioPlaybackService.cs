@@ -200,9 +200,9 @@ namespace SoundFactory.Services
                 // released.
                 StopInternal();
                 _streamHandle = newStreamHandle;
-                // The loaded file becomes the tracked temp file, so the next StopInternal deletes
-                // it from disk.
-                _currentTempFile = wavFilePath;
+                // The loaded file belongs to the caller and is not tracked as a temp file, so the
+                // next StopInternal leaves it on disk.
+                _currentTempFile = null;
             }
             finally { _lock.Release(); }
         }

@@ -45,7 +45,7 @@ namespace SoundFactory.Services
                 int body = pos + 8;
                 // Stops at the first object that overruns the chunk, so any objects after it are
                 // left unpatched.
-                if (body + (int)objectSize > end)
+                if (objectSize > (long)end - body)
                     break;
 
                 // Type 2 = Sound
@@ -99,7 +99,7 @@ namespace SoundFactory.Services
                 uint objectType = BinaryPrimitives.ReadUInt32BigEndian(buffer.AsSpan(pos, 4));
                 uint objectSize = BinaryPrimitives.ReadUInt32BigEndian(buffer.AsSpan(pos + 4, 4));
                 int body = pos + 8;
-                if (body + (int)objectSize > end)
+                if (objectSize > (long)end - body)
                     break;
 
                 if (objectType == 2 && objectSize >= 24 &&

@@ -216,8 +216,8 @@ public class MusicBankParser
     public Dictionary<int, MusicMapping> Parse(string filePath, bool bigEndian = false)
     {
         // A caller-supplied true is kept, and the little-endian default is questioned only when
-        // the file starts with "AKPK". This must run before ExtractAllHircFromFile, whose chunk
-        // sizes go through U32 with this setting.
+        // the file starts with "AKPK" or "BKHD". This must run before ExtractAllHircFromFile,
+        // whose chunk sizes go through U32 with this setting.
         _bigEndian = bigEndian;
         // Auto-detect endianness if not given.
         // Little-endian: BKHD size field is plausible for a BNK file.
@@ -229,7 +229,8 @@ public class MusicBankParser
                 using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
                 var header = new byte[8];
                 if (fs.Read(header, 0, 8) == 8 &&
-                    header[0] == 'A' && header[1] == 'K' && header[2] == 'P' && header[3] == 'K')
+                    ((header[0] == 'A' && header[1] == 'K' && header[2] == 'P' && header[3] == 'K') ||
+                     (header[0] == 'B' && header[1] == 'K' && header[2] == 'H' && header[3] == 'D')))
                 {
                     uint bkhdSize = BitConverter.ToUInt32(header, 4);
                     if (bkhdSize > (ulong)fs.Length || bkhdSize > 100_000_000)
@@ -239,6 +240,12 @@ public class MusicBankParser
             catch { /* fall through */ }
         }
 
+        _soundToFileId.Clear();    // Audio source ID -> WEM file ID (per-source)
+        _eventToActions.Clear();   // Event ID -> list of action IDs (per-source)
+        _actionToSound.Clear();    // Action ID -> source/sound ID (per-source)
+        _dialogueEventToSounds.Clear();  // Dialogue event ID -> list of cue IDs (per-source)
+        _containerToChildren.Clear();  // Container -> child object IDs (per-source)
+
         // Extract ALL HIRC chunks from this file.
         var hircSegments = ExtractAllHircFromFile(filePath);
         if (hircSegments.Count == 0)
@@ -246,11 +253,6 @@ public class MusicBankParser
 
         // All segments of the file fill the same tables. An object ID seen again in a later
         // segment overwrites the earlier entry.
-        _soundToFileId.Clear();    // Audio source ID -> WEM file ID (per-source)
-        _eventToActions.Clear();   // Event ID -> list of action IDs (per-source)
-        _actionToSound.Clear();    // Action ID -> source/sound ID (per-source)
-        _dialogueEventToSounds.Clear();  // Dialogue event ID -> list of cue IDs (per-source)
-        _containerToChildren.Clear();  // Container -> child object IDs (per-source)
 
         foreach (var hircData in hircSegments)
         {
@@ -671,6 +673,7 @@ public class MusicBankParser
         // Detect by checking: 4-byte type is valid (1-30) and 4-byte size is reasonable.
         var typeCountsV1 = new Dictionary<byte, int>();
         bool is4ByteType = false;
+        _use4ByteType = false;
         
         if (offset + 8 <= hircEnd)
         {

@@ -955,6 +955,14 @@ public class MusicListService
             catch { }
         }
 
+        // Bake files contribute entries to this cache, so record them for validation as well.
+        string bakeFolderPath = AppSettingsService.Current.BakeFolderPath;
+        if (!string.IsNullOrEmpty(bakeFolderPath) && Directory.Exists(bakeFolderPath))
+        {
+            foreach (string bakeFile in Directory.GetFiles(bakeFolderPath, "MusicList.jsfb", SearchOption.AllDirectories))
+                sourceFiles[Path.GetFullPath(bakeFile)] = File.GetLastWriteTimeUtc(bakeFile).ToString("O");
+        }
+
         var updatedCache = new LibraryCache
         {
             Version = CacheVersion,
@@ -1031,8 +1039,8 @@ public class MusicListService
 
         if (_bakeEntriesLoaded) return;
 
-        // The flag is set before scanning so a failure is not retried on every call. An exception
-        // mid-loop keeps the files read so far.
+        // The flag is set before scanning. An exception mid-loop resets the overlay and the flag,
+        // so no write happens from a partial overlay and the next call retries.
         _bakeEntriesLoaded = true;
 
         // Discover all MusicList.jsfb files recursively in the bake folder
@@ -1075,6 +1083,9 @@ public class MusicListService
         }
         catch (Exception)
         {
+            _bakeEntries.Clear();
+            _bakeJsfbPaths.Clear();
+            _bakeEntriesLoaded = false;
         }
     }
 
@@ -1122,6 +1133,9 @@ public class MusicListService
     {
         string bakeFolderPath = AppSettingsService.Current.BakeFolderPath;
         if (string.IsNullOrEmpty(bakeFolderPath) || !Directory.Exists(bakeFolderPath))
+            return false;
+
+        if (!_bakeEntriesLoaded)
             return false;
 
         // Ensure we have at least one path to write to

@@ -143,7 +143,7 @@ public class AudioPlaybackService : IAudioPlaybackService, IDisposable
     /// Front channels are scaled by 1/√2, the others mixed at 1/2; LFE is omitted.
     /// Other channel counts are averaged to mono and duplicated.
     /// </summary>
-    private sealed class SurroundDownmixSampleProvider : ISampleProvider
+    internal sealed class SurroundDownmixSampleProvider : ISampleProvider
     {
         private readonly ISampleProvider _source;
         private readonly int _srcCh;

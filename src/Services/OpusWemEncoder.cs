@@ -56,6 +56,12 @@ namespace SoundFactory.Services
                         provider = new WdlResamplingSampleProvider(provider, TARGET_SAMPLE_RATE);
                     }
 
+                    // Sources with more than two channels are downmixed to stereo, so the
+                    // interleaved buffer matches the declared stereo layout.
+                    if (provider.WaveFormat.Channels > 2)
+                    {
+                        provider = new AudioPlaybackService.SurroundDownmixSampleProvider(provider);
+                    }
                     channels = Math.Min(provider.WaveFormat.Channels, 2);
                     // Pre-size with 1 second slack, then read in 1-second chunks
                     // and trim the result to the samples actually read.

@@ -99,10 +99,10 @@ namespace SoundFactory.Services
                     {
                         metadata.PckPath = pckPath;
                         // Move into the centralized store and drop the legacy copy.
-                        Save(metadata);
+                        bool saved = Save(metadata);
                         // A failed delete is ignored. The sidecar is then found again on later
                         // loads, but the centralized file takes precedence.
-                        try { File.Delete(legacy); } catch { }
+                        if (saved) { try { File.Delete(legacy); } catch { } }
                         return metadata;
                     }
                 }
@@ -191,8 +191,8 @@ namespace SoundFactory.Services
                                 // deleted and counted as migrated.
                                 meta.PckPath = pckPath;
                                 // Don't overwrite a newer centralized file with an older legacy one
-                                if (!File.Exists(GetMetadataPath(pckPath)))
-                                    Save(meta);
+                                if (!File.Exists(GetMetadataPath(pckPath)) && !Save(meta))
+                                    continue;
                                 File.Delete(legacy);
                                 migrated++;
                             }

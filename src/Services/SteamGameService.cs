@@ -226,9 +226,11 @@ public class SteamGameService
                         libPath = "Z:" + libPath.Replace("/", @"\");
                     }
                     var fullSteamApps = Path.Combine(libPath, "steamapps");
-                    // The duplicate check is an exact string comparison, so the default library
-                    // listed again in the VDF is skipped.
-                    if (Directory.Exists(fullSteamApps) && !_libraryFolders.Contains(fullSteamApps))
+                    // The duplicate check compares normalized full paths (case-insensitive on
+                    // Windows), so the default library listed again in the VDF is skipped.
+                    if (Directory.Exists(fullSteamApps) && !_libraryFolders.Any(f => string.Equals(
+                            Path.GetFullPath(f), Path.GetFullPath(fullSteamApps),
+                            OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal)))
                         _libraryFolders.Add(fullSteamApps);
                 }
             }

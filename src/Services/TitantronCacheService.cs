@@ -458,7 +458,14 @@ public class TitantronCacheService
                 if (!string.IsNullOrEmpty(link.VideoId))
                 {
                     // Any path in the imported file is ignored and replaced by this machine's
-                    // standard path for the FileId.
+                    // standard path for the FileId. A downloaded file of a different video is deleted.
+                    if (_index.TryGetValue(link.FileId, out var existing) &&
+                        !string.IsNullOrEmpty(existing.VideoId) &&
+                        existing.VideoId != link.VideoId &&
+                        File.Exists(existing.LocalPath))
+                    {
+                        try { File.Delete(existing.LocalPath); } catch { }
+                    }
                     link.LocalPath = GetVideoPath(link.FileId);
                     _index[link.FileId] = link;
                     imported++;

@@ -24,7 +24,11 @@ namespace SoundFactory.Services
                     return "File too small to be a RIFF";
 
                 string magic = Encoding.ASCII.GetString(data, 0, 4);
-                if (magic == "RIFX") return null; // already big-endian
+                if (magic == "RIFX") // already big-endian
+                {
+                    if (outputPath != null) File.WriteAllBytes(outputPath, data);
+                    return null;
+                }
                 if (magic != "RIFF") return "Expected RIFF or RIFX, got '" + magic + "'";
 
                 // Convert RIFF → RIFX

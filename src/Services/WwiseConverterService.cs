@@ -19,6 +19,7 @@ namespace SoundFactory.Services
         private string? _projectPath;
         private readonly string _workDir;
         private List<WwiseInstallation>? _knownInstalls;
+        private static readonly SemaphoreSlim _legacyEncodeLock = new SemaphoreSlim(1, 1);
 
         /// <summary>
         /// Detects whether the current process is running under Wine.
@@ -339,10 +340,12 @@ namespace SoundFactory.Services
             // Returns null when the project is ready, or an error message otherwise. Callers stop
             // on any non-null result.
             var baseProjectName = "WemConverter";
-            var projectDir = Path.Combine(_workDir, baseProjectName);
-            // _projectPath is always set here to the default WemConverter project under the work
-            // folder, whatever value it held before.
-            _projectPath = Path.Combine(projectDir, $"{baseProjectName}.wproj");
+            var projectDir = _projectPath != null
+                ? Path.GetDirectoryName(_projectPath)!
+                : Path.Combine(_workDir, baseProjectName);
+            // A per-install project chosen by TrySelectInstallForPreset is kept; otherwise
+            // _projectPath is set to the default WemConverter project under the work folder.
+            _projectPath ??= Path.Combine(projectDir, $"{baseProjectName}.wproj");
 
             // Skip if project already exists with valid structure,
             // unless its conversion work unit still carries stale IDs or conversion info
@@ -889,6 +892,8 @@ namespace SoundFactory.Services
                         else if (targetChannels == 2 && audioStream.WaveFormat.Channels == 1)
                             audioStream = new MonoToStereoSampleProvider(audioStream);
                     }
+                    // The written format follows the channel count the chain actually produces.
+                    targetChannels = audioStream.WaveFormat.Channels;
 
                     // Apply EQ bands as BiQuad filters
                     if (settings.BassBoostDb > 0.01f)
@@ -1078,6 +1083,7 @@ namespace SoundFactory.Services
                 }
 
                 // Swap the working CLI for this encode only; we restore after.
+                await _legacyEncodeLock.WaitAsync(ct);
                 var savedWwiseConsole = _wwiseConsolePath;
                 // The CLI path is swapped in because RunWwiseConsoleAsync reads _wwiseConsolePath.
                 // The finally block below restores it on every exit path, including early returns
@@ -1201,6 +1207,7 @@ namespace SoundFactory.Services
                     //    Snapshot .wem listing BEFORE so we can detect newly-produced
                     //    files and ignore anything left over from earlier runs.
                     progress?.Report($"Running WwiseCLI (Wwise {oldestLegacy.Version}) for Xbox360...");
+                    var runStartUtc = DateTime.UtcNow;
                     HashSet<string> wemsBefore;
                     // The snapshot compares paths case-insensitively. If listing fails it starts
                     // empty, so every .wem found afterwards counts as new.
@@ -1241,13 +1248,13 @@ namespace SoundFactory.Services
                     var produced = SafeListWems(projectDir);
 
                     // Prefer files we didn't see in wemsBefore (truly new this run),
-                    // then fall back to the most recently written .wem.
+                    // then fall back to the most recently written .wem from this run.
                     var wemx = produced.FirstOrDefault(w => !wemsBefore.Contains(w))
-                            ?? produced.OrderByDescending(w => File.GetLastWriteTimeUtc(w)).FirstOrDefault();
+                            ?? produced.Where(w => File.GetLastWriteTimeUtc(w) >= runStartUtc)
+                                       .OrderByDescending(w => File.GetLastWriteTimeUtc(w)).FirstOrDefault();
 
                     // The selection prefers any file missing from the latest snapshot. Failing
-                    // that, it takes the newest .wem anywhere in the project, which can be a file
-                    // left over from an earlier run.
+                    // that, it takes the newest .wem in the project written during this run.
                     if (wemx == null || !File.Exists(wemx))
                     {
                         var errOutput = string.Join(" | ", new[] { stderr, stdout }.Where(s => !string.IsNullOrWhiteSpace(s)));
@@ -1293,6 +1300,7 @@ namespace SoundFactory.Services
                     // Restore whatever Wwise console we had set before — keeps
                     // the rest of the app behaving normally for newer installs.
                     _wwiseConsolePath = savedWwiseConsole;
+                    _legacyEncodeLock.Release();
                 }
             }
             catch (Exception ex)
@@ -1589,8 +1597,10 @@ namespace SoundFactory.Services
                 using var process = new Process { StartInfo = psi };
                 process.Start();
 
-                var stdout = await process.StandardOutput.ReadToEndAsync(ct);
-                var stderr = await process.StandardError.ReadToEndAsync(ct);
+                var stdoutTask = process.StandardOutput.ReadToEndAsync(ct);
+                var stderrTask = process.StandardError.ReadToEndAsync(ct);
+                var stdout = await stdoutTask;
+                var stderr = await stderrTask;
 
                 // ExitCode is read only after WaitForExitAsync, because it is not available while
                 // the process is still running.

@@ -73,7 +73,10 @@ public static class WwiseLegacyWemConverter
 
             // Already the legacy layout: 40-byte fmt plus a vorb chunk.
             if (hasLegacyVorb && fmtSize == 40)
+            {
+                if (outputPath != null) File.WriteAllBytes(outputPath, src);
                 return null;
+            }
 
             if (fmtSize != 66)
                 return $"Unexpected fmt chunk size {fmtSize} (expected 66 for Wwise 2015 Vorbis). " +

@@ -12,7 +12,8 @@ namespace SoundFactory.Services;
 public class YouTubeLookupService
 {
     private string? _ytDlpPath;
-    public bool IsAvailable => !string.IsNullOrEmpty(_ytDlpPath) && File.Exists(_ytDlpPath);
+    public bool IsAvailable => !string.IsNullOrEmpty(_ytDlpPath)
+        && (File.Exists(_ytDlpPath) || !Path.IsPathRooted(_ytDlpPath));
     public string? ExecutablePath => _ytDlpPath;
 
     private readonly ConcurrentDictionary<uint, VideoResult?> _cache = new();
@@ -173,7 +174,7 @@ public class YouTubeLookupService
     }
 
     /// <summary>
-    /// Returns null on no path, start failure, timeout, cancellation or exception. Lines are
+    /// Returns null on no path, start failure, timeout or exception; throws if the caller cancels. Lines are
     /// returned whatever the exit code.
     /// </summary>
     private async Task<YtDlpOutput?> RunYtDlpAsync(string url, string args, CancellationToken ct)
@@ -212,6 +213,7 @@ public class YouTubeLookupService
             catch (OperationCanceledException)
             {
                 try { process.Kill(entireProcessTree: true); } catch { }
+                ct.ThrowIfCancellationRequested();
                 return null;
             }
 
@@ -227,7 +229,7 @@ public class YouTubeLookupService
 
             return new YtDlpOutput { Lines = lines, ExitCode = process.ExitCode };
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             Debug.WriteLine($"yt-dlp failed: {ex.Message}");
             return null;

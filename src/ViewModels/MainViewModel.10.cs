@@ -383,6 +383,10 @@ namespace SoundFactory.ViewModels
                         StatusText = "Error during re-encode: " + ex.Message;
                         return;
                     }
+                    finally
+                    {
+                        IsLoading = false;
+                    }
                 }
                 else
                 {
@@ -462,6 +466,10 @@ namespace SoundFactory.ViewModels
                 {
                     StatusText = "Error during conversion: " + ex.Message;
                     return;
+                }
+                finally
+                {
+                    IsLoading = false;
                 }
             }
 

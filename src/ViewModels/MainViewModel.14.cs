@@ -133,6 +133,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     #region Selected Game Handling
 
+    private Task _labelOverridesTask = Task.CompletedTask;
+
     partial void OnSelectedGameChanged(SteamGameService.GameInfo? value)
     {
         // Determine the game name for cache key. Standalone mode uses a sentinel.
@@ -157,21 +159,21 @@ public partial class MainViewModel : ObservableObject, IDisposable
         _youtubeLookup.ClearCache();
 
         // Save the previous game's overrides (fire-and-forget)
-        _ = Task.Run(() =>
+        _labelOverridesTask = _labelOverridesTask.ContinueWith(_ =>
         {
             try { _labelOverrides.Save(); } catch (Exception ex) { Debug.WriteLine($"[MainVM] Save labels on game switch failed: {ex.Message}"); }
-        });
+        }, TaskScheduler.Default);
 
         if (value != null)
         {
-            _ = Task.Run(() =>
+            _labelOverridesTask = _labelOverridesTask.ContinueWith(_ =>
             {
                 try { _labelOverrides.LoadForGame(gameName); } catch (Exception ex) { Debug.WriteLine($"[MainVM] LoadForGame labels failed: {ex.Message}"); }
                 // LoadForGame runs on a worker thread, so the count change is raised back on the
                 // UI thread.
                 Avalonia.Threading.Dispatcher.UIThread.Post(
                     () => OnPropertyChanged(nameof(LabelOverrideCount)));
-            });
+            }, TaskScheduler.Default);
             if (_preloadedLibraries.TryGetValue(gameName, out var preloaded))
             {
                 _musicList.LoadFromPreloaded(preloaded, gameName);
@@ -188,7 +190,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
                         // UI thread.
                         Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                         {
-                            _musicList.LoadFromPreloaded(loaded, gameName);
+                            if (ReferenceEquals(SelectedGame, value))
+                                _musicList.LoadFromPreloaded(loaded, gameName);
                         });
                     }
                 }, TaskScheduler.Default);
@@ -200,9 +203,14 @@ public partial class MainViewModel : ObservableObject, IDisposable
         }
         else
         {
-            // With no game selected, overrides are dropped synchronously instead of being loaded.
-            _labelOverrides.Clear();
-            OnPropertyChanged(nameof(LabelOverrideCount));
+            // With no game selected, the standalone overrides are loaded after the pending save, so
+            // a later save cannot write an emptied set over the previous game's file.
+            _labelOverridesTask = _labelOverridesTask.ContinueWith(_ =>
+            {
+                try { _labelOverrides.LoadForGame(gameName); } catch (Exception ex) { Debug.WriteLine($"[MainVM] LoadForGame labels failed: {ex.Message}"); }
+                Avalonia.Threading.Dispatcher.UIThread.Post(
+                    () => OnPropertyChanged(nameof(LabelOverrideCount)));
+            }, TaskScheduler.Default);
         }
     }
 

@@ -357,6 +357,7 @@ public partial class MainViewModel
         // This default survives only when the file is neither a music nor a sound PCK, so that
         // path computes 150000 - 1 + sv; slider 10 gives 150009.
         int cnt = 150000;
+        int sv = (int)Math.Round(MusicSliderPosition);
         if (IsMusicPckFile(CurrentFilePath))
         {
             int sliderVal = (int)Math.Round(MusicSliderPosition);
@@ -398,13 +399,13 @@ public partial class MainViewModel
             {
                 Debug.WriteLine($"[CalcBase] WARNING: no DB record found — falling back to sliderVal={sliderVal} (wrong)");
             }
+            sv = sliderVal;
         }
         else if (IsSoundPckFile(CurrentFilePath))
         {
             cnt = _database.GetSoundDatabaseEntryCount(CurrentFilePath);
         }
 
-        int sv = (int)Math.Round(MusicSliderPosition);
         Debug.WriteLine($"[CalcBase] sound/vox branch: sliderPos={MusicSliderPosition} -> sliderVal={sv}");
 
         int order = sv;

@@ -315,6 +315,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 // Merge local dictionaries into shared ConcurrentDictionary once.
                 foreach (var kv in localFileIdToIndex)
                     _fileIdToIndex.TryAdd(kv.Key, kv.Value);
+                foreach (var kv in localFileIdToEventName)
+                    _fileIdToEventName.TryAdd(kv.Key, kv.Value);
 
                 // One-time HIRC bnkMap merge
                 if (musicList.IsLoaded && localFileIdToIndex.Count > 0)
@@ -412,16 +414,15 @@ public partial class MainViewModel : ObservableObject, IDisposable
             // Cache the fresh search index for next open
             _gameCache?.SetFullIndex(newIndexedPckData, new Dictionary<uint, int>(_fileIdToIndex), new Dictionary<uint, string>(_fileIdToEventName));
 
-            IndexedFileCount = _indexedPckData.Count;
-            IsBackgroundIndexing = false;
-            IndexingStatusText = "";
-
             // Pre-populate the current entries view immediately so the user
             // sees results without needing to select a PCK first.
             Dispatcher.UIThread.Post(() =>
             {
                 // This is posted to the UI thread because, after ConfigureAwait(false), this code
                 // may be running on the thread pool.
+                IndexedFileCount = _indexedPckData.Count;
+                IsBackgroundIndexing = false;
+                IndexingStatusText = "";
                 RefreshCurrentEntriesFromIndex();
                 RunIntegritySweep();
             });
@@ -446,10 +447,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
         finally
         {
             // Always reset indexing state
-            IsBackgroundIndexing = false;
             // This runs on every exit path, including the fast-path return and cancellation.
             // Posted, so it lands after the progress texts the loop posted.
-            Dispatcher.UIThread.Post(() => IndexingStatusText = "");
+            Dispatcher.UIThread.Post(() => { IsBackgroundIndexing = false; IndexingStatusText = ""; });
         }
     }
 

@@ -103,7 +103,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 // maps to EmbeddedFiles[0], and a subsong equal to Count + 1 falls out of range.
                 int zeroBasedIndex = sound.SubsongIndex - 1;
                 if (zeroBasedIndex >= 0 && zeroBasedIndex < pckInfo.EmbeddedFiles.Count)
-                    wavPath = await DecodeFromPckAsync(sound, effectivePath, pckInfo, ct).ConfigureAwait(false);
+                    wavPath = await DecodeFromPckAsync(sound, effectivePath, pckInfo, ct);
                 else
                 {
                     // Playback is stopped first so the previously playing sound doesn't keep going

@@ -137,6 +137,11 @@ public partial class MainViewModel : ObservableObject, IDisposable
                         tempDir);
                     tempWemPath = extractedWemPath; // Track for cleanup
                 }
+                else
+                {
+                    extractedWemPath = SelectedSound.SourceFilePath;
+                    subsongIndex = SelectedSound.SubsongIndex;
+                }
             }
             else if (_isPckFile && _currentPckInfo != null)
             {
@@ -272,6 +277,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             LoadProgress = 0;
 
             var baseFileName = Path.GetFileNameWithoutExtension(CurrentFileName);
+            int exportedCount = 0;
 
             try
             {
@@ -283,7 +289,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
                     var sound = Sounds[i];
                     // Bulk export always writes WAV, named by base file name plus a four-digit
                     // subsong index.
-                    var outputFileName = $"{baseFileName}_{sound.SubsongIndex:D4}.wav";
+                    var soundBaseName = IsMultiFileMode && !string.IsNullOrEmpty(sound.SourceFilePath)
+                        ? Path.GetFileNameWithoutExtension(sound.SourceFilePath)
+                        : baseFileName;
+                    var outputFileName = $"{soundBaseName}_{sound.SubsongIndex:D4}.wav";
                     var outputPath = Path.Combine(folder, outputFileName);
 
                     StatusText = $"Exporting {sound.Name} ({i + 1}/{Sounds.Count})...";
@@ -292,7 +301,30 @@ public partial class MainViewModel : ObservableObject, IDisposable
                     int subsongIndex;
                     bool sourceIsTempExtract = false;
 
-                    if (_isPckFile && _currentPckInfo != null)
+                    if (IsMultiFileMode && !string.IsNullOrEmpty(sound.SourceFilePath))
+                    {
+                        if (_indexedPckData.TryGetValue(sound.SourceFilePath, out var pckInfo) && pckInfo != null)
+                        {
+                            var fileIndex = sound.SubsongIndex - 1;
+                            if (fileIndex >= 0 && fileIndex < pckInfo.EmbeddedFiles.Count)
+                            {
+                                sourceFile = WwisePckService.ExtractWem(
+                                    sound.SourceFilePath,
+                                    fileIndex,
+                                    pckInfo,
+                                    tempDir);
+                                subsongIndex = 1;
+                                sourceIsTempExtract = true;
+                            }
+                            else continue;
+                        }
+                        else
+                        {
+                            sourceFile = sound.SourceFilePath;
+                            subsongIndex = sound.SubsongIndex;
+                        }
+                    }
+                    else if (_isPckFile && _currentPckInfo != null)
                     {
                         var fileIndex = sound.SubsongIndex - 1;
                         // Out-of-range entries are skipped without advancing LoadProgress.
@@ -316,7 +348,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
                     if (!string.IsNullOrEmpty(sourceFile) && File.Exists(sourceFile))
                     {
-                        await _vgmStream.DecodeToWavAsync(sourceFile, subsongIndex, outputPath);
+                        var decodeResult = await _vgmStream.DecodeToWavAsync(sourceFile, subsongIndex, outputPath);
+                        if (!string.IsNullOrEmpty(decodeResult)) exportedCount++;
 
                         if (sourceIsTempExtract)
                         {
@@ -332,7 +365,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                     LoadProgress = (i + 1) * 100 / Sounds.Count;
                 }
 
-                StatusText = $"Exported {Sounds.Count} sounds to {folder}";
+                StatusText = $"Exported {exportedCount} of {Sounds.Count} sounds to {folder}";
             }
             catch (Exception ex)
             {

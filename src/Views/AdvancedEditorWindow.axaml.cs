@@ -38,6 +38,8 @@ public partial class AdvancedEditorWindow : Window
 
     private readonly AudioEditorService.MasterSettings _master = new();
 
+    private bool _syncingFromSlider;
+
     // VGMStream
     private readonly VgmStreamService _vgmStream = new();
 
@@ -233,7 +235,7 @@ public partial class AdvancedEditorWindow : Window
             StatusText.Text = "Playing preview...";
 
             // Timeline-aware playback timer
-            double startTime = wf.PlayheadPosition * _totalDuration;
+            double startTime = 0;
             var startedAt = DateTime.Now;
             double outputDuration = _regions
                 .Where(r => !r.IsMuted)
@@ -255,7 +257,7 @@ public partial class AdvancedEditorWindow : Window
                     return;
                 }
 
-                wf.PlayheadPosition = normPos;
+                wf.PlayheadPosition = outputTime / Math.Max(0.1, _totalDuration);
                 wf.RefreshView();
                 UpdateTimeDisplay();
             };
@@ -549,21 +551,21 @@ public partial class AdvancedEditorWindow : Window
         panel.Children.Add(new TextBlock { Text = $"SEGMENT: {reg.Label}", FontSize = 9, FontWeight = Avalonia.Media.FontWeight.Bold, Foreground = new SolidColorBrush(Color.Parse("#71717a")), Margin = new Thickness(0, 0, 0, 8), LetterSpacing = 1 });
 
         // Fade In
-        var fadeInRow = CreateSliderRow("Fade In", reg.FadeIn, 0, reg.Duration * 0.9, (val) => { SaveUndo(); reg.FadeIn = val; SyncToCanvas(); }, $"{reg.FadeIn:F2}s");
+        var fadeInRow = CreateSliderRow("Fade In", reg.FadeIn, 0, reg.Duration * 0.9, (val) => { SaveUndo(); reg.FadeIn = val; SyncFromSlider(); }, $"{reg.FadeIn:F2}s");
         panel.Children.Add(fadeInRow);
         panel.Children.Add(CreateCurveSelector("Curve", reg.FadeInCurve, (c) => { SaveUndo(); reg.FadeInCurve = c; SyncToCanvas(); }));
 
         // Fade Out
-        var fadeOutRow = CreateSliderRow("Fade Out", reg.FadeOut, 0, reg.Duration * 0.9, (val) => { SaveUndo(); reg.FadeOut = val; SyncToCanvas(); }, $"{reg.FadeOut:F2}s");
+        var fadeOutRow = CreateSliderRow("Fade Out", reg.FadeOut, 0, reg.Duration * 0.9, (val) => { SaveUndo(); reg.FadeOut = val; SyncFromSlider(); }, $"{reg.FadeOut:F2}s");
         panel.Children.Add(fadeOutRow);
         panel.Children.Add(CreateCurveSelector("Curve", reg.FadeOutCurve, (c) => { SaveUndo(); reg.FadeOutCurve = c; SyncToCanvas(); }));
 
         // Gain
-        var gainRow = CreateSliderRow("Gain (dB)", reg.GainDb, -20, 12, (val) => { SaveUndo(); reg.GainDb = val; SyncToCanvas(); }, $"{reg.GainDb:+0.0;-0.0;0} dB");
+        var gainRow = CreateSliderRow("Gain (dB)", reg.GainDb, -20, 12, (val) => { SaveUndo(); reg.GainDb = val; SyncFromSlider(); }, $"{reg.GainDb:+0.0;-0.0;0} dB");
         panel.Children.Add(gainRow);
 
         // Crossfade
-        var xfadeRow = CreateSliderRow("Crossfade In", reg.CrossfadeIn, 0, reg.Duration * 0.5, (val) => { SaveUndo(); reg.CrossfadeIn = val; SyncToCanvas(); }, $"{reg.CrossfadeIn:F2}s");
+        var xfadeRow = CreateSliderRow("Crossfade In", reg.CrossfadeIn, 0, reg.Duration * 0.5, (val) => { SaveUndo(); reg.CrossfadeIn = val; SyncFromSlider(); }, $"{reg.CrossfadeIn:F2}s");
         panel.Children.Add(xfadeRow);
 
         // Separator
@@ -736,7 +738,14 @@ public partial class AdvancedEditorWindow : Window
         var wf = this.FindControl<WaveformControl>("WaveformCanvas")!;
         wf.Regions = _regions;
         wf.RefreshView();
-        UpdatePropsPanel();
+        if (!_syncingFromSlider) UpdatePropsPanel();
+    }
+
+    private void SyncFromSlider()
+    {
+        _syncingFromSlider = true;
+        try { SyncToCanvas(); }
+        finally { _syncingFromSlider = false; }
     }
 
     // ── Apply & Cancel ──

@@ -73,7 +73,7 @@ namespace SoundFactory.Views
                 {
                     Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                     {
-                        if (_isPreviewing) StopPreview();
+                        if (_isPreviewing && ReferenceEquals(s, _previewPlayer)) StopPreview();
                     });
                 };
 
@@ -185,7 +185,7 @@ namespace SoundFactory.Views
                 {
                     Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                     {
-                        if (_isPreviewing) 
+                        if (_isPreviewing && ReferenceEquals(s, _previewPlayer))
                             StopPreview();
                     });
                 };

@@ -40,6 +40,7 @@ public partial class AudioConverterView : UserControl
         // Adjust mode works on exactly one file and replaces anything already queued.
         _files.Clear();
         _files.Add(wavPath);
+        UpdateDurationDisplay();
         
         var statusText = this.FindControl<TextBlock>("FileCountText");
         if (statusText != null)

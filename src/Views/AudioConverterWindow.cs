@@ -121,7 +121,7 @@ namespace SoundFactory.Views
                 {
                     Dispatcher.UIThread.Post(() =>
                     {
-                        if (_isPreviewing)
+                        if (_isPreviewing && ReferenceEquals(s, _previewPlayer))
                         {
                             StopPreview();
                         }
@@ -219,14 +219,23 @@ namespace SoundFactory.Views
                 var inputPath = _files[0];
 
                 // Generate preview file
-                _currentPreviewPath = Path.Combine(Path.GetTempPath(), $"pck_preview_{Guid.NewGuid():N}.wav");
+                var previewPath = Path.Combine(Path.GetTempPath(), $"pck_preview_{Guid.NewGuid():N}.wav");
+                _currentPreviewPath = previewPath;
 
                 // Decoding and filtering run off the UI thread; the UI stays in its
                 // "Processing..." state until this finishes.
                 await Task.Run(() =>
                 {
-                    CreatePreviewFile(inputPath, _currentPreviewPath, settings);
+                    CreatePreviewFile(inputPath, previewPath, settings);
                 });
+
+                // The preview was stopped or replaced while processing; this file is no longer tracked.
+                if (_currentPreviewPath != previewPath)
+                {
+                    try { File.Delete(previewPath); }
+                    catch { }
+                    return;
+                }
 
                 if (!File.Exists(_currentPreviewPath))
                 {
@@ -244,7 +253,7 @@ namespace SoundFactory.Views
                 {
                     Dispatcher.UIThread.Post(() =>
                     {
-                        if (_isPreviewing)
+                        if (_isPreviewing && ReferenceEquals(s, _previewPlayer))
                         {
                             StopPreview();
                         }

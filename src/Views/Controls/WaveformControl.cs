@@ -202,16 +202,17 @@ public class WaveformControl : Control
                 int bars = Math.Max(1, (int)(rw / 2.5));
                 double barW = Math.Max(1.2, rw / bars * 0.7);
                 double step = (double)rw / bars;
+                double fullX = TimeToPx(rs), fullW = TimeToPx(re) - fullX;
                 double srcDur = reg.SourceEnd - reg.SourceStart;
 
                 for (int b = 0; b < bars; b++)
                 {
-                    double tReg = (double)b / bars;
                     double x = rxStart + b * step;
+                    double tReg = (x - fullX) / fullW;
                     if (x < -barW || x > w + barW) continue;
 
                     int s0 = sampleStart + (int)(tReg * count);
-                    int s1 = sampleStart + (int)((double)(b + 1) / bars * count);
+                    int s1 = sampleStart + (int)((x + step - fullX) / fullW * count);
                     s1 = Math.Min(s1, sampleEnd);
 
                     float peak = 0;

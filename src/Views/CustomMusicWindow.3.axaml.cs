@@ -437,8 +437,11 @@ namespace SoundFactory.Views
         }
 
         // ---- Shared inject: converts, injects, backs up a single file into a slot ----
+        private bool _lastInjectSucceeded;
+
         private async Task InjectFileToSlotAsync(string sourcePath, int slotIndex, bool reload = true)
         {
+            _lastInjectSucceeded = false;
             if (_currentPck == null) return;
             var fileName = Path.GetFileName(sourcePath);
             var sourceExt = Path.GetExtension(sourcePath).ToLowerInvariant();
@@ -542,6 +545,7 @@ namespace SoundFactory.Views
                         entry.MusicId, entry.FileId, wemData, fileName);
 
                     StatusText = $"✓ Slot {musicId} ← {fileName} ({wemData.Length / 1024.0:F0} KB)";
+                    _lastInjectSucceeded = true;
                     // Bulk injects pass reload: false and reload once after the loop, so the PCK
                     // isn't re-parsed for every file.
                     if (reload)
@@ -621,7 +625,8 @@ namespace SoundFactory.Views
                 try
                 {
                     await InjectFileToSlotAsync(audioFiles[i], slotIdx, reload: false);
-                    injected++;
+                    if (_lastInjectSucceeded) injected++;
+                    else failed++;
                 }
                 catch (Exception)
                 {

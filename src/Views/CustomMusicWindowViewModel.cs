@@ -199,6 +199,8 @@ namespace SoundFactory.Views
                 if (File.Exists(gameSpecific)) return gameSpecific;
             }
 
+            string knownGame = _gameName;
+
             // Priority 2: Detect from open PCK path (e.g. WWE2K24_Showcase → WWE2K24)
             if (!string.IsNullOrEmpty(_musicPckPath) && File.Exists(_musicPckPath))
             {
@@ -209,6 +211,7 @@ namespace SoundFactory.Views
                     var profile = MusicBankExtenderService.DetectGameProfile(_musicPckPath);
                     if (!string.IsNullOrEmpty(profile.GameId))
                     {
+                        if (string.IsNullOrEmpty(knownGame)) knownGame = profile.GameId;
                         string detected = Path.Combine(baseDir, "Data", "Games", profile.GameId, "music.pck");
                         if (File.Exists(detected)) return detected;
                     }
@@ -216,10 +219,11 @@ namespace SoundFactory.Views
                 catch { }
             }
 
-            // The fallback path is returned even when no file exists there. Callers test
+            // The known game's own path (or the fallback path when no game is known) is returned
+            // even when no file exists there. Callers test
             // File.Exists, so HasVanillaBackup becomes false and RestoreVanillaBaseAsync reports
             // the game as missing.
-            return Path.Combine(baseDir, "Data", "Games", "WWE2K25", "music.pck");
+            return Path.Combine(baseDir, "Data", "Games", !string.IsNullOrEmpty(knownGame) ? knownGame : "WWE2K25", "music.pck");
         }
 
         private void RefreshVanillaBackupStatus()
@@ -261,6 +265,8 @@ namespace SoundFactory.Views
             _jsfbSaveTimer?.Dispose();
             _jsfbSaveTimer = new Timer(async _ =>
             {
+                try
+                {
                 // Run save off the UI thread — no UI touches inside SaveCachedStateAsync
                 await Task.Run(async () =>
                 {
@@ -278,6 +284,11 @@ namespace SoundFactory.Views
                                 : "No library loaded — use Batch Generate";
                     });
                 });
+                }
+                catch (Exception ex)
+                {
+                    System.Diagnostics.Debug.WriteLine($"[CustomMusicWindow] Library save failed: {ex.Message}");
+                }
             }, null, 2000, Timeout.Infinite);
         }
 

@@ -496,7 +496,7 @@ public partial class SettingsView : UserControl
                 AppSettings.Current.WhisperModelPath = path;
                 AppSettings.Save();
 
-                var label = this.FindControl<TextBlock>("WhisperModelLabel");
+                var label = this.FindControl<TextBlock>("WhisperModelStatus");
                 if (label != null)
                     label.Text = !string.IsNullOrWhiteSpace(path)
                         ? $"Active: {Path.GetFileName(path)}"
@@ -679,7 +679,7 @@ public partial class SettingsView : UserControl
             progress.Value = 0;
         }
 
-        var label = this.FindControl<TextBlock>("WhisperModelLabel");
+        var label = this.FindControl<TextBlock>("WhisperModelStatus");
         if (label != null) label.Text = "Downloading...";
 
         try
@@ -876,6 +876,7 @@ public partial class SettingsView : UserControl
                 if (modelPanel != null) modelPanel.IsVisible = false;
                 if (endpointPanel != null) endpointPanel.IsVisible = false;
                 if (apiKeyBox != null) apiKeyBox.Text = AppSettings.Current.LlmOpenAiKey;
+                if (modelBox != null) modelBox.Text = AppSettings.Current.LlmOpenAiModel;
                 break;
 
             case AiProcessorType.Anthropic:
@@ -883,6 +884,7 @@ public partial class SettingsView : UserControl
                 if (modelPanel != null) modelPanel.IsVisible = false;
                 if (endpointPanel != null) endpointPanel.IsVisible = false;
                 if (apiKeyBox != null) apiKeyBox.Text = AppSettings.Current.LlmAnthropicKey;
+                if (modelBox != null) modelBox.Text = AppSettings.Current.LlmAnthropicModel;
                 break;
 
             case AiProcessorType.Gemini:
@@ -890,12 +892,14 @@ public partial class SettingsView : UserControl
                 if (modelPanel != null) modelPanel.IsVisible = false;
                 if (endpointPanel != null) endpointPanel.IsVisible = false;
                 if (apiKeyBox != null) apiKeyBox.Text = AppSettings.Current.LlmGeminiKey;
+                if (modelBox != null) modelBox.Text = AppSettings.Current.LlmGeminiModel;
                 break;
 
             case AiProcessorType.Custom:
                 if (apiPanel != null) apiPanel.IsVisible = true;
                 if (endpointPanel != null) endpointPanel.IsVisible = true;
                 if (apiKeyBox != null) apiKeyBox.Text = AppSettings.Current.LlmCustomKey;
+                if (modelBox != null) modelBox.Text = AppSettings.Current.LlmCustomModel;
                 if (endpointBox != null) endpointBox.Text = AppSettings.Current.LlmCustomEndpoint;
                 break;
         }
@@ -1340,6 +1344,10 @@ public partial class SettingsView : UserControl
         {
             UpdateStatus(WwiseStatus, WwiseStatusText, false, "Not configured");
         }
+
+        var aoCheck = this.FindControl<CheckBox>("AlwaysOverwriteCheck");
+        if (aoCheck != null)
+            aoCheck.IsChecked = AppSettings.Current.AlwaysOverwriteOnReplace;
 
         var vgCheck = this.FindControl<CheckBox>("ControllerEnabledCheck");
         if (vgCheck != null)

@@ -114,6 +114,17 @@ public partial class SettingsWindow : Window
         var statusText = this.FindControl<TextBlock>("FfmpegStatusText")!;
         var pathText = this.FindControl<TextBlock>("FfmpegPath")!;
 
+        // 0. A path the user picked earlier comes first
+        var savedFf = AppSettingsService.Current.FfmpegPath;
+        if (!string.IsNullOrEmpty(savedFf) && File.Exists(savedFf))
+        {
+            FfmpegExePath = savedFf;
+            statusIndicator.Fill = GreenBrush;
+            statusText.Text = "Selected";
+            pathText.Text = savedFf;
+            return;
+        }
+
         // 1. Check externals subfolder (PRIMARY location)
         var extFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "externals");
         // The externals folder beside the executable takes priority over PATH.
@@ -160,6 +171,16 @@ public partial class SettingsWindow : Window
         var statusIndicator = this.FindControl<Ellipse>("VgmstreamStatus")!;
         var statusText = this.FindControl<TextBlock>("VgmstreamStatusText")!;
         var pathText = this.FindControl<TextBlock>("VgmstreamPath")!;
+
+        var savedVgm = AppSettingsService.Current.VgmstreamPath;
+        if (!string.IsNullOrEmpty(savedVgm) && File.Exists(savedVgm))
+        {
+            VgmstreamExePath = savedVgm;
+            statusIndicator.Fill = GreenBrush;
+            statusText.Text = "Selected";
+            pathText.Text = savedVgm;
+            return;
+        }
 
         var appDir = AppDomain.CurrentDomain.BaseDirectory;
         var possiblePaths = new[]

@@ -373,9 +373,8 @@ namespace SoundFactory.Services
                     if (metaOld != null)
                     {
                         // Writes the old data under the new path, then removes the old file so
-                        // migration happens once.
-                        SaveMetadata(pckPath, metaOld);
-                        try { File.Delete(oldPath); } catch { }
+                        // migration happens once. A failed write keeps the old file.
+                        if (SaveMetadata(pckPath, metaOld)) { try { File.Delete(oldPath); } catch { } }
                     }
                     return metaOld;
                 }
@@ -388,11 +387,10 @@ namespace SoundFactory.Services
         /// <summary>
         /// Save metadata for a PCK (into AppData/SoundFactory/metadata/).
         /// </summary>
-        public static void SaveMetadata(string pckPath, PckSlotMetadata metadata)
+        public static bool SaveMetadata(string pckPath, PckSlotMetadata metadata)
         {
             var metaPath = GetMetadataPath(pckPath);
-            // Any failure in this block is swallowed; callers get no signal that metadata was not
-            // saved.
+            // Any failure in this block is swallowed and returns false.
             try
             {
                 // Name, full path and timestamp are overwritten on every save, so they describe
@@ -405,8 +403,9 @@ namespace SoundFactory.Services
                 File.WriteAllText(metaPath, json);
                 // Reached only after the write succeeds.
                 metadata.InvalidateLookups();
+                return true;
             }
-            catch (Exception) { }
+            catch (Exception) { return false; }
         }
 
         /// <summary>

@@ -383,6 +383,14 @@ public class TitantronCacheService
                     string localFile = !string.IsNullOrEmpty(me.LocalPath)
                         ? me.LocalPath : $"{me.FileId}.mp4";
                     string fullPath = Path.Combine(CacheDir, Path.GetFileName(localFile));
+                    // A downloaded file of a different video that the ZIP did not replace is deleted.
+                    if (!zipVideoNames.Contains(Path.GetFileName(fullPath)) &&
+                        _index.TryGetValue(me.FileId, out var existing) &&
+                        !string.IsNullOrEmpty(existing.VideoId) && existing.VideoId != me.VideoId &&
+                        File.Exists(existing.LocalPath))
+                    {
+                        try { File.Delete(existing.LocalPath); } catch { }
+                    }
 
                     // Always register entry from manifest — even if file wasn't in ZIP
                     me.LocalPath = fullPath;

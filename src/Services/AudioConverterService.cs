@@ -128,8 +128,10 @@ public class AudioConverterService
             using var process = Process.Start(psi);
             if (process == null) return null;
 
-            var output = await process.StandardOutput.ReadToEndAsync(ct);
-            var error = await process.StandardError.ReadToEndAsync(ct);
+            var outputTask = process.StandardOutput.ReadToEndAsync(ct);
+            var errorTask = process.StandardError.ReadToEndAsync(ct);
+            var output = await outputTask;
+            var error = await errorTask;
             await process.WaitForExitAsync(ct);
 
             var info = new AudioFileInfo { FilePath = filePath };

@@ -164,11 +164,20 @@ namespace SoundFactory.Views
                 string inputPath = _files[0];
                 // Each preview gets a fresh, unique temp name, so it never overwrites a file that
                 // a previous reader may still hold. StopPreview deletes it.
-                _currentPreviewPath = Path.Combine(Path.GetTempPath(), "pck_preview_" + Guid.NewGuid().ToString("N") + ".wav");
+                var previewPath = Path.Combine(Path.GetTempPath(), "pck_preview_" + Guid.NewGuid().ToString("N") + ".wav");
+                _currentPreviewPath = previewPath;
                 
                 // Decoding, filtering and writing run off the UI thread so the window stays
                 // responsive during processing.
-                await Task.Run(() => CreatePreviewFile(inputPath, _currentPreviewPath, settings));
+                await Task.Run(() => CreatePreviewFile(inputPath, previewPath, settings));
+
+                // The preview was stopped or replaced while processing; this file is no longer tracked.
+                if (_currentPreviewPath != previewPath)
+                {
+                    try { File.Delete(previewPath); }
+                    catch { }
+                    return;
+                }
 
                 if (!File.Exists(_currentPreviewPath))
                 {

@@ -791,6 +791,7 @@ namespace SoundFactory.Views
             {
                 _files.Add(editedWavPath);
             }
+            UpdateDurationDisplay();
 
             var countText = this.FindControl<TextBlock>("FileCountText");
             if (countText != null)

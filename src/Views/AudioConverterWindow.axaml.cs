@@ -115,6 +115,7 @@ public partial class AudioConverterWindow : Window
 
         // Add the input file
         window._files.Add(inputWavPath);
+        window.UpdateDurationDisplay();
 
         // Use a temp output folder
         window._singleFileTempOutput = Path.Combine(Path.GetTempPath(), $"pck_adjust_{Guid.NewGuid():N}.wem");

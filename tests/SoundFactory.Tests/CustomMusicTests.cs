@@ -187,6 +187,41 @@ public class CustomMusicTests : IDisposable
     }
 
     [Fact]
+    public async Task PageCompleteRebuild_WithoutTheLinkedGamesVanillaBase_LeavesMusicPckAlone()
+    {
+        var music = GameMusicPck("WWE 2K24");
+        var before = File.ReadAllBytes(music);
+        var otherGame = Path.Combine(AppContext.BaseDirectory, "Data", "Games", "WWE2K25", "music.pck");
+        Directory.CreateDirectory(Path.GetDirectoryName(otherGame)!);
+        File.WriteAllText(otherGame, "WWE2K25 vanilla");
+        try
+        {
+            using var page = new CustomMusicWindowViewModel(null!, sharedMusicPckPath: music) { CompleteRebuild = true };
+
+            await page.SyncMusicPckCommand.ExecuteAsync(null);
+
+            Assert.Equal(before, File.ReadAllBytes(music));
+            Assert.False(page.HasVanillaBackup);
+        }
+        finally
+        {
+            File.Delete(otherGame);
+        }
+    }
+
+    [Fact]
+    public void ParseAgain_AFileWithoutHirc_ForgetsThePreviousFilesMappings()
+    {
+        var parser = new MusicBankParser();
+        parser.Parse(GameMusicPck());
+        Assert.Equal(7, parser.GetFileIdToIndexMap()[555]);
+
+        parser.Parse(CreateCustomPck("Custom_Music.pck"));
+
+        Assert.Empty(parser.GetFileIdToIndexMap());
+    }
+
+    [Fact]
     public void AddSlots_KeepsTheAudioAndAppendsPlaceholdersAfterTheLastId()
     {
         var path = CreateCustomPck("Custom_Music.pck");

@@ -99,6 +99,37 @@ public class ConvertTests : IDisposable
     }
 
     [Fact]
+    public async Task ConverterPage_ConsoleWritingMuchToStderr_Finishes()
+    {
+        var standIn = WwiseUtilities.FindWwiseInstallations()[0].WwiseCliPath;
+        var root = Path.Combine(_dir, "Wwise 2023.1.7.8889");
+        var console = Path.Combine(Directory.CreateDirectory(Path.Combine(root, "Authoring", "x64", "Release", "bin")).FullName, "WwiseConsole.exe");
+        File.WriteAllText(console, $"#!/bin/sh\nhead -c 1000000 /dev/zero | tr '\\0' x >&2\nexec \"{standIn}\" \"$@\"\n");
+        File.SetUnixFileMode(console, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var saved = AppSettingsService.Current.WwiseRootPath;
+        AppSettingsService.Current.WwiseRootPath = root;
+        try
+        {
+            var result = await new WwiseConverterService().ConvertToWemAsync(MakeWav("noisy.wav", 1), Path.Combine(_dir, "noisy.wem"))
+                .WaitAsync(TimeSpan.FromSeconds(60));
+            Assert.True(result.Success, result.ErrorMessage);
+        }
+        finally { AppSettingsService.Current.WwiseRootPath = saved; }
+    }
+
+    [Fact]
+    public async Task OpusWem_SixChannelSourceKeepsItsDuration()
+    {
+        var wem = Path.Combine(_dir, "surround.wem");
+        Assert.Null(OpusWemEncoder.Encode(MakeWav("surround.wav", 1, channels: 6), wem));
+
+        var vgm = new VgmStreamService();
+        vgm.Detect();
+        var wav = await vgm.DecodeToWavAsync(wem, 1, wem + ".wav");
+        Assert.Equal(1.0, AudioEditorService.GetDuration(wav!), 0.02);
+    }
+
+    [Fact]
     public void EditorSave_TrimsFadesAndDropsMutedRegion()
     {
         var input = MakeWav("src.wav", 3);

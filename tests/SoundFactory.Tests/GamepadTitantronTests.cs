@@ -99,6 +99,30 @@ public class GamepadTitantronTests
     }
 
     [Fact]
+    public async Task YouTubeLookup_FindsTheVideoWithYtDlpOnlyOnThePath()
+    {
+        SetUpYtDlp();
+        var bundled = Path.Combine(AppContext.BaseDirectory, "yt-dlp", "yt-dlp");
+        var onPath = Directory.CreateTempSubdirectory("sf-path").FullName;
+        File.Move(bundled, Path.Combine(onPath, "yt-dlp"));
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", onPath + Path.PathSeparator + path);
+        try
+        {
+            var lookup = new YouTubeLookupService();
+            var found = await lookup.LookupAsync(1, "Alpha - Beta");
+
+            Assert.True(lookup.IsAvailable);
+            Assert.Equal("Alpha Beta Entrance Video", found?.Title);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+            File.Move(Path.Combine(onPath, "yt-dlp"), bundled, true);
+        }
+    }
+
+    [Fact]
     public async Task Titantron_PlaysTheLookedUpVideo()
     {
         var videos = SetUpYtDlp();

@@ -133,6 +133,28 @@ public class NamesTests
     }
 
     [Fact]
+    public async Task SelectedGame_RefreshKeepsTheGameLabels()
+    {
+        var game = "Test Game " + Guid.NewGuid().ToString("N");
+        var labels = new LabelOverrideService();
+        labels.LoadForGame(game.Replace(" ", ""));
+        labels.SetLabelByFileId(777, "Crowd Cheer");
+        labels.Save();
+        var g = new SteamGameService.GameInfo { Name = game };
+        using var vm = new MainViewModel();
+
+        vm.SelectedGame = g;
+        for (int i = 0; i < 50 && vm.LabelOverrideCount != 1; i++) await Task.Delay(100);
+        vm.SelectedGame = null;
+        vm.SelectedGame = g;
+        for (int i = 0; i < 50 && vm.LabelOverrideCount != 1; i++) await Task.Delay(100);
+
+        var reloaded = new LabelOverrideService();
+        reloaded.LoadForGame(game.Replace(" ", ""));
+        Assert.Equal("Crowd Cheer", reloaded.GetLabelByFileId(777));
+    }
+
+    [Fact]
     public void LabelOverrides_RemoveLabelAlsoDropsItsFileIdLabel()
     {
         var labels = new LabelOverrideService();

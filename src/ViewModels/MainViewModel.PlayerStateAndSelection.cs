@@ -140,7 +140,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // Determine the game name for cache key. Standalone mode uses a sentinel.
         string gameName = value != null ? NormalizeGameName(value.Name) : "_standalone";
 
-        // HCC ARCH-PERF-001: Swap cache scope to this game's directory
+        // Swap the cache scope to this game's directory
         _gameCache.SwitchGame(gameName);
 
         // Reset cross-game parse state

@@ -1249,13 +1249,13 @@ namespace SoundFactory.Services
 
                     // Prefer files we didn't see in wemsBefore (truly new this run),
                     // then fall back to the most recently written .wem from this run.
-                    var wemx = produced.FirstOrDefault(w => !wemsBefore.Contains(w))
+                    var producedWem = produced.FirstOrDefault(w => !wemsBefore.Contains(w))
                             ?? produced.Where(w => File.GetLastWriteTimeUtc(w) >= runStartUtc)
                                        .OrderByDescending(w => File.GetLastWriteTimeUtc(w)).FirstOrDefault();
 
                     // The selection prefers any file missing from the latest snapshot. Failing
                     // that, it takes the newest .wem in the project written during this run.
-                    if (wemx == null || !File.Exists(wemx))
+                    if (producedWem == null || !File.Exists(producedWem))
                     {
                         var errOutput = string.Join(" | ", new[] { stderr, stdout }.Where(s => !string.IsNullOrWhiteSpace(s)));
                         result.ErrorMessage =
@@ -1269,7 +1269,7 @@ namespace SoundFactory.Services
                         outputPath = Path.ChangeExtension(inputPath, ".wem");
                     var outDir = Path.GetDirectoryName(outputPath);
                     if (!string.IsNullOrEmpty(outDir)) Directory.CreateDirectory(outDir);
-                    File.Copy(wemx, outputPath, true);
+                    File.Copy(producedWem, outputPath, true);
 
                     // 5b. X360 WEM bytes must be in RIFX (big-endian) container form.
                     if (needsEndianSwap)

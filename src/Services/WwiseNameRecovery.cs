@@ -328,7 +328,7 @@ public class WwiseNameRecovery
 
         await Task.Run(() =>
         {
-            foreach (var baseWword in wordList)
+            foreach (var baseWord in wordList)
             {
                 ct.ThrowIfCancellationRequested();
 
@@ -338,7 +338,7 @@ public class WwiseNameRecovery
                     {
                         // Only the word is lowercased; the prefixes and suffixes are already
                         // lowercase.
-                        var candidate = prefix + baseWword.ToLowerInvariant() + suffix;
+                        var candidate = prefix + baseWord.ToLowerInvariant() + suffix;
                         var hash = WwiseUtilities.GetFileId(candidate);
 
                         if (_targetIds.Contains(hash))

@@ -672,10 +672,10 @@ namespace SoundFactory.Services
             // 24. Anything else stays 20.
             if (filteredOffsets.Count > 0 && filteredOffsets[0] > 4)
             {
-                uint count20 = filteredOffsets[0] - 4;
-                if (count20 % 24 == 0 && count20 % 20 != 0) entrySize = 24;
-                else if (count20 % 20 == 0 && count20 % 24 != 0) entrySize = ENTRY_SIZE_V2;
-                else if (count20 % 24 == 0) entrySize = 24;
+                uint entryBytes = filteredOffsets[0] - 4;
+                if (entryBytes % 24 == 0 && entryBytes % 20 != 0) entrySize = 24;
+                else if (entryBytes % 20 == 0 && entryBytes % 24 != 0) entrySize = ENTRY_SIZE_V2;
+                else if (entryBytes % 24 == 0) entrySize = 24;
             }
             info.BeEntrySize = entrySize;
 
@@ -745,7 +745,7 @@ namespace SoundFactory.Services
                 {
                     long entryStartPos = reader.BaseStream.Position;
                     uint feId = ReadU32BE(reader);
-                    uint szW1 = ReadU32BE(reader); // block size (u32BE)
+                    uint blockSize = ReadU32BE(reader); // block size (u32BE)
                     uint actualSize, blockOffset, folderId;
                     if (entrySize == 24)
                     {
@@ -767,7 +767,7 @@ namespace SoundFactory.Services
                     uint scale;
                     // A zero block size is taken as 2048. Example: block offset 10 with block size
                     // 0x800 gives byte offset 20480.
-                    if (szW1 > 0) scale = szW1; else scale = 2048;
+                    if (blockSize > 0) scale = blockSize; else scale = 2048;
                     long actualStreamOffset = (long)blockOffsetScaled * scale;
 
                     // detect magic bytes at the streamOffset for the codec badge
@@ -791,7 +791,7 @@ namespace SoundFactory.Services
                     {
                         Index = allIndex++,
                         FileId = feId,
-                        BlockSize = szW1 > 0 ? szW1 : 2048u,
+                        BlockSize = blockSize > 0 ? blockSize : 2048u,
                         Size = actualSize,
                         BlockOffset = blockOffset,
                         Offset = actualStreamOffset,
@@ -829,11 +829,11 @@ namespace SoundFactory.Services
         // Debug dump of up to the first 256 header bytes. It does not affect the result.
         byte[] hdr = new byte[Math.Min(256, (int)info.HeaderSize)];
         reader.Read(hdr, 0, hdr.Length);
-        for (int _h = 0; _h < hdr.Length; _h += 16)
+        for (int rowOffset = 0; rowOffset < hdr.Length; rowOffset += 16)
         {
-            var _hex = string.Join(" ", hdr.Skip(_h).Take(16).Select(b => $"{b:X2}"));
-            var _chs = string.Join("", hdr.Skip(_h).Take(16).Select(b => b >= 32 && b < 127 ? (char)b : '.'));
-            System.Diagnostics.Debug.WriteLine($"  [HEADER] 0x{_h:X4}: {_hex}  {_chs}");
+            var hexText = string.Join(" ", hdr.Skip(rowOffset).Take(16).Select(b => $"{b:X2}"));
+            var asciiText = string.Join("", hdr.Skip(rowOffset).Take(16).Select(b => b >= 32 && b < 127 ? (char)b : '.'));
+            System.Diagnostics.Debug.WriteLine($"  [HEADER] 0x{rowOffset:X4}: {hexText}  {asciiText}");
         }
 
         // === LANGUAGE NAME EXTRACTION ===
@@ -1455,14 +1455,14 @@ namespace SoundFactory.Services
                 while (i < rd - 12)
                 {
                     // RIFF/RIFX header: chunk size at bytes [4..7] (BE for RIFX), format "WAVE"
-                    bool riff4861 = buf[i] == 0x52 && buf[i + 1] == 0x49 && buf[i + 2] == 0x46 && buf[i + 3] == 0x46;
-                    bool rifxfmt = buf[i] == 0x52 && buf[i + 1] == 0x49 && buf[i + 2] == 0x46 && buf[i + 3] == 0x58;
-                    if (riff4861 || rifxfmt)
+                    bool isRiff = buf[i] == 0x52 && buf[i + 1] == 0x49 && buf[i + 2] == 0x46 && buf[i + 3] == 0x46;
+                    bool isRifx = buf[i] == 0x52 && buf[i + 1] == 0x49 && buf[i + 2] == 0x46 && buf[i + 3] == 0x58;
+                    if (isRiff || isRifx)
                     {
                         // The total length is the chunk size field plus the 8-byte header; the
                         // field is big-endian for RIFX. Example: a size field of 0x1000 gives
                         // 0x1008 bytes.
-                        long chunkSize = (rifxfmt ? ((uint)buf[i + 4] << 24 | (uint)buf[i + 5] << 16 | (uint)buf[i + 6] << 8 | buf[i + 7])
+                        long chunkSize = (isRifx ? ((uint)buf[i + 4] << 24 | (uint)buf[i + 5] << 16 | (uint)buf[i + 6] << 8 | buf[i + 7])
                             : BitConverter.ToUInt32(buf, i + 4)) + 8;
                         if (i + 11 < rd && buf[i + 8] == 0x57 && buf[i + 9] == 0x41 && buf[i + 10] == 0x56 && buf[i + 11] == 0x45)
                         {
@@ -3321,8 +3321,8 @@ namespace SoundFactory.Services
                     var bytes = new byte[12];
                     using (var f = File.OpenRead(wemPath))
                         f.Read(bytes, 0, 12);
-                    string _wg = Encoding.ASCII.GetString(bytes, 0, 4);
-                    if ((_wg != "RIFF" && _wg != "RIFX") || Encoding.ASCII.GetString(bytes, 8, 4) != "WAVE")
+                    string riffTag = Encoding.ASCII.GetString(bytes, 0, 4);
+                    if ((riffTag != "RIFF" && riffTag != "RIFX") || Encoding.ASCII.GetString(bytes, 8, 4) != "WAVE")
                     {
                         result.Success = false;
                         result.Message = $"Not a valid WEM file: {Path.GetFileName(wemPath)}";

@@ -83,13 +83,13 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
             string? betterName = null;
             // Half-open range: 1080000000 is included, 1580000000 is not.
-            bool isCrowdFile = entry.FileId >= 1080000000 && entry.FileId < 1580000000;
+            bool isInCustomRange = entry.FileId >= 1080000000 && entry.FileId < 1580000000;
             if (entry.IsIndexResolved)
                 betterName = _labelOverrides.GetLabel(entry.IndexId);
             if (betterName == null)
                 betterName = _labelOverrides.GetLabelByFileId(entry.FileId);
-            // Crowd-range entries get music-list names only when a bake folder is configured.
-            bool skipMusicList = isCrowdFile && !bakeConfigured;
+            // Custom-range entries get music-list names only when a bake folder is configured.
+            bool skipMusicList = isInCustomRange && !bakeConfigured;
             if (betterName == null && entry.IsIndexResolved && isMusicFile && !skipMusicList
                 && _musicList.IsLoaded)
             {
@@ -254,8 +254,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
                     betterName = _labelOverrides.GetLabel(entry.IndexId);
                 if (betterName == null)
                     betterName = _labelOverrides.GetLabelByFileId(entry.FileId);
-                bool isCrowdFile = entry.FileId >= 1080000000 && entry.FileId < 1580000000;
-                bool skipMusicList = isCrowdFile && !bakeConfigured;
+                bool isInCustomRange = entry.FileId >= 1080000000 && entry.FileId < 1580000000;
+                bool skipMusicList = isInCustomRange && !bakeConfigured;
                 if (betterName == null && entry.IsIndexResolved && effectiveIsMusicFile && !skipMusicList
                     && _musicList.IsLoaded)
                     betterName = _musicList.GetDisplayName(entry.IndexId);

@@ -703,13 +703,13 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
                 // 2) Universal dictionary lookup by FileId. In the custom music range
                 //    (1080000000+) only when the entry's game tag is absent or matches.
-                bool _isInCustomRange = entry.FileId >= 1080000000U && entry.FileId < 1580000000U;
+                bool isInCustomRange = entry.FileId >= 1080000000U && entry.FileId < 1580000000U;
                 if (labelCandidate == null && _soundDatabase.IsLoaded)
                 {
                     // Inside the custom range, a database name is used only when its game tag is
                     // empty or equals the detected game. With no game detected, any tagged name is
                     // skipped.
-                    if (!_isInCustomRange ||
+                    if (!isInCustomRange ||
                         (_soundDatabase.GetGameTag(entry.FileId) is var gameTag &&
                         (string.IsNullOrEmpty(gameTag) ||
                         (!string.IsNullOrEmpty(gameId) &&
@@ -720,7 +720,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 }
 
                 // 3) Custom music IDs (1080000000+).
-                if (labelCandidate == null && _isInCustomRange)
+                if (labelCandidate == null && isInCustomRange)
                 {
                     // Custom IDs map to 3000 plus their offset into the range: 1080000005 becomes
                     // 3005. The int cast cannot overflow because the range ends below 1580000000.

@@ -308,9 +308,9 @@ namespace SoundFactory.ViewModels
                     // Keep this range the same as the one in the heuristic above. Inside it,
                     // music-list names are used only when the bake folder setting is non-empty and
                     // the music list belongs to the game detected for this folder.
-                    bool isPrestigeCrossoverZone = entry.FileId >= 1080000000 && entry.FileId < 1580000000;
-                    bool blockedByBakeDir = isPrestigeCrossoverZone && !isBakeDirValid;
-                    bool currentBankCanUseMusicNames = _musicList.IsLoaded && (!isPrestigeCrossoverZone || isExactGamePCK);
+                    bool isInCustomRange = entry.FileId >= 1080000000 && entry.FileId < 1580000000;
+                    bool blockedByBakeDir = isInCustomRange && !isBakeDirValid;
+                    bool currentBankCanUseMusicNames = _musicList.IsLoaded && (!isInCustomRange || isExactGamePCK);
 
                     // Try Music Name Map (User .ini) via Resolved ID
                     if (newName == null && isResolved && isMusicOrMusicCustom && !blockedByBakeDir && currentBankCanUseMusicNames)
@@ -330,7 +330,7 @@ namespace SoundFactory.ViewModels
                     if (newName == null && _soundDatabase.IsLoaded)
                     {
                         // Inside the crossover zone the database is only trusted if its game tag matches the current game.
-                        bool isTrustedDbMatch = !isPrestigeCrossoverZone;
+                        bool isTrustedDbMatch = !isInCustomRange;
 
                         if (!isTrustedDbMatch)
                         {

@@ -135,7 +135,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             // ── Fallback: scan all PCK files then cache the results ──
             // (Reached when the user has cache disabled, or when no
             // matching cache was found on disk.)
-            var newSearchIndex2 = new List<SoundEntry>();
+            var scannedSearchIndex = new List<SoundEntry>();
             var newIndexedPckData = new Dictionary<string, PckFileInfo>();
 
             await Task.Run(() =>
@@ -398,13 +398,13 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 foreach (var (info, entries, fullPath) in audioBag)
                 {
                     newIndexedPckData[fullPath] = info;
-                    newSearchIndex2.AddRange(entries);
+                    scannedSearchIndex.AddRange(entries);
                     totalSounds += entries.Count;
                 }
             }).ConfigureAwait(false);
 
             // Single batch assign — UI gets one clean swap
-            _searchIndex = newSearchIndex2;
+            _searchIndex = scannedSearchIndex;
             _indexedPckData = newIndexedPckData;
             // The ready flags are raised only after both collections have been swapped in, so
             // readers never see ready alongside the previous index.
@@ -432,9 +432,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 Dispatcher.UIThread.Post(ApplySearchFilter);
 
             // Migrate legacy metadata files for the indexed directories
-            var indexedDirs2 = _indexedPckData.Keys.Select(Path.GetDirectoryName).Where(d => !string.IsNullOrEmpty(d)).Distinct(StringComparer.OrdinalIgnoreCase)!;
-            _ = PckMetadataService.MigrateLegacyFilesAsync(indexedDirs2!);
-            MigrateLegacyBakFilesAsync(indexedDirs2!);
+            var scannedDirs = _indexedPckData.Keys.Select(Path.GetDirectoryName).Where(d => !string.IsNullOrEmpty(d)).Distinct(StringComparer.OrdinalIgnoreCase)!;
+            _ = PckMetadataService.MigrateLegacyFilesAsync(scannedDirs!);
+            MigrateLegacyBakFilesAsync(scannedDirs!);
         }
         catch (OperationCanceledException)
         {

@@ -80,7 +80,7 @@ namespace SoundFactory.ViewModels
             // Step 2: Smart convert — only WAV→WEM if the user dropped a .wav/.mp3/.ogg/.flac.
             // WEM files are imported natively (the pipeline is WEM-in / WEM-out), so we
             // verify the codec family matches the slot instead of blanket-reencoding.
-            string tempDrag = null;
+            string tempDir = null;
             // In multi-file mode the slot's own PCK is looked up in the index. If it is missing
             // there, or in single-file mode, the current PCK info is used. The result can still be
             // null, so later reads use ?. and fall back to the sound's own codec.
@@ -89,8 +89,8 @@ namespace SoundFactory.ViewModels
                 _indexedPckData.TryGetValue(replaceTargetPckPath, out replaceInfo);
             replaceInfo ??= _currentPckInfo;
 
-            string calIngestExt = Path.GetExtension(newWemPath).ToLowerInvariant();
-            if (calIngestExt == ".wem")
+            string pickedExtension = Path.GetExtension(newWemPath).ToLowerInvariant();
+            if (pickedExtension == ".wem")
             {
                 // WEM → WEM native import path. No re-encode, but we still verify the
                 // codec family matches the slot.
@@ -110,11 +110,11 @@ namespace SoundFactory.ViewModels
                         string tempBase = Path.GetTempPath();
                         // The "N" format gives a hyphen-free GUID, so each replace gets its own
                         // temp folder and leftover folders never collide.
-                        tempDrag = Path.Combine(tempBase, $"SoundFactory_Replace_{Guid.NewGuid():N}");
-                        Directory.CreateDirectory(tempDrag);
+                        tempDir = Path.Combine(tempBase, $"SoundFactory_Replace_{Guid.NewGuid():N}");
+                        Directory.CreateDirectory(tempDir);
 
                         StatusText = $"Re-encoding {newFamily} → {slotFamily}...";
-                        string intermediateWav = Path.Combine(tempDrag, "reencode.wav");
+                        string intermediateWav = Path.Combine(tempDir, "reencode.wav");
                         string decodedPath = await _vgmStream.DecodeToWavAsync(
                             newWemPath, 1, intermediateWav);
 
@@ -137,7 +137,7 @@ namespace SoundFactory.ViewModels
                         };
 
                         StatusText = $"Re-encoding → {conversionSettings.GetConversionName()}...";
-                        string outputPath = Path.Combine(tempDrag, "output.wem");
+                        string outputPath = Path.Combine(tempDir, "output.wem");
                         var convResult = await converter.ConvertToWemAsync(
                             intermediateWav, outputPath, conversionSettings, progress: null, CancellationToken.None);
 
@@ -155,19 +155,19 @@ namespace SoundFactory.ViewModels
                         }
 
                         // In this branch a failed or fallen-back re-encode does not abort; the
-                        // originally picked WEM is imported as-is. Clearing tempDrag makes the
+                        // originally picked WEM is imported as-is. Clearing tempDir makes the
                         // big-endian step create a new temp folder of its own.
                         if (!convResult.Success || !File.Exists(outputPath))
                         {
                             StatusText = "⚠ Re-encode failed — using original WEM.";
                             newWemPath = files[0].Path.LocalPath;
-                            tempDrag = null;
+                            tempDir = null;
                         }
                         else if (convResult.CodecFellBack)
                         {
                             StatusText = $"⚠ {convResult.RequestedPreset} not available — using original WEM.";
                             newWemPath = files[0].Path.LocalPath;
-                            tempDrag = null;
+                            tempDir = null;
                         }
                         else
                         {
@@ -188,18 +188,18 @@ namespace SoundFactory.ViewModels
             }
             // Non-WEM files get re-encoded into the slot's codec; .mp3/.ogg/.flac are
             // decoded to WAV first.
-            else if (calIngestExt != ".wem")
+            else if (pickedExtension != ".wem")
             {
                 // Unlike the WEM branch, every failure here aborts, because there is no WEM to
                 // fall back on.
                 try
                 {
                     string tempBase = Path.GetTempPath();
-                    tempDrag = Path.Combine(tempBase, $"SoundFactory_Replace_{Guid.NewGuid():N}");
-                    Directory.CreateDirectory(tempDrag);
+                    tempDir = Path.Combine(tempBase, $"SoundFactory_Replace_{Guid.NewGuid():N}");
+                    Directory.CreateDirectory(tempDir);
 
                     string convSource;
-                    if (calIngestExt == ".wav")
+                    if (pickedExtension == ".wav")
                     {
                         // WAV input is fed to the encoder directly, with no temp copy.
                         convSource = newWemPath;
@@ -207,9 +207,9 @@ namespace SoundFactory.ViewModels
                     else
                     {
                         StatusText = $"Converting {Path.GetFileName(newWemPath)} → WAV...";
-                        convSource = Path.Combine(tempDrag, "convert.wav");
-                        var converter0 = new AudioConverterService();
-                        var (convertOk, convertError) = await converter0.ConvertToWavWithErrorAsync(
+                        convSource = Path.Combine(tempDir, "convert.wav");
+                        var wavConverter = new AudioConverterService();
+                        var (convertOk, convertError) = await wavConverter.ConvertToWavWithErrorAsync(
                             newWemPath, convSource);
                         if (!convertOk || !File.Exists(convSource))
                         {
@@ -220,30 +220,30 @@ namespace SoundFactory.ViewModels
                         }
                     }
 
-                    var converter2 = new WwiseConverterService();
+                    var wemConverter = new WwiseConverterService();
                     string audioCodec = replaceInfo?.DetectedCodec ?? SelectedSound.Codec;
-                    var conversionSettings2 = new WwiseConversionSettings
+                    var wemSettings = new WwiseConversionSettings
                     {
                         // Preserve the target file's actual codec.
                         Preset = WwiseConversionSettings.PresetForCodec(audioCodec)
                     };
                     // Same rule as the re-encode path: an unknown slot rate falls back to 48000
                     // Hz.
-                    conversionSettings2.SampleRate = SelectedSound.SampleRate > 0 ? SelectedSound.SampleRate : 48000;
-                    conversionSettings2.PreferLegacyInstall = replaceInfo?.IsBigEndian ?? false;
+                    wemSettings.SampleRate = SelectedSound.SampleRate > 0 ? SelectedSound.SampleRate : 48000;
+                    wemSettings.PreferLegacyInstall = replaceInfo?.IsBigEndian ?? false;
 
-                    StatusText = $"Encoding → WEM ({conversionSettings2.GetConversionName()})...";
-                    string outputWem = Path.Combine(tempDrag, "output.wem");
-                    var result = await converter2.ConvertToWemAsync(
-                        convSource, outputWem, conversionSettings2, progress: null, CancellationToken.None);
+                    StatusText = $"Encoding → WEM ({wemSettings.GetConversionName()})...";
+                    string outputWem = Path.Combine(tempDir, "output.wem");
+                    var result = await wemConverter.ConvertToWemAsync(
+                        convSource, outputWem, wemSettings, progress: null, CancellationToken.None);
 
                     if (!result.Success && result.NeedsLegacyProjectSetup)
                     {
                         bool setUpNow = await PromptForLegacyWwiseProjectAsync();
                         if (setUpNow)
                         {
-                            result = await converter2.ConvertToWemAsync(
-                                convSource, outputWem, conversionSettings2, progress: null, CancellationToken.None);
+                            result = await wemConverter.ConvertToWemAsync(
+                                convSource, outputWem, wemSettings, progress: null, CancellationToken.None);
                         }
                     }
 
@@ -288,14 +288,14 @@ namespace SoundFactory.ViewModels
 
                         // The conversion temp folder is reused when one exists. CreateDirectory
                         // does nothing if the folder is already there.
-                        if (tempDrag == null)
+                        if (tempDir == null)
                         {
                             var tempRifxBase = Path.GetTempPath();
-                            tempDrag = Path.Combine(tempRifxBase, $"SoundFactory_RIFX_{Guid.NewGuid():N}");
+                            tempDir = Path.Combine(tempRifxBase, $"SoundFactory_RIFX_{Guid.NewGuid():N}");
                         }
-                        Directory.CreateDirectory(tempDrag);
+                        Directory.CreateDirectory(tempDir);
 
-                        var rifxPath = Path.Combine(tempDrag,
+                        var rifxPath = Path.Combine(tempDir,
                             Path.GetFileNameWithoutExtension(newWemPath) + "_rifx.wem");
 
                         var converted = WwisePckService.ConvertWemToRifx(newWemPath, rifxPath);

@@ -802,9 +802,9 @@ public partial class AdvancedEditorWindow : Window
         var wf = this.FindControl<WaveformControl>("WaveformCanvas");
         if (wf == null || wf.Selection == null) { SelectionInfo.Text = ""; return; }
         var (s1, s2) = wf.Selection.Value;
-        double a = Math.Min(s1, s2) * _totalDuration;
-        double b = Math.Max(s1, s2) * _totalDuration;
-        SelectionInfo.Text = $"Selection: {FormatTime(a)} → {FormatTime(b)} ({FormatTime(b - a)})";
+        double selStart = Math.Min(s1, s2) * _totalDuration;
+        double selEnd = Math.Max(s1, s2) * _totalDuration;
+        SelectionInfo.Text = $"Selection: {FormatTime(selStart)} → {FormatTime(selEnd)} ({FormatTime(selEnd - selStart)})";
     }
 
     private static string FormatTime(double seconds)

@@ -526,30 +526,30 @@ namespace SoundFactory.Views
 
         private async void BrowseOutput_Click(object? sender, RoutedEventArgs e)
         {
-            var dialog = await StorageProvider.OpenFolderPickerAsync(new Avalonia.Platform.Storage.FolderPickerOpenOptions
+            var folders = await StorageProvider.OpenFolderPickerAsync(new Avalonia.Platform.Storage.FolderPickerOpenOptions
             {
                 Title = "Select Output Folder",
                 AllowMultiple = false
             });
 
-            if (dialog.Count > 0)
+            if (folders.Count > 0)
             {
-                _outputFolder = dialog[0].Path.LocalPath;
+                _outputFolder = folders[0].Path.LocalPath;
                 this.FindControl<TextBox>("OutputFolderText")!.Text = _outputFolder;
             }
         }
 
         private async void ConfigureWwise_Click(object? sender, RoutedEventArgs e)
         {
-            var dialog = await StorageProvider.OpenFolderPickerAsync(new Avalonia.Platform.Storage.FolderPickerOpenOptions
+            var folders = await StorageProvider.OpenFolderPickerAsync(new Avalonia.Platform.Storage.FolderPickerOpenOptions
             {
                 Title = "Select Wwise Installation Folder (e.g., C:\\Wwise 2025.1.0)",
                 AllowMultiple = false
             });
 
-            if (dialog.Count > 0)
+            if (folders.Count > 0)
             {
-                _converter.SetWwisePath(dialog[0].Path.LocalPath);
+                _converter.SetWwisePath(folders[0].Path.LocalPath);
                 UpdateWwiseStatus();
             }
         }

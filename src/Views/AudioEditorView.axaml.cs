@@ -772,9 +772,9 @@ public partial class AudioEditorView : UserControl
     {
         var wf = this.FindControl<WaveformControl>("Waveform");
         if (wf == null || wf.Selection == null) { Txt("SelectionLabel").Text = ""; return; }
-        var (a, b) = wf.Selection.Value;
-        double s = Math.Min(a, b) * _totalDuration, e = Math.Max(a, b) * _totalDuration;
-        Txt("SelectionLabel").Text = $"Sel: {FormatTime(s)} → {FormatTime(e)} ({FormatTime(e - s)})";
+        var (s1, s2) = wf.Selection.Value;
+        double selStart = Math.Min(s1, s2) * _totalDuration, selEnd = Math.Max(s1, s2) * _totalDuration;
+        Txt("SelectionLabel").Text = $"Sel: {FormatTime(selStart)} → {FormatTime(selEnd)} ({FormatTime(selEnd - selStart)})";
     }
 
     // Shorthand helpers to make the code above cleaner

@@ -184,8 +184,8 @@ namespace SoundFactory.Views
                         if (DataContext is MainViewModel vmRef
                             && !string.IsNullOrEmpty(vmRef.PendingAdjustWavPath))
                         {
-                            var converterView2 = this.FindControl<AudioConverterView>("ConverterView");
-                            converterView2?.LoadFileForAdjust(
+                            var converterView = this.FindControl<AudioConverterView>("ConverterView");
+                            converterView?.LoadFileForAdjust(
                                 vmRef.PendingAdjustWavPath,
                                 vmRef.PendingAdjustSoundName ?? "Sound",
                                 vmRef.PendingAdjustCodec);

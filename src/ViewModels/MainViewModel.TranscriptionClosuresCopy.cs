@@ -20,7 +20,7 @@ namespace SoundFactory.ViewModels;
 
 public partial class MainViewModel : ObservableObject, IDisposable
 {
-  private sealed partial class kc
+  private sealed partial class TranscribeWorkers
   {
     internal async System.Threading.Tasks.Task
     DecodeAllAsync ()
@@ -34,28 +34,28 @@ public partial class MainViewModel : ObservableObject, IDisposable
         .whisperParallelism, 4, 8));
         // The index i is the clip's position in toTranscribe. It travels through the channel so
         // progress can show i + 1 out of Count.
-        await System.Threading.Tasks.Task.WhenAll(this.bwb.bvx.toTranscribe.
+        await System.Threading.Tasks.Task.WhenAll(this.tally.batch.toTranscribe.
         Select<SoundEntry, System.Threading.Tasks.Task>(async (SoundEntry sound, int i)
         =>
         {
-          await decodeSemaphore.WaitAsync(this.bwb.bvx.ct);
+          await decodeSemaphore.WaitAsync(this.tally.batch.ct);
           try
           {
-            this.bwb.bvx.ct.ThrowIfCancellationRequested();
+            this.tally.batch.ct.ThrowIfCancellationRequested();
             // In multi-file mode each entry reads from its own source pack. A missing path falls
             // back to the current file.
-            string currentSourcePck = this.bwb.bvx.isMultiFile &&
+            string currentSourcePck = this.tally.batch.isMultiFile &&
             !string.IsNullOrEmpty(sound.SourceFilePath) ? sound.SourceFilePath :
-            this.bwb.bvx.currentFilePath;
+            this.tally.batch.currentFilePath;
             if (string.IsNullOrEmpty(currentSourcePck))
               return;
             PckFileInfo pi = (PckFileInfo) null;
-            if (this.bwb.bvx.isMultiFile && !string.IsNullOrEmpty(sound.SourceFilePath))
-              this.bwb.bvx.indexedDataSnapshot.TryGetValue(sound.SourceFilePath, out pi);
+            if (this.tally.batch.isMultiFile && !string.IsNullOrEmpty(sound.SourceFilePath))
+              this.tally.batch.indexedDataSnapshot.TryGetValue(sound.SourceFilePath, out pi);
             // If the source path is not in the index snapshot, the current pack's info is used
             // instead.
             if (pi == null)
-              pi = this.bwb.bvx.currentPckInfoSnapshot;
+              pi = this.tally.batch.currentPckInfoSnapshot;
             if (pi == null)
               return;
             int emb = pi.EmbeddedFiles.FindIndex((PckEmbeddedFile e) => e.FileId == sound.FileId);
@@ -69,12 +69,12 @@ public partial class MainViewModel : ObservableObject, IDisposable
             {
               fs.Seek(embeddedInfo.Offset, SeekOrigin.Begin);
               byte[] data = new byte[(int) embeddedInfo.Size];
-              await fs.ReadAsync(data, 0, (int) embeddedInfo.Size, this.bwb.bvx.ct);
-              await File.WriteAllBytesAsync(wemPath, data, this.bwb.bvx.ct);
+              await fs.ReadAsync(data, 0, (int) embeddedInfo.Size, this.tally.batch.ct);
+              await File.WriteAllBytesAsync(wemPath, data, this.tally.batch.ct);
             }
             string result =
-            await this.bwb.bvx.bvn._vgmStream.DecodeToWavAsync(wemPath,
-            1, wavPath, this.bwb.bvx.ct);
+            await this.tally.batch.viewModel._vgmStream.DecodeToWavAsync(wemPath,
+            1, wavPath, this.tally.batch.ct);
             try
             {
               File.Delete(wemPath);
@@ -83,7 +83,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             // A clip is queued only when the decoder returned a result and the WAV exists.
             // Otherwise it is dropped and counted as neither success nor failure.
             if (result != null && File.Exists(wavPath))
-              await channel.Writer.WriteAsync((sound, wavPath, i), this.bwb.bvx.ct);
+              await channel.Writer.WriteAsync((sound, wavPath, i), this.tally.batch.ct);
           }
           catch (OperationCanceledException)
           {
@@ -112,14 +112,14 @@ public partial class MainViewModel : ObservableObject, IDisposable
     {
       // Every worker runs the same cached delegate against the one shared channel, so each queued
       // clip is taken by exactly one worker.
-      return System.Threading.Tasks.Task.Run(this.bwc ?? (this.bwc = this.TranscribeQueuedAsync), this
-      .bwb.bvx.ct);
+      return System.Threading.Tasks.Task.Run(this.cachedTranscribeQueued ?? (this.cachedTranscribeQueued = this.TranscribeQueuedAsync), this
+      .tally.batch.ct);
     }
     internal async System.Threading.Tasks.Task
     TranscribeQueuedAsync ()
     {
       await foreach (var (sound, wavPath, i) in
-      this.channel.Reader.ReadAllAsync(this.bwb.bvx.ct))
+      this.channel.Reader.ReadAllAsync(this.tally.batch.ct))
       {
         TranscribeItem item = new TranscribeItem()
         {
@@ -127,14 +127,14 @@ public partial class MainViewModel : ObservableObject, IDisposable
         };
         item.sound = sound;
         item.i = i;
-        this.bwb.bvx.ct.ThrowIfCancellationRequested();
+        this.tally.batch.ct.ThrowIfCancellationRequested();
         item.soundName = item.sound.Name;
         Avalonia.Threading.Dispatcher.UIThread.Post(item.ShowProgress);
         try
         {
           SoundFactory.Services.TranscriptionResult transcriptionResult =
-          await this.bwb.bvx.bvn._transcribeService.
-          TranscribeAsync(wavPath, this.bwb.bvx.promptHint, this.bwb.bvx.ct);
+          await this.tally.batch.viewModel._transcribeService.
+          TranscribeAsync(wavPath, this.tally.batch.promptHint, this.tally.batch.ct);
           try
           {
             File.Delete(wavPath);
@@ -155,7 +155,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             capturedVars.item = item;
             capturedVars.capturedSound = capturedVars.item.sound;
             capturedVars.capturedResult = transcriptionResult;
-            Task task = Task.Run(capturedVars.PostProcessAsync, this.bwb.bvx.ct);
+            Task task = Task.Run(capturedVars.PostProcessAsync, this.tally.batch.ct);
             lock (this.pendingLlmTasks)
             {
               this.pendingLlmTasks.Add(task);
@@ -184,9 +184,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
             // Index-resolved entries get an index label. Every entry also gets a label keyed by
             // FileId.
             if (capturedVars.item.sound.IsIndexResolved)
-              this.bwb.bvx.bvn._labelOverrides.SetLabel(capturedVars.item.sound.IndexId,
+              this.tally.batch.viewModel._labelOverrides.SetLabel(capturedVars.item.sound.IndexId,
               capturedVars.label, new uint?(capturedVars.item.sound.FileId));
-            this.bwb.bvx.bvn._labelOverrides.SetLabelByFileId(capturedVars.item.sound.FileId,
+            this.tally.batch.viewModel._labelOverrides.SetLabelByFileId(capturedVars.item.sound.FileId,
             capturedVars.label);
             lock (this.counterLock)
               ++this.successCount;
@@ -197,7 +197,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
           // Overrides are saved on every 10th success, such as 10 or 20. Clips that fail skip this
           // check.
           if (labeledSoFar % 10 == 0)
-            this.bwb.bvx.bvn._labelOverrides.Save();
+            this.tally.batch.viewModel._labelOverrides.Save();
         }
         catch (OperationCanceledException)
         {
@@ -220,17 +220,17 @@ public partial class MainViewModel : ObservableObject, IDisposable
     }
     internal void ShowFinishingStatus ()
     {
-      this.bwb.bvx.bvn.TranscribingStatusText = (string)
+      this.tally.batch.viewModel.TranscribingStatusText = (string)
       $"🎤 Finishing AI post-processing ({this.remainingLlm.Length} remaining)...";
     }
     internal void ShowCompletionStatus ()
     {
-      this.bwb.bvx.bvn.OnPropertyChanged("LabelOverrideCount");
-      this.bwb.bvx.bvn.IsTranscribing = false;
-      this.bwb.bvx.bvn.TranscribingStatusText = "";
-      this.bwb.bvx.bvn.StatusText = (string)
-      $"✓ Transcription complete: {this.bwb.success} labeled, {this.bwb.failed} failed out of {this.bwb.bvx.toTranscribe.Count}{skipNote}{parallelNote}";
-      this.bwb.bvx.bvn.RunIntegritySweep();
+      this.tally.batch.viewModel.OnPropertyChanged("LabelOverrideCount");
+      this.tally.batch.viewModel.IsTranscribing = false;
+      this.tally.batch.viewModel.TranscribingStatusText = "";
+      this.tally.batch.viewModel.StatusText = (string)
+      $"✓ Transcription complete: {this.tally.success} labeled, {this.tally.failed} failed out of {this.tally.batch.toTranscribe.Count}{skipNote}{parallelNote}";
+      this.tally.batch.viewModel.RunIntegritySweep();
     }
   }
 
@@ -239,11 +239,11 @@ public partial class MainViewModel : ObservableObject, IDisposable
     public int i;
     public SoundEntry sound;
     public string soundName;
-    public kc owner;
+    public TranscribeWorkers owner;
     internal void ShowProgress ()
     {
-      this.owner.bwb.bvx.bvn.TranscribingStatusText = (string)
-      $"🎤 {this.i + 1}/{this.owner.bwb.bvx.toTranscribe.Count}: {this.soundName} (×{this.owner.whisperParallelism})";
+      this.owner.tally.batch.viewModel.TranscribingStatusText = (string)
+      $"🎤 {this.i + 1}/{this.owner.tally.batch.toTranscribe.Count}: {this.soundName} (×{this.owner.whisperParallelism})";
     }
   }
 
@@ -261,15 +261,15 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // Neighbors are the names up to 3 places either side in toTranscribe. For idx 1 that is
         // positions 0, 2, 3 and 4. These may be placeholders or labels already refined by other
         // tasks.
-        int idx = this.item.owner.bwb.bvx.toTranscribe.IndexOf(this.capturedSound);
+        int idx = this.item.owner.tally.batch.toTranscribe.IndexOf(this.capturedSound);
         if (idx >= 0)
         {
           for (int di = Math.Max(0, idx - 3); di <= Math.Min(this.item.owner
-          .bwb.bvx.toTranscribe.Count - 1, idx + 3); ++di)
+          .tally.batch.toTranscribe.Count - 1, idx + 3); ++di)
           {
             if (di != idx &&
-            !string.IsNullOrWhiteSpace(this.item.owner.bwb.bvx.toTranscribe[di].Name))
-              labeledNeighbors.Add(this.item.owner.bwb.bvx.toTranscribe[di].Name);
+            !string.IsNullOrWhiteSpace(this.item.owner.tally.batch.toTranscribe[di].Name))
+              labeledNeighbors.Add(this.item.owner.tally.batch.toTranscribe[di].Name);
           }
         }
         SoundFactory.Services.LlmPostProcessResult
@@ -281,10 +281,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
           FlaggedAsHallucination = this.capturedResult.IsHallucination,
           RosterNames = this.item.owner.rosterNamesForLlm,
           NeighborLabels = labeledNeighbors,
-          SourcePckName = Path.GetFileNameWithoutExtension(this.item.owner.bwb.bvx.
+          SourcePckName = Path.GetFileNameWithoutExtension(this.item.owner.tally.batch.
           currentFilePath ?? ""),
           IndexId = this.capturedSound.IndexId
-        }, this.item.owner.bwb.bvx.ct);
+        }, this.item.owner.tally.batch.ct);
         // Non-speech clips get no label and keep their current name.
         if (llmResult?.IsNonSpeech == true)
           return;
@@ -297,9 +297,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
           this.capturedSound.RefreshName();
         }));
         if (this.capturedSound.IsIndexResolved)
-          this.item.owner.bwb.bvx.bvn._labelOverrides.SetLabel(this.capturedSound.IndexId,
+          this.item.owner.tally.batch.viewModel._labelOverrides.SetLabel(this.capturedSound.IndexId,
           finalLabel, new uint?(this.capturedSound.FileId));
-        this.item.owner.bwb.bvx.bvn._labelOverrides.SetLabelByFileId(this.capturedSound.FileId,
+        this.item.owner.tally.batch.viewModel._labelOverrides.SetLabelByFileId(this.capturedSound.FileId,
         finalLabel);
       }
       catch (Exception)
@@ -314,9 +314,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
           this.capturedSound.RefreshName();
         }));
         if (this.capturedSound.IsIndexResolved)
-          this.item.owner.bwb.bvx.bvn._labelOverrides.SetLabel(this.capturedSound.IndexId,
+          this.item.owner.tally.batch.viewModel._labelOverrides.SetLabel(this.capturedSound.IndexId,
           fallback, new uint?(this.capturedSound.FileId));
-        this.item.owner.bwb.bvx.bvn._labelOverrides.SetLabelByFileId(this.capturedSound.
+        this.item.owner.tally.batch.viewModel._labelOverrides.SetLabelByFileId(this.capturedSound.
         FileId, fallback);
       }
     }
@@ -333,7 +333,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     }
   }
 
-  private sealed partial class lg
+  private sealed partial class PckInfoLoad
   {
     public string filePath;
     public CancellationToken ct;
@@ -371,10 +371,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
       this.viewModel.ApplyMetadataToSounds();
       // This runs after metadata is applied. Names that do not start with either placeholder
       // prefix count as named.
-      int num4 = this.skeletonEntries.Count(e => !e.Name.StartsWith("Sound ") &&
+      int namedCount = this.skeletonEntries.Count(e => !e.Name.StartsWith("Sound ") &&
       !e.Name.StartsWith("Music ID "));
       this.viewModel.StatusText = (string)
-      $"Loaded {this.viewModel.Sounds.Count} sound(s) from {this.viewModel.CurrentFileName} • {num4} named";
+      $"Loaded {this.viewModel.Sounds.Count} sound(s) from {this.viewModel.CurrentFileName} • {namedCount} named";
       this.viewModel.RunIntegritySweep();
     }
   }

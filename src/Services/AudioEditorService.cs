@@ -283,8 +283,7 @@ public class AudioEditorService
 
     public static string NextColor()
     {
-        var c = Palette[_colorIdx++ % Palette.Length];
-        return c;
+        return Palette[_colorIdx++ % Palette.Length];
     }
 
     /// <summary>
@@ -305,9 +304,8 @@ public class AudioEditorService
     {
         if (!region.HasEQ) return;
 
-        var ch = channels;
-        var startIdx = startSample * ch;
-        var sampleLength = sampleCount * ch;
+        var startIdx = startSample * channels;
+        var sampleLength = sampleCount * channels;
         if (startIdx + sampleLength > output.Length)
             sampleLength = output.Length - startIdx;
         if (sampleLength <= 0) return;
@@ -326,7 +324,7 @@ public class AudioEditorService
         foreach (var (freq, db) in eqBands)
         {
             if (MathF.Abs(db) <= 0.01f) continue;
-            ApplyBiquadEQ(buffer, sampleRate, ch, freq, db);
+            ApplyBiquadEQ(buffer, sampleRate, channels, freq, db);
         }
 
         Array.Copy(buffer, 0, output, startIdx, sampleLength);

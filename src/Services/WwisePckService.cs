@@ -316,7 +316,7 @@ namespace SoundFactory.Services
             // Collect (offset → (fileId, langId)) for quick lookup
             var offsetMap = new Dictionary<long, (uint fileId, uint langId)>();
             // Reads no more than the number of files found plus 100 records.
-            for (int i = 0; i < (long)sc && i < info.EmbeddedFiles.Count + 100; i++)
+            for (int i = 0; i < sc && i < info.EmbeddedFiles.Count + 100; i++)
             {
                 if (reader.BaseStream.Position + 20 > reader.BaseStream.Length) break;
                 uint entryFileId = reader.ReadUInt32();
@@ -325,7 +325,7 @@ namespace SoundFactory.Services
                 uint blkSz = reader.ReadUInt32();
                 reader.ReadUInt32(); // pos
                 // On this path the fourth word is taken as an absolute byte offset.
-                long actual = (long)blkSz; // scan mode: blkSz = absolute offset, no unit conversion
+                long actual = blkSz; // scan mode: blkSz = absolute offset, no unit conversion
                 // Only language ids below 10 and offsets past the header are mapped.
                 if (langId < 10 && blkSz >= info.HeaderSize && actual < reader.BaseStream.Length)
                 {
@@ -741,7 +741,7 @@ namespace SoundFactory.Services
                     reader.BaseStream.Seek(secPos + filteredOffsets[sec], SeekOrigin.Begin);
                     continue;
                 }
-                for (int j = 0; j < (long)count; j++)
+                for (int j = 0; j < count; j++)
                 {
                     long entryStartPos = reader.BaseStream.Position;
                     uint feId = ReadU32BE(reader);
@@ -983,7 +983,7 @@ namespace SoundFactory.Services
                 bool isSmall = firstBlockSize <= 20;
                 if (!isPow2 && !isSmall) { cur += 4; continue; }
                 
-                long firstAbs = isPow2 ? (long)firstBlockOffset * (long)firstBlockSize : (long)firstBlockOffset;
+                long firstAbs = isPow2 ? (long)firstBlockOffset * firstBlockSize : firstBlockOffset;
                 // A zero size, or an offset before byte 8 or past the file, rejects the candidate.
                 if (firstSize == 0 || firstSize >= reader.BaseStream.Length) { cur += 4; continue; }
                 if (firstAbs < 8 || firstAbs >= reader.BaseStream.Length) { cur += 4; continue; }
@@ -1053,10 +1053,8 @@ namespace SoundFactory.Services
             info.EntryTableOffset = validSections[0].entryOffset;
             info.ParseMethod = "Header";
             
-            var fileSections = validSections;
-            
             // Folder IDs across all non-empty entries (deduplicated, sorted)
-            var allFolderIds = fileSections
+            var allFolderIds = validSections
                 .Where(e => e.size != 0)
                 .Select(e => e.folderId)
                 .Distinct().OrderBy(x => x).ToList();
@@ -1085,7 +1083,7 @@ namespace SoundFactory.Services
             }
             
             // Detect the data layout from the field2 values of all non-empty entries
-            var field2Values = fileSections.Where(e => e.size != 0).Select(e => e.field2).ToList();
+            var field2Values = validSections.Where(e => e.size != 0).Select(e => e.field2).ToList();
             var field2Sample = field2Values.Take(10).ToList();
             System.Diagnostics.Debug.WriteLine($"V1 section scan: {field2Values.Count} entries, field2: {string.Join(", ", field2Sample)}...");
             
@@ -1104,12 +1102,12 @@ namespace SoundFactory.Services
             System.Diagnostics.Debug.WriteLine($"V1 pattern: small={smallValues}/{field2Values.Count}, medium={mediumValues}, large={largeValues}, allSameValue={allSameValue}, usePrefixAsData={usePrefixAsData}, useFolderAsCategory={useFolderAsCategory}");
             
             // Log field2 / field5 distributions for diagnostics
-            var field2Dist = fileSections.Where(e => e.size != 0)
+            var field2Dist = validSections.Where(e => e.size != 0)
                 .GroupBy(e => e.field2).OrderBy(g => g.Key)
                 .Select(g => $"field2={g.Key}: {g.Count()} entries").ToList();
             System.Diagnostics.Debug.WriteLine($"V1 field2: {string.Join(", ", field2Dist)}");
             
-            var field5Dist = fileSections.Where(e => e.size != 0)
+            var field5Dist = validSections.Where(e => e.size != 0)
                 .GroupBy(e => e.folderId).OrderBy(g => g.Key)
                 .Select(g => $"field5={g.Key}: {g.Count()} entries").ToList();
             System.Diagnostics.Debug.WriteLine($"V1 field5: {string.Join(", ", field5Dist)}");
@@ -1120,7 +1118,7 @@ namespace SoundFactory.Services
             {
                 if (useFolderAsCategory)
                 {
-                    var folderKeys = fileSections.Where(e => e.size != 0)
+                    var folderKeys = validSections.Where(e => e.size != 0)
                         .Select(e => e.folderId).Distinct().OrderBy(x => x).ToList();
                     categoryMap.Clear();
                     foreach (var id in folderKeys)
@@ -1133,7 +1131,7 @@ namespace SoundFactory.Services
                 }
                 else
                 {
-                    var langKeys = fileSections.Where(e => e.size != 0)
+                    var langKeys = validSections.Where(e => e.size != 0)
                         .Select(e => e.field2).Distinct().OrderBy(x => x).ToList();
                     categoryMap.Clear();
                     foreach (var id in langKeys)
@@ -1156,9 +1154,9 @@ namespace SoundFactory.Services
             // and keeps what was already added.
             int consecutiveFailures = 0;
             
-            for (int i = 0; i < fileSections.Count; i++)
+            for (int i = 0; i < validSections.Count; i++)
             {
-                var (fileId, field2, size, blockOffset, folderId, entryOffset) = fileSections[i];
+                var (fileId, field2, size, blockOffset, folderId, entryOffset) = validSections[i];
                 
                 // All-zero entries are skipped.
                 if (fileId == 0 && size == 0) { skipped++; continue; }
@@ -1197,7 +1195,7 @@ namespace SoundFactory.Services
                     }
                     actualOffset = (field2 == 0 || field2 == 1)
                         ? blockOffset
-                        : (long)blockOffset * (long)field2;
+                        : (long)blockOffset * field2;
                 }
                 
                 if (actualOffset < 0 || actualOffset >= reader.BaseStream.Length)
@@ -1395,7 +1393,7 @@ namespace SoundFactory.Services
                 // field is already a byte offset. Example: 7 * 2048 = 14336.
                 if (blockSize > 0 && blockSize <= 65536)
                 {
-                    actualOffset = (long)blockOffset * (long)blockSize;
+                    actualOffset = (long)blockOffset * blockSize;
                 }
                 else
                 {
@@ -2287,11 +2285,10 @@ namespace SoundFactory.Services
                 // Search for the codebook reference markers in a window starting at the
                 // fmt payload and reaching 64 bytes past its end.
                 bool found3ED0 = false, found40B0 = false;
-                int searchStart = fmtChunkStart;
                 // The window runs from the fmt payload to 64 bytes past its end. It is clamped to
                 // length - 4 so that i + 3 stays inside the array.
                 int searchEnd = Math.Min(wem.Length - 4, fmtChunkStart + fmtChunkSize + 64);
-                for (int i = searchStart; i <= searchEnd; i++)
+                for (int i = fmtChunkStart; i <= searchEnd; i++)
                 {
                     if (!found3ED0 && wem[i] == 0x00 && wem[i + 1] == 0x00 && wem[i + 2] == 0x3E && wem[i + 3] == 0xD0) found3ED0 = true;
                     if (!found40B0 && wem[i] == 0x00 && wem[i + 1] == 0x00 && wem[i + 2] == 0x40 && wem[i + 3] == 0xB0) found40B0 = true;
@@ -2563,12 +2560,11 @@ namespace SoundFactory.Services
                 case 0x0002: // MS ADPCM: per-block header words are u16 LE, rest is nibble data
                 {
                     if (blockAlign <= 0 || channels == 0) break;
-                    int ch = channels;
-                    int coefCount = ch * 3; // 3 u16 header words per channel
+                    int coefCount = channels * 3; // 3 u16 header words per channel
                     for (int blk = 0; blk + blockAlign <= length; blk += blockAlign)
                     {
                         int blkStart = start + blk;
-                        int pos = blkStart + ch; // skip bPredictor[ch]
+                        int pos = blkStart + channels; // skip bPredictor[channels]
                         // Swap header words
                         for (int i = 0; i < coefCount; i++)
                             SwapU16(data, pos + i * 2);
@@ -2581,12 +2577,11 @@ namespace SoundFactory.Services
                 case 0x0011: // IMA ADPCM: first samples are u16 LE, rest interleaved nibble data
                 {
                     if (blockAlign <= 0 || channels == 0) break;
-                    int ch = channels;
                     for (int blk = 0; blk + blockAlign <= length; blk += blockAlign)
                     {
                         int blkStart = start + blk;
                         // First sample of each channel's 4-byte block header
-                        for (int i = 0; i < ch; i++)
+                        for (int i = 0; i < channels; i++)
                             SwapU16(data, blkStart + i * 4);
                     }
                     break;

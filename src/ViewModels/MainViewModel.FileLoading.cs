@@ -376,22 +376,21 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
             await Task.Run(() =>
             {
-                string pckPath = filePath;
-                string pckName = Path.GetFileName(pckPath);
+                string pckName = Path.GetFileName(filePath);
 
                 if (IsMusicBank(pckName))
                     return;
 
                 try
                 {
-                    var pckInfo = WwisePckService.ParsePck(pckPath);
+                    var pckInfo = WwisePckService.ParsePck(filePath);
                     if (pckInfo == null) return;
 
-                    WwisePckService.ReadAllWemInfoFast(pckPath, pckInfo);
+                    WwisePckService.ReadAllWemInfoFast(filePath, pckInfo);
 
                     // Cache the parsed data
-                    _indexedPckData[pckPath] = pckInfo;
-                    _gameCache?.UpdatePck(pckPath, pckInfo);
+                    _indexedPckData[filePath] = pckInfo;
+                    _gameCache?.UpdatePck(filePath, pckInfo);
 
                     foreach (var (embFile, idx) in pckInfo.EmbeddedFiles
                         .Select((e, i) => (e, i))
@@ -408,7 +407,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                             Channels = embFile.Channels,
                             Codec = !string.IsNullOrEmpty(embFile.Codec) ? embFile.Codec : "WEM",
                             TotalSamples = embFile.TotalSamples > 0 ? embFile.TotalSamples : (embFile.SampleRate > 0 ? (long)(embFile.DurationSeconds * embFile.SampleRate) : 0),
-                            SourceFilePath = pckPath,
+                            SourceFilePath = filePath,
                             Name = $"Sound {embFile.FileId}"
                         };
 
@@ -435,7 +434,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                         // under the PCK file name without its extension.
                         entry.Category = entry.IsIndexResolved
                             ? (entry.IndexId >= 3000 ? "Custom" : "Music")
-                            : Path.GetFileNameWithoutExtension(pckPath);
+                            : Path.GetFileNameWithoutExtension(filePath);
                         entries.Add(entry);
                     }
                 }

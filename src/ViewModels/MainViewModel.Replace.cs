@@ -75,8 +75,6 @@ namespace SoundFactory.ViewModels
                 return;
             }
 
-            var replaceTargetPckPath = targetPckPath;
-
             // Step 2: Smart convert — only WAV→WEM if the user dropped a .wav/.mp3/.ogg/.flac.
             // WEM files are imported natively (the pipeline is WEM-in / WEM-out), so we
             // verify the codec family matches the slot instead of blanket-reencoding.
@@ -85,8 +83,8 @@ namespace SoundFactory.ViewModels
             // there, or in single-file mode, the current PCK info is used. The result can still be
             // null, so later reads use ?. and fall back to the sound's own codec.
             PckFileInfo replaceInfo = null;
-            if (IsMultiFileMode && !string.IsNullOrEmpty(replaceTargetPckPath))
-                _indexedPckData.TryGetValue(replaceTargetPckPath, out replaceInfo);
+            if (IsMultiFileMode && !string.IsNullOrEmpty(targetPckPath))
+                _indexedPckData.TryGetValue(targetPckPath, out replaceInfo);
             replaceInfo ??= _currentPckInfo;
 
             string pickedExtension = Path.GetExtension(newWemPath).ToLowerInvariant();
@@ -315,7 +313,7 @@ namespace SoundFactory.ViewModels
 
             // Step 4: Preview what the replacement will do (in-place vs rebuild)
             var preview = WwisePckService.PreviewReplacementByFileId(
-                replaceTargetPckPath, SelectedSound.FileId, newWemPath);
+                targetPckPath, SelectedSound.FileId, newWemPath);
 
             // An invalid preview stops the process before any dialog opens or any byte is written.
             if (!preview.IsValid)
@@ -333,14 +331,14 @@ namespace SoundFactory.ViewModels
                 saveOption = new SaveOptionsResult
                 {
                     Option = SaveOption.Overwrite,
-                    OutputPath = replaceTargetPckPath
+                    OutputPath = targetPckPath
                 };
             }
             else
             {
                 // Example: "C:\game\music.pck" gives "music_modified.pck".
-                var suggestedName = $"{Path.GetFileNameWithoutExtension(Path.GetFileName(replaceTargetPckPath))}_modified.pck";
-                var dialog = new SaveOptionsDialog(replaceTargetPckPath, suggestedName);
+                var suggestedName = $"{Path.GetFileNameWithoutExtension(Path.GetFileName(targetPckPath))}_modified.pck";
+                var dialog = new SaveOptionsDialog(targetPckPath, suggestedName);
                 saveOption = await dialog.ShowDialog<SaveOptionsResult>(topLevel as Window);
             }
 
@@ -375,7 +373,7 @@ namespace SoundFactory.ViewModels
 
                 // Step 6: Perform replacement (in-place or rebuild) in background
                 var result = await Task.Run(() =>
-                    WwisePckService.ReplaceWemByFileId(replaceTargetPckPath, selectedFileId, newWemPath, saveOutputPath));
+                    WwisePckService.ReplaceWemByFileId(targetPckPath, selectedFileId, newWemPath, saveOutputPath));
 
                 if (result.Success)
                 {
@@ -393,7 +391,7 @@ namespace SoundFactory.ViewModels
                     // In-memory data is refreshed only when the loaded PCK itself was overwritten.
                     // Saving to another file leaves the loaded package as it was and only tags the
                     // sound.
-                    if (overwriteMode && (saveOutputPath == CurrentFilePath || (IsMultiFileMode && saveOutputPath == replaceTargetPckPath)))
+                    if (overwriteMode && (saveOutputPath == CurrentFilePath || (IsMultiFileMode && saveOutputPath == targetPckPath)))
                     {
                         if (IsMultiFileMode)
                         {
@@ -434,7 +432,7 @@ namespace SoundFactory.ViewModels
                                 }
                             }
 
-                            StatusText = $"{message}\n✓ {Path.GetFileName(replaceTargetPckPath)} updated - ready to test!";
+                            StatusText = $"{message}\n✓ {Path.GetFileName(targetPckPath)} updated - ready to test!";
                         }
                         else
                         {

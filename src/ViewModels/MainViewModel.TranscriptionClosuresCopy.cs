@@ -49,7 +49,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             this.tally.batch.currentFilePath;
             if (string.IsNullOrEmpty(currentSourcePck))
               return;
-            PckFileInfo pi = (PckFileInfo) null;
+            PckFileInfo pi = null;
             if (this.tally.batch.isMultiFile && !string.IsNullOrEmpty(sound.SourceFilePath))
               this.tally.batch.indexedDataSnapshot.TryGetValue(sound.SourceFilePath, out pi);
             // If the source path is not in the index snapshot, the current pack's info is used
@@ -162,7 +162,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
               // Above 30 entries, finished tasks are pruned so the list tracks only the ones still
               // running.
               if (this.pendingLlmTasks.Count > 30)
-                this.pendingLlmTasks.RemoveAll((Predicate<Task>) (t => t.IsCompleted));
+                this.pendingLlmTasks.RemoveAll(t => t.IsCompleted);
             }
             lock (this.counterLock)
               ++this.successCount;
@@ -220,7 +220,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     }
     internal void ShowFinishingStatus ()
     {
-      this.tally.batch.viewModel.TranscribingStatusText = (string)
+      this.tally.batch.viewModel.TranscribingStatusText =
       $"🎤 Finishing AI post-processing ({this.remainingLlm.Length} remaining)...";
     }
     internal void ShowCompletionStatus ()
@@ -228,7 +228,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
       this.tally.batch.viewModel.OnPropertyChanged("LabelOverrideCount");
       this.tally.batch.viewModel.IsTranscribing = false;
       this.tally.batch.viewModel.TranscribingStatusText = "";
-      this.tally.batch.viewModel.StatusText = (string)
+      this.tally.batch.viewModel.StatusText =
       $"✓ Transcription complete: {this.tally.success} labeled, {this.tally.failed} failed out of {this.tally.batch.toTranscribe.Count}{skipNote}{parallelNote}";
       this.tally.batch.viewModel.RunIntegritySweep();
     }
@@ -242,7 +242,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     public TranscribeWorkers owner;
     internal void ShowProgress ()
     {
-      this.owner.tally.batch.viewModel.TranscribingStatusText = (string)
+      this.owner.tally.batch.viewModel.TranscribingStatusText =
       $"🎤 {this.i + 1}/{this.owner.tally.batch.toTranscribe.Count}: {this.soundName} (×{this.owner.whisperParallelism})";
     }
   }
@@ -291,11 +291,11 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // An empty label from post-processing falls back to the trimmed transcription text.
         string finalLabel = !string.IsNullOrWhiteSpace(llmResult?.Label) ? llmResult.Label :
         this.capturedResult.Text.Trim();
-        Avalonia.Threading.Dispatcher.UIThread.Post((Action) (() =>
+        Avalonia.Threading.Dispatcher.UIThread.Post(() =>
         {
           this.capturedSound.Name = finalLabel;
           this.capturedSound.RefreshName();
-        }));
+        });
         if (this.capturedSound.IsIndexResolved)
           this.item.owner.tally.batch.viewModel._labelOverrides.SetLabel(this.capturedSound.IndexId,
           finalLabel, new uint?(this.capturedSound.FileId));
@@ -308,11 +308,11 @@ public partial class MainViewModel : ObservableObject, IDisposable
         string fallback = this.capturedResult.Text.Trim();
         // This catch also handles cancellation, so a cancelled request still applies the
         // transcription text.
-        Avalonia.Threading.Dispatcher.UIThread.Post((Action) (() =>
+        Avalonia.Threading.Dispatcher.UIThread.Post(() =>
         {
           this.capturedSound.Name = fallback;
           this.capturedSound.RefreshName();
-        }));
+        });
         if (this.capturedSound.IsIndexResolved)
           this.item.owner.tally.batch.viewModel._labelOverrides.SetLabel(this.capturedSound.IndexId,
           fallback, new uint?(this.capturedSound.FileId));
@@ -373,7 +373,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
       // prefix count as named.
       int namedCount = this.skeletonEntries.Count(e => !e.Name.StartsWith("Sound ") &&
       !e.Name.StartsWith("Music ID "));
-      this.viewModel.StatusText = (string)
+      this.viewModel.StatusText =
       $"Loaded {this.viewModel.Sounds.Count} sound(s) from {this.viewModel.CurrentFileName} • {namedCount} named";
       this.viewModel.RunIntegritySweep();
     }

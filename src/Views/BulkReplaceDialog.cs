@@ -274,7 +274,6 @@ public class BulkReplaceDialog : Window
 
     private async Task BrowseForRowAsync(RowControls row)
     {
-        var sp  = StorageProvider;
         var options = new FilePickerOpenOptions
         {
             Title = "Select audio file",
@@ -287,7 +286,7 @@ public class BulkReplaceDialog : Window
                 }
             }
         };
-        var files = await sp.OpenFilePickerAsync(options);
+        var files = await StorageProvider.OpenFilePickerAsync(options);
         // The list is empty when the picker is dismissed, and the row keeps its previous file.
         if (files.Count == 0) return;
 

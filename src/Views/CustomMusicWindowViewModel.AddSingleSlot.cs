@@ -347,8 +347,7 @@ public partial class CustomMusicWindowViewModel : ObservableObject, IDisposable
         if (!confirmed) return;
 
         // If the box was cleared, the proposed ID is used.
-        var userMusicId = (int)(musicIdBox.Value ?? nextMusicId);
-        var finalMusicId = userMusicId;
+        var finalMusicId = (int)(musicIdBox.Value ?? nextMusicId);
         // The File ID is recomputed from the box's current value, since the user may have changed
         // the ID after the preview was built.
         var finalFileId = CustomMusicPckService.ComputeFileIdForScheme(finalMusicId, pckScheme, _currentPck.LegacyOffset);

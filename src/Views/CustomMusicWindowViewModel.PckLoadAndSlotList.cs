@@ -546,10 +546,9 @@ namespace SoundFactory.Views
             StatusText = $"Creating {schemeName} {codecName} PCK with {result.SlotCount} slots (MusicID {result.StartMusicId}–{result.StartMusicId + result.SlotCount - 1})...";
 
             string? error = null;
-            const long targetFileSize = 1079997000L;
             bool success = await Task.Run(() =>
                 _pckService.CreateNewPck(path, result.SlotCount, result.StartMusicId, out error,
-                    result.Scheme, targetFileSize, result.PlaceholderCodec)
+                    result.Scheme, CustomMusicPckService.MAGIC_OFFSET, result.PlaceholderCodec)
             );
             if (success)
             {

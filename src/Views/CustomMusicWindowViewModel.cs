@@ -710,7 +710,7 @@ namespace SoundFactory.Views
         [RelayCommand]
         private async Task OpenPckAsync()
         {
-            var storageProvider = ((TopLevel)Window).StorageProvider;
+            var storageProvider = Window.StorageProvider;
             var files = await storageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
             {
                 Title = "Open Custom_Music.pck",

@@ -53,8 +53,7 @@ namespace SoundFactory.Views
 
         private async void SaveAs_Click(object? sender, RoutedEventArgs e)
         {
-            var topLevel = StorageProvider;
-            var file = await topLevel.SaveFilePickerAsync(new Avalonia.Platform.Storage.FilePickerSaveOptions
+            var file = await StorageProvider.SaveFilePickerAsync(new Avalonia.Platform.Storage.FilePickerSaveOptions
             {
                 Title = "Save Modified PCK As",
                 SuggestedFileName = _suggestedName,

@@ -201,7 +201,7 @@ public class WaveformControl : Control
                 // Example: rw 250 gives 100 bars, step 2.5, width 1.75.
                 int bars = Math.Max(1, (int)(rw / 2.5));
                 double barW = Math.Max(1.2, rw / bars * 0.7);
-                double step = (double)rw / bars;
+                double step = rw / bars;
                 double fullX = TimeToPx(rs), fullW = TimeToPx(re) - fullX;
                 double srcDur = reg.SourceEnd - reg.SourceStart;
 

@@ -336,7 +336,7 @@ public class CakeMusicApi : ICakeMusicApi
     public int GetIndexIdFromSlot(int slotIndex)
     {
         // For example, slot 5 gives 3005, and a negative slot gives an ID below 3000.
-        return slotIndex + 3000; // Convention: slot 0 = ID 3000
+        return slotIndex + CustomMusicPckService.MUSIC_ID_OFFSET; // Convention: slot 0 = ID 3000
     }
     
     /// <summary>Compute Wwise FNV-1 hash for an event name</summary>
@@ -604,7 +604,7 @@ public class CakeMusicApi : ICakeMusicApi
         var firstId = info.EmbeddedFiles[0].FileId;
         // Only the first entry decides. The range spans 100,000 IDs: 1080000005 counts, 1080100000
         // does not.
-        return firstId >= 1080000000 && firstId < 1080100000;
+        return firstId >= CustomMusicPckService.FILEID_BASE && firstId < 1080100000;
     }
 
     /// <summary>

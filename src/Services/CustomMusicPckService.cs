@@ -248,7 +248,7 @@ namespace SoundFactory.Services
         /// For Legacy, looks within MusicIdToFileId band. For Fnv, scans observed MusicIds — but
         /// FNV is not invertible.
         /// </summary>
-        public static int GetNextMusicId(CustomMusicPck? pck, int fallback = 3000)
+        public static int GetNextMusicId(CustomMusicPck? pck, int fallback = MUSIC_ID_OFFSET)
         {
             // A null or empty PCK starts at fallback, 3000 by default.
             if (pck == null || pck.Entries.Count == 0) return fallback;
@@ -621,7 +621,7 @@ namespace SoundFactory.Services
                         // 1,080,000,010 gives offset 1,079,997,010, so that slot is 3000 and
                         // FileId 1,080,000,012 is 3002. The offset equals MAGIC_OFFSET only when
                         // the smallest id is FILEID_BASE.
-                        long offset = (long)anchorFileId.Value - 3000;
+                        long offset = (long)anchorFileId.Value - MUSIC_ID_OFFSET;
                         // Kept on the PCK so ChangeSlotMusicId and the extend path compute new
                         // legacy FileIds from this same base.
                         pck.LegacyOffset = offset;
@@ -662,7 +662,7 @@ namespace SoundFactory.Services
 
                 // Block offset of the first LUT entry in bytes; an empty PCK reports 32768, eight
                 // blocks.
-                pck.DataSectionStart = pck.Entries.Count > 0 ? (ulong)pck.Entries[0].ByteOffset : (ulong)(4096 * 8);
+                pck.DataSectionStart = pck.Entries.Count > 0 ? (ulong)pck.Entries[0].ByteOffset : (ulong)(BLOCK_SIZE * 8);
 
                 return pck;
             }
@@ -1028,7 +1028,7 @@ namespace SoundFactory.Services
                 const uint langMapSize = 20u;
                 const uint soundbanksSize = 4u;
                 // Count plus 20 bytes per entry. Example: 3 slots give 64.
-                uint stmHeaderSize = (uint)(4 + slotCount * 20);
+                uint stmHeaderSize = (uint)(4 + slotCount * STM_ENTRY_SIZE);
                 const uint externalSize = 4u;
 
                 // The extra 20 covers version and the four table-size fields that follow
@@ -1179,7 +1179,7 @@ namespace SoundFactory.Services
 
                 uint langMapSize = 20;
                 uint soundbanksSize = 4;
-                uint stmHeaderSize = (uint)(4 + slotCount * 20);
+                uint stmHeaderSize = (uint)(4 + slotCount * STM_ENTRY_SIZE);
                 uint externalSize = 4;
                 uint headerTotalSize = langMapSize + soundbanksSize + stmHeaderSize + externalSize + 20;
                 uint frameworkHeaderEnd = 28 + headerTotalSize;
@@ -1325,7 +1325,7 @@ namespace SoundFactory.Services
                 // ─── Phase 3: File layout ───
                 uint langMapSize = 20;
                 uint soundbanksSize = 4;
-                uint stmHeaderSize = (uint)(4 + slotCount * 20);
+                uint stmHeaderSize = (uint)(4 + slotCount * STM_ENTRY_SIZE);
                 uint externalSize = 4;
                 uint headerTotalSize = langMapSize + soundbanksSize + stmHeaderSize + externalSize + 20;
 
@@ -1450,7 +1450,7 @@ namespace SoundFactory.Services
         private long CalculateStmEntryOffset(CustomMusicPck pck, int slotIndex)
         {
             // AKPK(4) + headerSize(4) + version(4) + langMapSize(4) + soundbanksLutSize(4) + stmLutSize(4) + externalLutSize(4) = 28, then STM count(4)
-            return 28 + pck.LanguageMapSize + pck.SoundbanksLutSize + 4 + (slotIndex * 20);
+            return 28 + pck.LanguageMapSize + pck.SoundbanksLutSize + 4 + (slotIndex * STM_ENTRY_SIZE);
         }
 
         /// <summary>
@@ -1471,7 +1471,7 @@ namespace SoundFactory.Services
 
                 uint langMapSize = 20u;
                 uint soundbanksSize = 4u;
-                uint stmHeaderSize = (uint)(4 + slotCount * 20);
+                uint stmHeaderSize = (uint)(4 + slotCount * STM_ENTRY_SIZE);
                 uint externalSize = 4u;
 
                 uint headerTotalSize = langMapSize + soundbanksSize + stmHeaderSize + externalSize + 20;

@@ -473,7 +473,7 @@ public class MusicBankExtenderService
     {
         const uint bankBlock = 16, stmBlock = CustomMusicPckService.BLOCK_SIZE;
         stm = stm.OrderBy(s => s.Id).ToList();
-        uint langMapSize = 20, banksLutSize = 24, stmLutSize = (uint)(4 + stm.Count * 20), externalLutSize = 4;
+        uint langMapSize = 20, banksLutSize = 24, stmLutSize = (uint)(4 + stm.Count * CustomMusicPckService.STM_ENTRY_SIZE), externalLutSize = 4;
         uint headerSize = 20 + langMapSize + banksLutSize + stmLutSize + externalLutSize;
         long bankOffset = Align(8 + headerSize, bankBlock);
         long next = Align(bankOffset + bank.Length, stmBlock);

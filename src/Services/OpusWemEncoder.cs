@@ -160,7 +160,7 @@ namespace SoundFactory.Services
                     // opened yet at this point.
                     if (encoded <= 0)
                         return $"Opus encoder failed on frame {i}/{totalFrames} (returned {encoded}). " +
-                               $"Input: {channels}ch {totalSamples} samples ({totalSamples * 1000.0 / 48000:F1}ms)";
+                               $"Input: {channels}ch {totalSamples} samples ({totalSamples * 1000.0 / TARGET_SAMPLE_RATE:F1}ms)";
 
                     dataStream.Write(opusOutput, 0, encoded);
                     packetSizes[i] = (ushort)encoded;

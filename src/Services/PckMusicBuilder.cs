@@ -20,7 +20,7 @@ public class CustomMusicPck
     public List<MusicSlotEntry> Entries { get; set; } = new();
     public string FilePath { get; set; } = string.Empty;
 
-    public long LegacyOffset { get; set; } = 1079997000L;
+    public long LegacyOffset { get; set; } = CustomMusicPckService.MAGIC_OFFSET;
 
     /// <summary>
     /// SlotCount includes placeholder entries. With no entries, FirstMusicId is 3000 and
@@ -29,7 +29,7 @@ public class CustomMusicPck
     public int SlotCount => Entries.Count;
 
     /// <summary>First music ID assigned to this PCK, derived from the first entry.</summary>
-    public int FirstMusicId => Entries.Count > 0 ? Entries[0].MusicId : 3000;
+    public int FirstMusicId => Entries.Count > 0 ? Entries[0].MusicId : CustomMusicPckService.MUSIC_ID_OFFSET;
 
     /// <summary>Last music ID in this PCK, derived from the last entry.</summary>
     public int LastMusicId => Entries.Count > 0 ? Entries[^1].MusicId : 2999;

@@ -131,12 +131,12 @@ public class SoundEntryBuilder
                     int id = fnvMetadata.GetMusicId(ef.FileId);
                     if (id >= 0) SetResolved(id);
                 }
-                else if (ef.FileId >= 1080000000u && ef.FileId < 1580000000u)
+                else if (ef.FileId >= CustomMusicPckService.FILEID_BASE && ef.FileId < 1580000000u)
                 {
                     // The static range [1080000000, 1580000000) stays below int.MaxValue, so the
                     // cast is exact. Example: FileId 1080000042 maps to index 3042.
                     int staticIndex = (int)ef.FileId - 1080000000;
-                    SetResolved(staticIndex + 3000);
+                    SetResolved(staticIndex + CustomMusicPckService.MUSIC_ID_OFFSET);
                 }
                 else if (gameSoundBase.HasValue)
                 {
@@ -156,7 +156,7 @@ public class SoundEntryBuilder
             }
 
             // Resolve music names from collection if available
-            bool isStatic = ef.FileId >= 1080000000u && ef.FileId < 1580000000u;
+            bool isStatic = ef.FileId >= CustomMusicPckService.FILEID_BASE && ef.FileId < 1580000000u;
             // These flags are recomputed from the FileId alone, independent of which branch above
             // actually resolved the index.
             bool isGameSoundRange = false;

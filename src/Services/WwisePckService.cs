@@ -673,8 +673,8 @@ namespace SoundFactory.Services
             if (filteredOffsets.Count > 0 && filteredOffsets[0] > 4)
             {
                 uint entryBytes = filteredOffsets[0] - 4;
-                if (entryBytes % 24 == 0 && entryBytes % 20 != 0) entrySize = 24;
-                else if (entryBytes % 20 == 0 && entryBytes % 24 != 0) entrySize = ENTRY_SIZE_V2;
+                if (entryBytes % 24 == 0 && entryBytes % ENTRY_SIZE_V2 != 0) entrySize = 24;
+                else if (entryBytes % ENTRY_SIZE_V2 == 0 && entryBytes % 24 != 0) entrySize = ENTRY_SIZE_V2;
                 else if (entryBytes % 24 == 0) entrySize = 24;
             }
             info.BeEntrySize = entrySize;
@@ -3327,7 +3327,7 @@ namespace SoundFactory.Services
 
                 // New ids continue from the first entry's FileId plus the entry count. Example: a
                 // first id of 500 with 10 entries gives 510, 511 and so on.
-                uint existingMax = info.EmbeddedFiles.Count > 0 ? info.EmbeddedFiles[0].FileId : 1080000000;
+                uint existingMax = info.EmbeddedFiles.Count > 0 ? info.EmbeddedFiles[0].FileId : CustomMusicPckService.FILEID_BASE;
                 uint newFileId = (uint)(existingMax + info.EmbeddedFiles.Count); // sequential IDs: first entry's ID plus the entry count
                 // Uses the first entry's block size, or 4096.
                 uint blockSize = (uint)(info.EmbeddedFiles.Count > 0 && info.EmbeddedFiles[0].BlockSize > 0 ? info.EmbeddedFiles[0].BlockSize : DEFAULT_BLOCK_SIZE);

@@ -83,7 +83,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
             string? betterName = null;
             // Half-open range: 1080000000 is included, 1580000000 is not.
-            bool isInCustomRange = entry.FileId >= 1080000000 && entry.FileId < 1580000000;
+            bool isInCustomRange = entry.FileId >= CustomMusicPckService.FILEID_BASE && entry.FileId < 1580000000;
             if (entry.IsIndexResolved)
                 betterName = _labelOverrides.GetLabel(entry.IndexId);
             if (betterName == null)
@@ -254,7 +254,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                     betterName = _labelOverrides.GetLabel(entry.IndexId);
                 if (betterName == null)
                     betterName = _labelOverrides.GetLabelByFileId(entry.FileId);
-                bool isInCustomRange = entry.FileId >= 1080000000 && entry.FileId < 1580000000;
+                bool isInCustomRange = entry.FileId >= CustomMusicPckService.FILEID_BASE && entry.FileId < 1580000000;
                 bool skipMusicList = isInCustomRange && !bakeConfigured;
                 if (betterName == null && entry.IsIndexResolved && effectiveIsMusicFile && !skipMusicList
                     && _musicList.IsLoaded)

@@ -702,7 +702,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
                 // 2) Universal dictionary lookup by FileId. In the custom music range
                 //    (1080000000+) only when the entry's game tag is absent or matches.
-                bool isInCustomRange = entry.FileId >= 1080000000U && entry.FileId < 1580000000U;
+                bool isInCustomRange = entry.FileId >= CustomMusicPckService.FILEID_BASE && entry.FileId < 1580000000U;
                 if (labelCandidate == null && _soundDatabase.IsLoaded)
                 {
                     // Inside the custom range, a database name is used only when its game tag is
@@ -724,7 +724,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                     // Custom IDs map to 3000 plus their offset into the range: 1080000005 becomes
                     // 3005. The int cast cannot overflow because the range ends below 1580000000.
                     int idx = (int)entry.FileId - 1080000000;
-                    entry.IndexId = idx + 3000;
+                    entry.IndexId = idx + CustomMusicPckService.MUSIC_ID_OFFSET;
                     entry.IsIndexResolved = true;
 
                     // Resolve the exact music id from the slot metadata, if loaded.

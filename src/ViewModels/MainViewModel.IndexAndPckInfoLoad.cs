@@ -284,12 +284,12 @@ namespace SoundFactory.ViewModels
                     // Language banks like Music_3.pck do not embed the BNK mapping, and our database
                     // currently only maps the base English IDs. To support players on Chinese, Russian, etc.
                     // we explicitly reverse-engineer the in-game Soundbank index from the PCK FileName.
-                    if (!isResolved && entry.FileId >= 1080000000 && entry.FileId < 1580000000)
+                    if (!isResolved && entry.FileId >= CustomMusicPckService.FILEID_BASE && entry.FileId < 1580000000)
                     {
                         // Inside [1080000000, 1580000000) the index is derived from the FileId
                         // alone, e.g. 1080000042 - 1080000000 + 3000 = 3042. The top of the range,
                         // 1579999999, gives 500002999, so the int cast cannot overflow here.
-                        resolvedId = (int)entry.FileId - 1080000000 + 3000;
+                        resolvedId = (int)entry.FileId - 1080000000 + CustomMusicPckService.MUSIC_ID_OFFSET;
                         isResolved = true;
                     }
 
@@ -308,7 +308,7 @@ namespace SoundFactory.ViewModels
                     // Keep this range the same as the one in the heuristic above. Inside it,
                     // music-list names are used only when the bake folder setting is non-empty and
                     // the music list belongs to the game detected for this folder.
-                    bool isInCustomRange = entry.FileId >= 1080000000 && entry.FileId < 1580000000;
+                    bool isInCustomRange = entry.FileId >= CustomMusicPckService.FILEID_BASE && entry.FileId < 1580000000;
                     bool blockedByBakeDir = isInCustomRange && !isBakeDirValid;
                     bool currentBankCanUseMusicNames = _musicList.IsLoaded && (!isInCustomRange || isExactGamePCK);
 

@@ -512,13 +512,13 @@ namespace SoundFactory.ViewModels
                 }
                 // 3. New NCS.exe format: FileId = 1,080,000,000 + index_id
                 //    This is a direct 1:1 mapping — no external file needed!
-                else if (fileId >= 1080000000 && fileId < 1580000000)
+                else if (fileId >= CustomMusicPckService.FILEID_BASE && fileId < 1580000000)
                 {
                     // The range check keeps the cast in bounds, since every accepted value is
                     // below int.MaxValue. Example: FileId 1,080,000,123 gives directId 123 and
                     // IndexId 3123.
                     var directId = (int)fileId - 1080000000;
-                    entry.IndexId = directId + 3000; // New NCS base
+                    entry.IndexId = directId + CustomMusicPckService.MUSIC_ID_OFFSET; // New NCS base
                     entry.IsIndexResolved = true;
                 }
             }

@@ -299,7 +299,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 totalSlots = ((wemPaths.Count + 499) / 500) * 500; // Round up to next 500
 
             // 3. Use Wwise Console if available (preferred), fall back to manual pack
-            var baseIndexId = 3000;
+            var baseIndexId = CustomMusicPckService.MUSIC_ID_OFFSET;
 
             // The Wwise console is preferred when detected. Manual creation is the fallback.
             var wwiseTools = WwiseProjectService.DetectTools();
@@ -356,7 +356,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                         "",
                         "✓ SoundBank is EMBEDDED — no separate music.pck sync needed!",
                         "",
-                        $"FileID Range: 0x{1080000000u:X8} - 0x{(uint)(1080000000 + totalSlots - 1):X8}"
+                        $"FileID Range: 0x{CustomMusicPckService.FILEID_BASE:X8} - 0x{(uint)(CustomMusicPckService.FILEID_BASE + totalSlots - 1):X8}"
                     };
                     StatusText = string.Join("\n", lines);
 
@@ -466,7 +466,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                     $"SoundBank: {(sbSuccess ? soundBankFile : "(not generated — use Sync SoundBank)")}",
                     $"Total Slots: {result.SlotCount}",
                     $"Index ID Range: {baseIndexId} - {baseIndexId + result.SlotCount - 1}",
-                    $"FileID Range: 0x{1080000000u:X8} - 0x{(uint)(1080000000 + result.SlotCount - 1):X8}",
+                    $"FileID Range: 0x{CustomMusicPckService.FILEID_BASE:X8} - 0x{(uint)(CustomMusicPckService.FILEID_BASE + result.SlotCount - 1):X8}",
                     $"",
                     $"=============================================================================",
                     $"SLOT INDEX TABLE",

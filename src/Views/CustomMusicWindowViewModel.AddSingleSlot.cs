@@ -49,7 +49,7 @@ public partial class CustomMusicWindowViewModel : ObservableObject, IDisposable
         var audioExt = Path.GetExtension(audioPath).ToLowerInvariant();
 
         // Next free Music ID after the highest one in use
-        int nextMusicId = 3000;
+        int nextMusicId = CustomMusicPckService.MUSIC_ID_OFFSET;
         if (_currentPck.Entries.Count > 0)
         {
             // Entries with a negative MusicId are skipped. DefaultIfEmpty(2999) makes the result

@@ -119,12 +119,12 @@ public partial class CustomMusicWindowViewModel : ObservableObject, IDisposable
         if (int.TryParse(value, out var id))
         {
             // The offsets turn a music id into its file and sound ids, e.g. 1000 gives
-            // 1,079,998,000, 1,077,998,000 and 1,078,998,000, matching the defaults. The long
-            // literals make the sums long, so no int overflow. Text that does not parse leaves the
+            // 1,079,998,000, 1,077,998,000 and 1,078,998,000, matching the defaults. The sums are
+            // computed in long, so no int overflow. Text that does not parse leaves the
             // previous ids shown.
-            long fileId = id + 1079997000L;
-            long sound1 = id + 1077997000L;
-            long sound2 = id + 1078997000L;
+            long fileId = id + (long)CustomMusicPckService.MAGIC_OFFSET;
+            long sound1 = id + MusicBankExtenderService.Sound1Base;
+            long sound2 = id + MusicBankExtenderService.Sound2Base;
             CalcFileId = fileId.ToString("N0");
             CalcSound1Id = sound1.ToString("N0");
             CalcSound2Id = sound2.ToString("N0");

@@ -217,13 +217,7 @@ public class TitantronCacheService
         string mp4Path = GetVideoPath(fileId);
 
         // If we already have a downloaded file for a different video, delete it
-        if (_index.TryGetValue(fileId, out var existing) &&
-            !string.IsNullOrEmpty(existing.VideoId) &&
-            existing.VideoId != videoResult.VideoId &&
-            File.Exists(existing.LocalPath))
-        {
-            try { File.Delete(existing.LocalPath); } catch { }
-        }
+        DeleteFileOfOtherVideo(fileId, videoResult.VideoId);
 
         var entry = new CachedTitantron
         {
@@ -384,13 +378,8 @@ public class TitantronCacheService
                         ? me.LocalPath : $"{me.FileId}.mp4";
                     string fullPath = Path.Combine(CacheDir, Path.GetFileName(localFile));
                     // A downloaded file of a different video that the ZIP did not replace is deleted.
-                    if (!zipVideoNames.Contains(Path.GetFileName(fullPath)) &&
-                        _index.TryGetValue(me.FileId, out var existing) &&
-                        !string.IsNullOrEmpty(existing.VideoId) && existing.VideoId != me.VideoId &&
-                        File.Exists(existing.LocalPath))
-                    {
-                        try { File.Delete(existing.LocalPath); } catch { }
-                    }
+                    if (!zipVideoNames.Contains(Path.GetFileName(fullPath)))
+                        DeleteFileOfOtherVideo(me.FileId, me.VideoId);
 
                     // Always register entry from manifest — even if file wasn't in ZIP
                     me.LocalPath = fullPath;
@@ -467,13 +456,7 @@ public class TitantronCacheService
                 {
                     // Any path in the imported file is ignored and replaced by this machine's
                     // standard path for the FileId. A downloaded file of a different video is deleted.
-                    if (_index.TryGetValue(link.FileId, out var existing) &&
-                        !string.IsNullOrEmpty(existing.VideoId) &&
-                        existing.VideoId != link.VideoId &&
-                        File.Exists(existing.LocalPath))
-                    {
-                        try { File.Delete(existing.LocalPath); } catch { }
-                    }
+                    DeleteFileOfOtherVideo(link.FileId, link.VideoId);
                     link.LocalPath = GetVideoPath(link.FileId);
                     _index[link.FileId] = link;
                     imported++;
@@ -569,6 +552,19 @@ public class TitantronCacheService
     /// <summary>
     /// There is one file per FileId, for example 42 maps to 42.mp4 inside the cache folder.
     /// </summary>
+    /// <summary>Deletes the downloaded file of <paramref name="fileId"/> when it holds a video
+    /// other than <paramref name="videoId"/>.</summary>
+    private void DeleteFileOfOtherVideo(uint fileId, string? videoId)
+    {
+        if (_index.TryGetValue(fileId, out var existing) &&
+            !string.IsNullOrEmpty(existing.VideoId) &&
+            existing.VideoId != videoId &&
+            File.Exists(existing.LocalPath))
+        {
+            try { File.Delete(existing.LocalPath); } catch { }
+        }
+    }
+
     private static string GetVideoPath(uint fileId) =>
         Path.Combine(CacheDir, $"{fileId}.mp4");
 }

@@ -164,16 +164,19 @@ public partial class MainViewModel : ObservableObject, IDisposable
             try { _labelOverrides.Save(); } catch (Exception ex) { Debug.WriteLine($"[MainVM] Save labels on game switch failed: {ex.Message}"); }
         }, TaskScheduler.Default);
 
+        // Then the new game's overrides are loaded, or the standalone ones when no game is
+        // selected, so a later save cannot write an emptied set over the previous game's file.
+        _labelOverridesTask = _labelOverridesTask.ContinueWith(_ =>
+        {
+            try { _labelOverrides.LoadForGame(gameName); } catch (Exception ex) { Debug.WriteLine($"[MainVM] LoadForGame labels failed: {ex.Message}"); }
+            // LoadForGame runs on a worker thread, so the count change is raised back on the
+            // UI thread.
+            Avalonia.Threading.Dispatcher.UIThread.Post(
+                () => OnPropertyChanged(nameof(LabelOverrideCount)));
+        }, TaskScheduler.Default);
+
         if (value != null)
         {
-            _labelOverridesTask = _labelOverridesTask.ContinueWith(_ =>
-            {
-                try { _labelOverrides.LoadForGame(gameName); } catch (Exception ex) { Debug.WriteLine($"[MainVM] LoadForGame labels failed: {ex.Message}"); }
-                // LoadForGame runs on a worker thread, so the count change is raised back on the
-                // UI thread.
-                Avalonia.Threading.Dispatcher.UIThread.Post(
-                    () => OnPropertyChanged(nameof(LabelOverrideCount)));
-            }, TaskScheduler.Default);
             if (_preloadedLibraries.TryGetValue(gameName, out var preloaded))
             {
                 _musicList.LoadFromPreloaded(preloaded, gameName);
@@ -200,17 +203,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
             // Index all game PCK files so they are present in _fileIdToIndex
             if (value.PckFiles.Count > 0)
                 _ = IndexAllGamePcksAsync();
-        }
-        else
-        {
-            // With no game selected, the standalone overrides are loaded after the pending save, so
-            // a later save cannot write an emptied set over the previous game's file.
-            _labelOverridesTask = _labelOverridesTask.ContinueWith(_ =>
-            {
-                try { _labelOverrides.LoadForGame(gameName); } catch (Exception ex) { Debug.WriteLine($"[MainVM] LoadForGame labels failed: {ex.Message}"); }
-                Avalonia.Threading.Dispatcher.UIThread.Post(
-                    () => OnPropertyChanged(nameof(LabelOverrideCount)));
-            }, TaskScheduler.Default);
         }
     }
 

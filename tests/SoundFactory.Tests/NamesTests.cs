@@ -144,10 +144,10 @@ public class NamesTests
         using var vm = new MainViewModel();
 
         vm.SelectedGame = g;
-        for (int i = 0; i < 50 && vm.LabelOverrideCount != 1; i++) await Task.Delay(100);
+        await GamepadTitantronTests.Until(() => vm.LabelOverrideCount == 1);
         vm.SelectedGame = null;
         vm.SelectedGame = g;
-        for (int i = 0; i < 50 && vm.LabelOverrideCount != 1; i++) await Task.Delay(100);
+        await GamepadTitantronTests.Until(() => vm.LabelOverrideCount == 1);
 
         var reloaded = new LabelOverrideService();
         reloaded.LoadForGame(game.Replace(" ", ""));

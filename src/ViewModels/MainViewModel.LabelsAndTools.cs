@@ -285,11 +285,13 @@ namespace SoundFactory.ViewModels
             // ── No new name → revert to original / unnamed ──────────
             if (string.IsNullOrEmpty(newLabel))
             {
-                // Only do anything if there's actually an override to remove
-                if (_labelOverrides.RemoveLabel(sound.IndexId))
+                // Only do anything if there's actually an override to remove, under either key
+                if (_labelOverrides.RemoveLabel(sound.IndexId) | _labelOverrides.RemoveLabelByFileId(sound.FileId))
                 {
                     _labelOverrides.Save();
                     OnPropertyChanged(nameof(LabelOverrideCount));
+                    // The label's auto-saved database copy goes too, as Reset Name drops it.
+                    _soundDatabase.RemoveName(sound.FileId);
 
                     // Restore the best available original name
                     var originalName = $"Sound {sound.FileId}";
@@ -319,6 +321,8 @@ namespace SoundFactory.ViewModels
 
                     sound.Name = originalName;
                     sound.RefreshName();
+                    // The refresh's auto-save stored the restored name; it is not a custom one.
+                    _soundDatabase.RemoveName(sound.FileId);
                     LabelCurrentName = originalName;
                     LabelNewName = ""; // keep textbox empty
 

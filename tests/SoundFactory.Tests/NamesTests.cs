@@ -67,11 +67,19 @@ public class NamesTests
             Assert.Equal("Sound 424242", vm.Sounds[0].Name);
             Assert.Contains("Name", changed);
             vm.SaveLabelCommand.Execute(null); // the panel's name fields show the reset name too
+
+            // Clearing the label box of a labelled sound without a music id reverts it as well.
+            vm.SelectedSound = vm.Sounds[1];
+            vm.LabelNewName = "Crowd Cheer Beta";
+            vm.SaveLabelCommand.Execute(null);
+            vm.LabelNewName = "";
+            vm.SaveLabelCommand.Execute(null);
+            Assert.Equal("Sound 424243", vm.Sounds[1].Name);
         }
 
         using var reopened = new MainViewModel();
         await reopened.OpenFromArgsAsync(["--open", pck]);
-        Assert.Equal("Sound 424242", reopened.Sounds[0].Name);
+        Assert.Equal(["Sound 424242", "Sound 424243"], reopened.Sounds.Select(s => s.Name));
     }
 
     [Fact]

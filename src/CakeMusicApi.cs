@@ -263,7 +263,7 @@ public class CakeMusicApi : ICakeMusicApi
                 options.OutputDirectory,
                 options.PackName,
                 options.BaseIndexId,
-                0);
+                options.TotalSlots);
             
             return result.Success
                 ? ApiResult<MusicPackResult>.Ok(result, $"Created pack: {result.SlotCount} slots")

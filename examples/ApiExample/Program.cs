@@ -17,7 +17,7 @@ for (int i = 1; i <= 3; i++)
     File.WriteAllBytes(wems[^1], Tone(220 * i, 4800 * i));
 }
 
-var pack = api.CreateMusicPack(new CreatePackOptions { WemFiles = wems.Take(2).ToList(), OutputDirectory = dir, PackName = "Example_Music", BaseIndexId = 3000 });
+var pack = api.CreateMusicPack(new CreatePackOptions { WemFiles = wems.Take(2).ToList(), OutputDirectory = dir, PackName = "Example_Music", BaseIndexId = 3000, TotalSlots = 2 });
 var pck = pack.Data!.AudioContainerPath;
 Console.WriteLine($"{pack.Message}: {pck}");
 

@@ -32,11 +32,11 @@ public class ApiTests
         return path;
     }
 
-    /// <summary>Two-slot music pack written by the API itself (IndexIds 3000, 3001).</summary>
-    private string MakePck(CakeMusicApi api, out List<string> wems)
+    /// <summary>Music pack written by the API itself (IndexIds 3000, 3001, and placeholders up to totalSlots).</summary>
+    private string MakePck(CakeMusicApi api, out List<string> wems, int totalSlots = 2)
     {
         wems = new List<string> { Wem("a.wem", 3000), Wem("b.wem", 4000) };
-        var pack = api.CreateMusicPack(new CreatePackOptions { WemFiles = wems, OutputDirectory = _dir, BaseIndexId = 3000 });
+        var pack = api.CreateMusicPack(new CreatePackOptions { WemFiles = wems, OutputDirectory = _dir, BaseIndexId = 3000, TotalSlots = totalSlots });
         Assert.True(pack.Data!.Success, pack.Data.Message);
         return pack.Data.AudioContainerPath;
     }
@@ -55,6 +55,7 @@ public class ApiTests
         Assert.Equal(new[] { 3000, 3001 }, info.Data.Slots.Select(s => s.IndexId));
         Assert.Equal(wems.Select(w => (uint)new FileInfo(w).Length), info.Data.Slots.Select(s => s.Size));
         Assert.All(info.Data.Slots, s => Assert.False(s.IsPlaceholder));
+        Assert.Equal([false, false, true], api.LoadPck(MakePck(api, out _, totalSlots: 3)).Data!.Slots.Select(s => s.IsPlaceholder));
     }
 
     [Fact]

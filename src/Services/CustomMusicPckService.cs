@@ -585,7 +585,7 @@ namespace SoundFactory.Services
                 var scheme = DetectScheme(pck);
 
                 // Aggressively resolve MusicIds even when metadata is removed.
-                // - Legacy: FileId - offset anchored on the smallest FileId
+                // - Legacy: FileId - MAGIC_OFFSET, or an offset anchored on the smallest FileId
                 // - FNV: reverse-lookup table
                 if (scheme == FileIdScheme.Legacy || scheme == FileIdScheme.Mixed)
                 {
@@ -617,11 +617,10 @@ namespace SoundFactory.Services
 
                     if (anchorFileId != null)
                     {
-                        // The smallest legacy-band FileId becomes MusicId 3000. Example: smallest
-                        // 1,080,000,010 gives offset 1,079,997,010, so that slot is 3000 and
-                        // FileId 1,080,000,012 is 3002. The offset equals MAGIC_OFFSET only when
-                        // the smallest id is FILEID_BASE.
-                        long offset = (long)anchorFileId.Value - MUSIC_ID_OFFSET;
+                        // Legacy-band FileIds are MAGIC_OFFSET + MusicId, so 1,080,000,012 is
+                        // 3012 whatever the smallest slot. Without band ids the smallest FileId
+                        // becomes MusicId 3000: smallest 500 gives offset -2500, so 502 is 3002.
+                        long offset = anchorAllEntries ? (long)anchorFileId.Value - MUSIC_ID_OFFSET : MAGIC_OFFSET;
                         // Kept on the PCK so ChangeSlotMusicId and the extend path compute new
                         // legacy FileIds from this same base.
                         pck.LegacyOffset = offset;

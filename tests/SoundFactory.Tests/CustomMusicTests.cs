@@ -107,6 +107,7 @@ public class CustomMusicTests : IDisposable
 
         var ids = _pck.ParsePck(path)!.Entries.Select(e => e.FileId).ToList();
         Assert.Equal(new[] { 1_080_000_001u, 1_080_000_002u, CustomMusicPckService.MusicIdToFileId(3010) }, ids);
+        Assert.Equal(new[] { 3001, 3002, 3010 }, _pck.ParsePck(path)!.Entries.Select(e => e.MusicId)); // the lowest slot moved up
         Assert.Equal("Music ID 3002 is already used by slot index 2", error);
     }
 

@@ -203,7 +203,14 @@ public class AudioConverterService
         if (settings.FadeInSeconds > 0)
             audioFilters.Add(FormattableString.Invariant($"afade=t=in:st=0:d={settings.FadeInSeconds:F3}"));
         if (settings.FadeOutSeconds > 0)
-            audioFilters.Add(FormattableString.Invariant($"afade=t=out:st=-{settings.FadeOutSeconds:F3}:d={settings.FadeOutSeconds:F3}"));
+        {
+            // afade takes no negative start. The filters see the input's timeline (the -ss/-t trim
+            // comes after them), so the fade ends where the kept part ends.
+            double end = settings.TrimDurationSeconds > 0
+                ? settings.TrimStartSeconds + settings.TrimDurationSeconds
+                : (await GetFileInfoAsync(inputPath, ct))?.DurationSeconds ?? 0;
+            audioFilters.Add(FormattableString.Invariant($"afade=t=out:st={Math.Max(0, end - settings.FadeOutSeconds):F3}:d={settings.FadeOutSeconds:F3}"));
+        }
 
         if (audioFilters.Count > 0)
             args.Append($"-af \"{string.Join(",", audioFilters)}\" ");

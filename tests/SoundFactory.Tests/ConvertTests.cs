@@ -65,6 +65,7 @@ public class ConvertTests : IDisposable
         Assert.Equal(1.0, info!.DurationSeconds, 0.02);
         Assert.Equal(48000, info.SampleRate);
         Assert.InRange(Peak(output), 0.2f, 0.3f); // 0.5 at -6 dB
+        Assert.True(await svc.ConvertAsync(input, output, new AudioConversionSettings { OutputFormat = AudioOutputFormat.Wav, FadeOutSeconds = 0.5 }));
     }
 
     [Fact]

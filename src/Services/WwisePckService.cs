@@ -2614,6 +2614,7 @@ namespace SoundFactory.Services
             SwapU32(t, 4);
 
             int p = 12;
+            ushort tag = 0, ch = 0, blockAlign = 0, bits = 0;
             while (p + 8 <= t.Length)
             {
                 string hd = Encoding.ASCII.GetString(t, p, 4);
@@ -2633,8 +2634,12 @@ namespace SoundFactory.Services
                     SwapU16(t, dc + 14); // bits per sample
                     if (sz >= 18 && dc + 18 <= t.Length)
                         SwapU16(t, dc + 16);
+                    tag = BitConverter.ToUInt16(t, dc); ch = BitConverter.ToUInt16(t, dc + 2);
+                    blockAlign = BitConverter.ToUInt16(t, dc + 12); bits = BitConverter.ToUInt16(t, dc + 14);
                 }
-                // data chunk: left as-is
+                // The data swap is its own inverse, so the RIFX writer's swap turns it back.
+                else if (hd == "data" && sz > 0 && dc + sz <= t.Length)
+                    SwapDataChunkForBigEndian(t, dc, (int)sz, tag, ch, blockAlign, bits);
                 p = dc + (int)sz;
                 if (p % 2 != 0) p++;
             }

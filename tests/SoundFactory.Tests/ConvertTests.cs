@@ -69,6 +69,13 @@ public class ConvertTests : IDisposable
     }
 
     [Fact]
+    public void BigEndianPcmWem_ConvertsBackToTheSameLittleEndianRiff()
+    {
+        var wav = File.ReadAllBytes(MakeWav("le.wav", 0.1));
+        Assert.Equal(wav, WwisePckService.ConvertRifxToRiff(WwisePckService.ConvertRiffToRifx(wav)));
+    }
+
+    [Fact]
     public async Task ConverterPage_TwoWavsToWem_TrimmedAndDecodable()
     {
         // what the converter page's Convert button hands over: the queued files, its output folder, its settings

@@ -512,14 +512,16 @@ namespace SoundFactory.Services
                             BlockOffset = (uint)(abs / DEFAULT_BLOCK_SIZE),
                             FolderId = 0,
                             Offset = abs,
+                            HeaderEntryOffset = absDidx + i * 12,
                             FileType = EmbeddedFileType.WEM,
                             Category = tag,
                             Name = $"{tag}_{feid}"
                         };
                         info.EmbeddedFiles.Add(pf);
                     }
-                    // "DIDX" is not "Scan", so the replace and add paths accept this list. The
-                    // rebuilt entries have no HeaderEntryOffset.
+                    // "DIDX" is not "Scan", so the replace path accepts this list. Each rebuilt
+                    // entry's HeaderEntryOffset is its DIDX record, whose size sits at +8 as in a
+                    // PCK entry.
                     info.ParseMethod = "DIDX";
                     info.EntryTableOffset = absDidx;
                     return;
@@ -1352,8 +1354,8 @@ namespace SoundFactory.Services
         /// </summary>
         private static void TryParseEntries(BinaryReader reader, PckFileInfo info, int count, int entrySize)
         {
-            // HeaderEntryOffset is not set here, so edits find an entry at EntryTableOffset +
-            // index * 20.
+            // HeaderEntryOffset records each entry's place in this table, gaps included, so edits
+            // patch that record.
             info.EntryTableOffset = reader.BaseStream.Position;
 
             for (int i = 0; i < count; i++)
@@ -1415,6 +1417,7 @@ namespace SoundFactory.Services
                             BlockOffset = blockOffset,
                             FolderId = folderId,
                             Offset = actualOffset,
+                            HeaderEntryOffset = info.EntryTableOffset + (long)i * entrySize,
                             Name = $"Sound_{i:D4}",
                             FileType = EmbeddedFileType.Unknown
                         };
@@ -2964,6 +2967,10 @@ namespace SoundFactory.Services
         private static void RebuildPck(string pckPath, PckFileInfo info, int fileIndex, byte[] newWemData, string outputPath)
         {
             if (outputPath == null) outputPath = pckPath;
+            // DIDX records are [id][offset from the DATA payload][size], not the five fields written
+            // below, and the bank's chunks after its data would be lost.
+            if (info.ParseMethod == "DIDX")
+                throw new InvalidDataException("A full rebuild can't rewrite a bank's DIDX records; the new file must fit the slot.");
 
             string tempPath = outputPath + ".tmp";
 

@@ -25,20 +25,30 @@ public class ReplaceTests
         return ms.ToArray();
     }
 
-    /// <summary>Smallest AKPK v2: 16-byte header, 16-byte string map, 16-byte reserved, stream table at 56.</summary>
-    private static string WritePck(string dir, params byte[][] wems)
+    /// <summary>
+    /// Smallest AKPK v2: 16-byte header, 16-byte string map, 16-byte reserved, stream table at 56.
+    /// With a genericEntrySize, a version-0 pack whose one section at 16 holds entries of that size.
+    /// </summary>
+    private static string WritePck(string dir, params byte[][] wems) => WritePck(dir, 0, wems);
+
+    private static string WritePck(string dir, int genericEntrySize, params byte[][] wems)
     {
         var ms = new MemoryStream();
         var w = new BinaryWriter(ms);
         int tableEnd = 56 + wems.Length * 20;
-        w.Write("AKPK"u8); w.Write(tableEnd - 8); w.Write(2); w.Write(0);
-        w.Write(16); w.Write(0); w.Write(0L);
-        w.Write(16); w.Write(0); w.Write(0L);
-        w.Write(0); w.Write(wems.Length);
+        w.Write("AKPK"u8); w.Write(tableEnd - 8); w.Write(genericEntrySize > 0 ? 0 : 2); w.Write(0);
+        if (genericEntrySize > 0) { w.Write(8 + wems.Length * genericEntrySize); w.Write(wems.Length); }
+        else
+        {
+            w.Write(16); w.Write(0); w.Write(0L);
+            w.Write(16); w.Write(0); w.Write(0L);
+            w.Write(0); w.Write(wems.Length);
+        }
         long pos = Block;
         for (int i = 0; i < wems.Length; i++)
         {
             w.Write(1000u + (uint)i); w.Write(Block); w.Write(wems[i].Length); w.Write((uint)(pos / Block)); w.Write(0);
+            w.Write(new byte[Math.Max(0, genericEntrySize - 20)]);
             pos += (wems[i].Length + Block - 1) / Block * Block;
         }
         foreach (var wem in wems)
@@ -56,13 +66,15 @@ public class ReplaceTests
         File.ReadAllBytes(WwisePckService.ExtractWem(pck, index, Directory.CreateDirectory(Path.Combine(dir, "x" + Guid.NewGuid().ToString("N"))).FullName));
 
     [Theory]
-    [InlineData(9600, "Full rebuild (new file larger than slot)")]
-    [InlineData(50, "In-place replacement")]
-    public void ReplaceWemByFileId_ReopenedPckHoldsNewWemAndKeepsOthers(int samples, string method)
+    [InlineData(9600, "Full rebuild (new file larger than slot)", 0)]
+    [InlineData(50, "In-place replacement", 0)]
+    [InlineData(9600, "Full rebuild (new file larger than slot)", 24)]
+    [InlineData(50, "In-place replacement", 24)]
+    public void ReplaceWemByFileId_ReopenedPckHoldsNewWemAndKeepsOthers(int samples, string method, int genericEntrySize)
     {
         var dir = NewTempDir();
         var wems = new[] { PcmRiff(300, 1), PcmRiff(400, 2), PcmRiff(500, 3) };
-        var pck = WritePck(dir, wems);
+        var pck = WritePck(dir, genericEntrySize, wems);
         var newWem = Path.Combine(dir, "new.wem");
         File.WriteAllBytes(newWem, PcmRiff(samples, 4));
         var output = Path.Combine(dir, "out.pck");

@@ -3307,6 +3307,16 @@ namespace SoundFactory.Services
                     return result;
                 }
 
+                // The rows below are written as one little-endian table of 20-byte records. A
+                // big-endian pack, or one whose records stand elsewhere (several v1 sections, DIDX,
+                // other record sizes), would come out unreadable.
+                if (info.IsBigEndian || info.EmbeddedFiles.Any(f => f.HeaderEntryOffset != info.EntryTableOffset + (long)f.Index * ENTRY_SIZE_V2))
+                {
+                    result.Success = false;
+                    result.Message = "Cannot add slots to a big-endian PCK or one without a single 20-byte entry table";
+                    return result;
+                }
+
                 result.OriginalCount = info.EmbeddedFiles.Count;
 
                 if (wemFiles.Count == 0)

@@ -144,6 +144,7 @@ public class ReplaceTests
         Assert.Equal(wems[2], Extract(output, 2, dir));
         Assert.Equal(added[0], Extract(output, 3, dir));
         Assert.Equal(added[1], Extract(output, 4, dir));
+        Assert.False(WwisePckService.AddNewSlots(WritePck(NewTempDir(), 24, wems), files, output).Success); // 24-byte records
     }
 
     [Fact]

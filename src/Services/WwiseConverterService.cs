@@ -952,6 +952,8 @@ namespace SoundFactory.Services
                     // 8 s at 48000 Hz stereo is 768000. Without a trim end the limit is
                     // long.MaxValue, and reading runs until the chain returns 0.
                     long maxSamples = maxDur.HasValue ? (long)(maxDur.Value.TotalSeconds * targetSampleRate * targetChannels) : long.MaxValue;
+                    // Normalize holds the samples back until the peak of the whole file is known.
+                    var held = settings.Normalize ? new List<float>() : null;
 
                     while ((samplesRead = audioStream.Read(buffer, 0, buffer.Length)) > 0)
                     {
@@ -967,6 +969,7 @@ namespace SoundFactory.Services
                         // Write as 16-bit PCM
                         for (int i = 0; i < samplesToWrite; i++)
                         {
+                            if (held != null) { held.Add(buffer[i]); continue; }
                             // Samples are clamped to ±1 before the 16-bit write because EQ boosts
                             // and positive gain can push them past full scale.
                             var sample = Math.Max(-1.0f, Math.Min(1.0f, buffer[i]));
@@ -976,6 +979,11 @@ namespace SoundFactory.Services
 
                         if (totalSamples >= maxSamples) break;
                     }
+
+                    // The peak is scaled to 0.99, so nothing reaches the clamp of full scale.
+                    float peak = held?.Count > 0 ? held.Max(Math.Abs) : 0;
+                    foreach (var sample in held ?? [])
+                        writer.WriteSample(peak > 0.001f ? sample * 0.99f / peak : sample);
                 }, ct);
 
                 if (error != null)

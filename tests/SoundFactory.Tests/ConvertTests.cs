@@ -84,7 +84,7 @@ public class ConvertTests : IDisposable
         Assert.True(svc.IsAvailable); // the WwiseConsole stand-in under ~/Audiokinetic
 
         var results = await svc.ConvertBatchAsync([MakeWav("a.wav", 3), MakeWav("b.wav", 2)], outDir,
-            new WwiseConversionSettings { TrimEndSeconds = 1.5 });
+            new WwiseConversionSettings { TrimEndSeconds = 1.5, Normalize = true });
 
         var vgm = new VgmStreamService();
         vgm.Detect();
@@ -93,6 +93,7 @@ public class ConvertTests : IDisposable
             Assert.True(r.Success, r.ErrorMessage);
             var wav = await vgm.DecodeToWavAsync(r.OutputPath!, 1, r.OutputPath + ".wav");
             Assert.Equal(1.5, AudioEditorService.GetDuration(wav!), 0.01);
+            Assert.InRange(Peak(wav!), 0.95f, 1f); // the 0.5 tone normalized
         }
     }
 

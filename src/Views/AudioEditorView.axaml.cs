@@ -110,7 +110,7 @@ public partial class AudioEditorView : UserControl
 
         this.FindControl<ComboBox>("FadeInCurve").SelectionChanged += (_, _) =>
         {
-            if (_selectedRegion != null && this.FindControl<ComboBox>("FadeInCurve").SelectedIndex >= 0)
+            if (_selectedRegion != null && !_suppressSliderSync && this.FindControl<ComboBox>("FadeInCurve").SelectedIndex >= 0)
             {
                 SaveUndo();
                 // The index maps straight to FadeCurve, which relies on the ComboBox items
@@ -121,7 +121,7 @@ public partial class AudioEditorView : UserControl
         };
         this.FindControl<ComboBox>("FadeOutCurve").SelectionChanged += (_, _) =>
         {
-            if (_selectedRegion != null && this.FindControl<ComboBox>("FadeOutCurve").SelectedIndex >= 0)
+            if (_selectedRegion != null && !_suppressSliderSync && this.FindControl<ComboBox>("FadeOutCurve").SelectedIndex >= 0)
             {
                 SaveUndo();
                 _selectedRegion.FadeOutCurve = (FadeCurve)this.FindControl<ComboBox>("FadeOutCurve").SelectedIndex;
@@ -131,7 +131,7 @@ public partial class AudioEditorView : UserControl
         this.FindControl<CheckBox>("MuteCheck").IsCheckedChanged += (_, _) =>
         {
             // The strip is rebuilt because segment cards show a mute icon.
-            if (_selectedRegion != null) { SaveUndo(); _selectedRegion.IsMuted = this.FindControl<CheckBox>("MuteCheck").IsChecked == true; SyncWaveform(); RefreshSegmentStrip(); }
+            if (_selectedRegion != null && !_suppressSliderSync) { SaveUndo(); _selectedRegion.IsMuted = this.FindControl<CheckBox>("MuteCheck").IsChecked == true; SyncWaveform(); RefreshSegmentStrip(); }
         };
 
         // ── Segment EQ ──
@@ -642,9 +642,9 @@ public partial class AudioEditorView : UserControl
 
     private void LoadSelectedToSliders()
     {
-        // This stops the programmatic Value sets below from reaching the slider handlers, which
-        // would save undo states and write back into the region. The flag only covers handlers
-        // registered through SliderChanged.
+        // This stops the programmatic sets below from reaching the control handlers, which would
+        // save undo states and write back into the region. The flag covers handlers registered
+        // through SliderChanged and the curve and mute handlers.
         _suppressSliderSync = true;
         try
         {

@@ -209,6 +209,25 @@ public class ConvertTests : IDisposable
     }
 
     [Fact]
+    public async Task Editor_UndoOfACurveChangeCanBeRedone()
+    {
+        var wav = MakeWav("curve.wav", 1);
+        var index = await BrowseTests.OnUiThread(async () =>
+        {
+            var editor = new AudioEditorView();
+            editor.Initialize();
+            await editor.LoadFileAsync(wav);
+            var curve = editor.FindControl<ComboBox>("FadeInCurve")!;
+            curve.SelectedIndex = (int)FadeCurve.Linear;
+            editor.FindControl<Button>("BtnUndo")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            editor.FindControl<Button>("BtnRedo")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            return curve.SelectedIndex;
+        });
+
+        Assert.Equal((int)FadeCurve.Linear, index);
+    }
+
+    [Fact]
     public void EditorSave_CrossfadeOverlapsRegions()
     {
         var input = MakeWav("src.wav", 3);

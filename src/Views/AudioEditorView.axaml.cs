@@ -195,6 +195,7 @@ public partial class AudioEditorView : UserControl
                     wavPath = tempDecoded;
                 else { Txt("StatusText").Text = "Failed to decode WEM."; return; }
             }
+            else { Txt("StatusText").Text = "vgmstream-cli not found; cannot decode WEM."; return; }
         }
         else if (ext is ".mp3" or ".ogg" or ".flac" or ".m4a")
         {

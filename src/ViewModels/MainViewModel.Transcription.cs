@@ -748,12 +748,12 @@ namespace SoundFactory.ViewModels
                         if (cachedLabels?.TryGetValue(idx, out var cached) == true)
                             return cached;
 
-                        var pckPath = isMultiFile && !string.IsNullOrEmpty(sound.SourcePckName)
-                            ? sound.SourcePckName
+                        var pckPath = isMultiFile && !string.IsNullOrEmpty(sound.SourceFilePath)
+                            ? sound.SourceFilePath
                             : currentFilePath;
                         if (string.IsNullOrEmpty(pckPath)) return null;
 
-                        // This is a second guard on the chosen path: a name starting with music_
+                        // This is a second guard on the chosen path: a path starting with music_
                         // or containing _music_, ignoring case, gives no label.
                         if (pckPath!.StartsWith("music_", StringComparison.OrdinalIgnoreCase)
                             || pckPath.Contains("_music_", StringComparison.OrdinalIgnoreCase))

@@ -181,8 +181,10 @@ public class TranscribeSettingsTests
         return path;
     }
 
-    [Fact]
-    public async Task TranscribeAll_FillsBothSoundsWithTheLlmReplyAndReachesTwoOfTwo()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)] // as a search shows them: each sound is read from its own package
+    public async Task TranscribeAll_FillsBothSoundsWithTheLlmReplyAndReachesTwoOfTwo(bool multiFile)
     {
         using var _ = new SettingsSnapshot();
         using var server = new LlmStandIn();
@@ -196,6 +198,7 @@ public class TranscribeSettingsTests
         {
             using var vm = new MainViewModel();
             await vm.OpenFromArgsAsync(["--open", pck]);
+            vm.IsMultiFileMode = multiFile;
             var progress = new List<string>();
             var whisper = new Dictionary<SoundEntry, string>(); // each sound's first label: Whisper's text
             foreach (var sound in vm.Sounds)

@@ -963,8 +963,9 @@ namespace SoundFactory.ViewModels
                 // A stopped run keeps its labels by position, for the resume above.
                 if (ct.IsCancellationRequested)
                     await TranscribeCheckpointService.SaveAsync(currentFilePath, results);
-                await Dispatcher.UIThread.InvokeAsync(() => { IsTranscribing = false; TranscribingStatusText = ""; });
-            });
+                // However this body ends, a throw included, the continuation below ends the run,
+                // so a later Transcribe All is not refused.
+            }).ContinueWith(_ => Dispatcher.UIThread.InvokeAsync(() => { IsTranscribing = false; TranscribingStatusText = ""; }));
         }
 
         // ── Stop transcription (cancels background task) ─────

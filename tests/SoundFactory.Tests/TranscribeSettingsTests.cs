@@ -224,6 +224,29 @@ public class TranscribeSettingsTests
     }
 
     [Fact]
+    public async Task TranscribeAll_StoppedRunEndsEvenWhenItsCheckpointCannotBeSaved()
+    {
+        using var _ = new SettingsSnapshot();
+        var dir = NewTempDir();
+        var model = Path.Combine(dir, "ggml-tiny-random.bin");
+        using (var python = Process.Start("python3", [RepoFile("stubs/whisper-model/make_tiny_model.py"), model]))
+            python.WaitForExit();
+        AppSettingsService.Update(s => s.WhisperModelPath = model);
+        var pck = Path.Combine(dir, new string('s', 245) + ".pck"); // its checkpoint's file name is too long
+        File.Move(WriteSpeechPck(dir), pck);
+        var ended = await BrowseTests.OnUiThread(async () =>
+        {
+            using var vm = new MainViewModel();
+            await vm.OpenFromArgsAsync(["--open", pck]);
+            await vm.TranscribeAllCommand.ExecuteAsync(null);
+            vm.StopTranscriptionCommand.Execute(null);
+            return await GamepadTitantronTests.Until(() => !vm.IsTranscribing);
+        });
+
+        Assert.True(ended); // stayed transcribing, so every later Transcribe All was refused
+    }
+
+    [Fact]
     public void LoadModel_EmptyPathFailsWithWhisperMessage()
     {
         using var service = new TranscribeService();
